@@ -1,0 +1,150 @@
+using System;
+using System.Linq;
+using System.Security.Cryptography;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.PayNLPayment.Domain;
+using MelveVo.Plugin.Payments.PayNLPayment.Domain.Api;
+using MelveVo.Plugin.Payments.PayNLPayment.Helpers;
+using Microsoft.AspNetCore.Http;
+using Nop.Core;
+using Nop.Core.Domain.Customers;
+using Nop.Core.Domain.Directory;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Domain.Shipping;
+using Nop.Core.Domain.Stores;
+using Nop.Core.Events;
+using Nop.Services.Configuration;
+using Nop.Services.Directory;
+using Nop.Services.Logging;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Security;
+
+namespace MelveVo.Plugin.Payments.PayNLPayment.Services
+{
+    public partial class PayNLPaymentManager : IPayNLPaymentManager
+    {
+        public async Task<PayNLExchangeResult> HandleExchangeAsync(PayNLTransaction transaction, PayNLExchange exchange)
+        {
+            var payOrderId = !string.IsNullOrWhiteSpace(transaction.PayOrderId) ? transaction.PayOrderId : exchange.PayOrderId;
+            if (!PayNLTextHelper.IsPayOrderId(payOrderId))
+                return PayNLExchangeResult.Success("No PAY order id yet");
+
+            var settings = await LoadSettingsAsync(transaction.StoreId);
+            var order = transaction.OrderId > 0
+                ? await _orderService.GetOrderByIdAsync(transaction.OrderId)
+                : await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);
+
+            using var orderLock = await PayNLOrderLock.LockAsync(order?.OrderGuid ?? transaction.OrderGuid, PayNLDefaults.ExchangeLockWaitMs);
+            if (!orderLock.Entered)
+                return PayNLExchangeResult.Retry("Could not lock order for exchange processing");
+
+            PayNLTransactionInfo info;
+            try
+            {
+                info = await _apiClient.GetTransactionAsync(GetCredentials(settings), payOrderId);
+            }
+            catch (Exception ex)
+            {
+                await LogAsync(string.Concat("PAY.nl exchange lookup for ", payOrderId, " failed: ", ex.Message));
+                return PayNLExchangeResult.Retry("PAY.nl transaction status is not available yet");
+            }
+
+            var refundTotalMinor = info?.AmountRefunded?.Value ?? 0L;
+            var statusAction = (exchange.Action ?? string.Empty).Trim();
+            var refunds = await _paynlRefundService.GetRefundsByPayOrderIdAsync(payOrderId);
+            var requestedAmount = exchange.AmountMinor is null
+                ? string.Empty
+                : PayNLMoney.Format(exchange.AmountMinor.Value, transaction.CurrencyCode);
+            var latestRefund = refunds
+                .Where(r => r.Status == PayNLRefundStatus.Pending ||
+                            r.Status == PayNLRefundStatus.Unknown)
+                .OrderBy(r => r.CreatedOnUtc)
+                .ThenBy(r => r.Id)
+                .FirstOrDefault();
+            if (_verboseLogging)
+                await LogAsync($"PAY.nl transaction {payOrderId} exchange parsed: action={statusAction} amount={requestedAmount} refundTotal={refundTotalMinor} refundId={latestRefund?.Id} ({latestRefund?.Status})");
+
+            if (PayNLStatus.IsRefundReceived(statusAction) || PayNLStatus.IsRefundInProgress(statusAction))
+            {
+                if (latestRefund is not null)
+                {
+                    var refundTotalCovered = refundTotalMinor >= GetAlreadyCreditedAmount(refunds, latestRefund) + latestRefund.Amount;
+                    if (latestRefund.Status == PayNLRefundStatus.Pending && PayNLStatus.IsRefundReceived(statusAction))
+                    {
+                        if (!refundTotalCovered)
+                            return PayNLExchangeResult.Retry("PAY.nl refunded total does not cover the refund yet");
+
+                        latestRefund.Status = PayNLRefundStatus.Completed;
+                        latestRefund.Message = "PAY.nl reported the refund as received.";
+                        await _paynlRefundService.UpdateRefundAsync(latestRefund);
+
+                        if (latestRefund.Automatic)
+                            await ApplyAfterRefundAsync(latestRefund, transaction, order, true);
+                        else if (order is not null)
+                            await SaveOrderNoteAsync(order, $"PAY.nl received manual refund {latestRefund.RefundCode ?? latestRefund.Id.ToString()} ({PayNLMoney.Format(latestRefund.Amount, latestRefund.CurrencyCode)}).");
+                    }
+                    else if (latestRefund.Status == PayNLRefundStatus.Unknown && refundTotalCovered)
+                    {
+                        await ConfirmUnknownRefundAsync(latestRefund, statusAction);
+                    }
+                    return PayNLExchangeResult.Success($"Status {statusAction}");
+                }
+
+                if (PayNLStatus.IsRefundReceived(statusAction) && !refunds.Any(r => r.Status == PayNLRefundStatus.Completed) && order is not null)
+                {
+                    await SaveOrderNoteAsync(order, $"PAY.nl reported refund received for an additional amount of {requestedAmount}, but no matching completed refund request was found in the plugin refund history.");
+                }
+                return PayNLExchangeResult.Success($"Status {statusAction}");
+            }
+
+            if (PayNLStatus.IsRefundFailed(statusAction))
+            {
+                var failedRefund = refunds
+                    .Where(r => r.Status == PayNLRefundStatus.Pending)
+                    .OrderBy(r => r.CreatedOnUtc)
+                    .ThenBy(r => r.Id)
+                    .FirstOrDefault();
+
+                if (failedRefund is null)
+                {
+                    if (order is not null)
+                        await SaveOrderNoteAsync(order, $"PAY.nl reported an unexpected refund failure of {requestedAmount} (status {statusAction}).");
+                    return PayNLExchangeResult.Success($"Status {statusAction}");
+                }
+
+                if (refundTotalMinor >= GetAlreadyCreditedAmount(refunds, failedRefund) + failedRefund.Amount)
+                {
+                    await LogAsync($"PAY.nl transaction {payOrderId} reported refund failure (status {statusAction}), but the refunded total covers refund {failedRefund.Id}");
+                    return PayNLExchangeResult.Success($"Status {statusAction}");
+                }
+
+                failedRefund.Status = PayNLRefundStatus.Rejected;
+                failedRefund.Message = $"PAY.nl reported mutation failure (status {statusAction})";
+                await _paynlRefundService.UpdateRefundAsync(failedRefund);
+
+                var failedAmount = PayNLMoney.Format(failedRefund.Amount, failedRefund.CurrencyCode);
+                if (failedRefund.Automatic)
+                {
+                    await ApplyAfterRefundAsync(failedRefund, transaction, order, false);
+                }
+                else if (failedRefund.Booked && order is not null)
+                {
+                    var refundLabel = failedRefund.RefundCode ?? failedRefund.Id.ToString();
+                    await SaveOrderNoteAsync(order, $"PAY.nl manual refund failed: {refundLabel} ({failedAmount}). The store-credit booking was rolled back.", true);
+                }
+                else if (order is not null)
+                {
+                    var refundLabel = failedRefund.RefundCode ?? failedRefund.Id.ToString();
+                    await SaveOrderNoteAsync(order, $"PAY.nl manual refund failed: {refundLabel} ({failedAmount}).");
+                }
+
+                return PayNLExchangeResult.Success($"Status {statusAction}");
+            }
+
+            await LogAsync($"PAY.nl transaction {payOrderId} status is {statusAction}");
+            return PayNLExchangeResult.Success($"Status {statusAction}");
+        }
+    }
+}

@@ -1,0 +1,422 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Runtime.InteropServices;
+using System.Text;
+using System.Threading.Tasks;
+using MelveVo.Plugin.Payments.PayNLPayment.Domain;
+using MelveVo.Plugin.Payments.PayNLPayment.Helpers;
+using Nop.Core;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Core.Http.Extensions;
+using Nop.Services.Authentication;
+using Nop.Services.Authentication.External;
+using Nop.Services.Configuration;
+using Nop.Services.Customers;
+using Nop.Services.Localization;
+using Nop.Services.Logging;
+using Nop.Services.Messages;
+using Nop.Services.Orders;
+using Nop.Services.Payments;
+using Nop.Services.Security;
+using Nop.Services.Stores;
+using Nop.Services.Tax;
+
+namespace MelveVo.Plugin.Payments.PayNLPayment.Services;
+
+public partial class PayNLPaymentManager : IPayNLPaymentManager {
+	public async Task<PayNLConfirmResult?> ConfirmPaymentAsync(int transactionId, string source, PayNLPaymentData data) {
+		var transaction = await InstanceWriteTransaction.GetTransactionByIdAsync(transactionId);
+		if (transaction == null) {
+			return PayNLConfirmResult.Final("Транзакция не найдена", null);
+		}
+
+		var settings = await LoadSettingsAsync(transaction.StoreId);
+
+		if (IsDebugLogging) {
+			await WritePluginLogAsync(
+				$"[{source}] Транзакция {transaction.Stamp} статус={transaction.Status} режим={transaction.Mode} " +
+				$"данные={FormatDebugData(data)} origin={data.Origin} tgu={data.TguOrderId} pay={data.PayOrderId} " +
+				$"сум={PayNLMoney.Format(data.AmountMinor, data.Currency)} методId={data.PaidMethodId} тест={data.IsTest}");
+		}
+
+		switch (transaction.Status) {
+			case PayNLTransactionStatus.Paid:
+				Order? paidOrder = await GetOrderForVerificationAsync(transaction);
+
+				if (data.IsAfterPaid && transaction.PayStatusCode != data.StatusCode) {
+					if (data.StatusCode is -71 or -70) {
+						string retryNote = $"Ретрасил PayNL {FormatOrderIds(transaction)}, полученная сумма {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}. {FormatDebugData(data)}";
+						if (paidOrder != null) {
+							await SaveOrderNoteAsync(paidOrder, retryNote, true, false);
+						} else {
+							await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] {retryNote}");
+						}
+					}
+
+					transaction.PayStatusCode = data.StatusCode;
+					transaction.PayStatusAction = data.StatusAction;
+					await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+				}
+
+				return PayNLConfirmResult.Paid(paidOrder);
+
+			case PayNLTransactionStatus.Duplicate:
+			case PayNLTransactionStatus.Refunded:
+				string duplicateNote = transaction.Note;
+				return PayNLConfirmResult.Final(duplicateNote, await GetOrderForVerificationAsync(transaction));
+
+			case PayNLTransactionStatus.Voided:
+				return PayNLConfirmResult.NotPaid(await GetOrderForVerificationAsync(transaction));
+
+			case PayNLTransactionStatus.OrderFailed:
+				if (transaction.OrderAttempts >= PayNLDefaults.MaxOrderAttempts) {
+					return PayNLConfirmResult.Failed([transaction.Note], false);
+				}
+				break;
+
+			case PayNLTransactionStatus.Failed when data.IsCancelled:
+				return PayNLConfirmResult.NotPaid(await GetOrderForVerificationAsync(transaction));
+		}
+
+		if (!string.IsNullOrWhiteSpace(data.TguOrderId) && !string.IsNullOrWhiteSpace(transaction.TguOrderId) &&
+			!string.Equals(data.TguOrderId, transaction.TguOrderId, StringComparison.OrdinalIgnoreCase)) {
+
+			string note = $"PayNL TguOrderId={data.TguOrderId} не совпал с транзакцией {transaction.Stamp} (TguOrderId={transaction.TguOrderId}). Проверьте метод оплаты.";
+
+			await InstanceNopLogger.WarningAsync($"[PayNL] {note}");
+			string errorNote = note;
+			return PayNLConfirmResult.Final(errorNote, await GetOrderForVerificationAsync(transaction));
+		}
+
+		bool doUpdate = false;
+
+		if (string.IsNullOrWhiteSpace(transaction.TguOrderId) && !string.IsNullOrWhiteSpace(data.TguOrderId)) {
+			transaction.TguOrderId = data.TguOrderId;
+			doUpdate = true;
+		}
+
+		if (string.IsNullOrWhiteSpace(transaction.PayOrderId) && !string.IsNullOrWhiteSpace(data.PayOrderId)) {
+			transaction.PayOrderId = data.PayOrderId;
+			doUpdate = true;
+		}
+
+		if (string.IsNullOrWhiteSpace(transaction.StatusUrl) && PayNLTextHelper.IsAllowedApiUrl(data.StatusUrl)) {
+			transaction.StatusUrl = data.StatusUrl.Trim();
+			doUpdate = true;
+		}
+
+		if (doUpdate) {
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+		}
+
+		if (data.IsOpen) {
+			return PayNLConfirmResult.NotPaid(await GetOrderForVerificationAsync(transaction));
+		}
+
+		if (data.IsCancelled) {
+			var order = await GetOrderForVerificationAsync(transaction);
+			var previousStatus = transaction.Status;
+
+			if (previousStatus is PayNLTransactionStatus.New or PayNLTransactionStatus.Pending or PayNLTransactionStatus.Expired
+				or PayNLTransactionStatus.Error or PayNLTransactionStatus.OrderFailed) {
+				transaction.Status = PayNLTransactionStatus.Failed;
+			} else if (previousStatus == PayNLTransactionStatus.Authorized) {
+				transaction.Status = PayNLTransactionStatus.Voided;
+			}
+
+			bool statusChanged = transaction.Status != previousStatus || transaction.PayStatusCode != data.StatusCode;
+			CopyBaseData(transaction, data);
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+			if (order != null && statusChanged) {
+				switch (previousStatus) {
+					case PayNLTransactionStatus.Authorized:
+						order = await InstanceOrder.GetOrderByIdAsync(order.Id);
+						if (order.PaymentStatus == PaymentStatus.Authorized && InstanceOrderPayments.CanVoidOffline(order)) {
+							await InstanceOrderPayments.VoidOfflineAsync(order);
+						}
+
+						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Расхолдирование суммы {FormatOrderIds(transaction)}. {FormatDebugData(data)}", false, false);
+						break;
+
+					case PayNLTransactionStatus.Pending:
+						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Заказ ожидает подтверждение суммы {FormatOrderIds(transaction)}. {data.StatusAction} ({data.StatusCode})", true, false);
+						break;
+
+					default:
+						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Неудачная оплата {FormatOrderIds(transaction)}. {data.StatusAction} ({data.StatusCode})", false, false);
+						break;
+				}
+			} else if (order == null && previousStatus == PayNLTransactionStatus.OrderFailed) {
+				await InstanceNopLogger.WarningAsync($"[PayNL.ЭквайрингPayNL] Оплата отменена для транзакции {FormatOrderIds(transaction)}, заказ не был создан. {FormatDebugData(data)}");
+			}
+
+			return PayNLConfirmResult.NotPaid(order);
+		}
+
+		if (data.IsCheckAmount || (data.IsStarted && !data.AmountMatches(transaction.Amount, transaction.CurrencyCode))) {
+			transaction.Status = PayNLTransactionStatus.Error;
+			CopyBaseData(transaction, data);
+			transaction.Note = $"PayNL подтверждает {PayNLMoney.Format(data.AmountMinor, data.Currency)} для транзакции {FormatDebugData(data)}, а ожидается {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}.";
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+			string errorNote = $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}. {transaction.Note}";
+
+			await InstanceNopLogger.ErrorAsync(errorNote);
+
+			await WritePluginLogAsync(errorNote);
+
+			var order = await GetOrderForVerificationAsync(transaction);
+			if (order != null) {
+				await SaveOrderNoteAsync(order, errorNote, false, false);
+			}
+			return PayNLConfirmResult.Final(transaction.Note, order);
+		}
+
+		if (data.IsAfterPaid || !data.IsStarted) {
+			var order = await GetOrderForVerificationAsync(transaction);
+			string nopNote = data.IsAfterPaid ?
+				$"[PayNL.ЭквайрингPayNL] Статус PayNL для транзакции {FormatOrderIds(transaction)} изменился на {data.StatusAction} ({data.StatusCode})." :
+				$"[PayNL.ЭквайрингPayNL] Все варианты оплаты исчерпаны {FormatOrderIds(transaction)}. Результат последней попытки: {FormatDebugData(data)}";
+
+			await InstanceNopLogger.WarningAsync($"[PayNL] {nopNote}");
+
+			if (order != null && transaction.PayStatusCode != data.StatusCode) {
+				await SaveOrderNoteAsync(order, nopNote, false, false);
+			}
+
+			CopyBaseData(transaction, data);
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			return PayNLConfirmResult.Final(nopNote, order);
+		}
+
+		Order? nopOrder = await GetOrderForVerificationAsync(transaction);
+		if (nopOrder == null && transaction.Mode == CreateOrderMode.OnTheSpot) {
+			nopOrder = await GetNopCommerceOrderAsync(transaction.OrderGuid);
+
+			if (nopOrder == null) {
+				throw new NoFoundOrderException($"[PayNL.ЭквайрингPayNL] Не найден заказ NopCommerce для транзакции {FormatOrderIds(transaction)} с OrderGuid {transaction.OrderGuid}.");
+			}
+		}
+
+		if (nopOrder == null) {
+			IList<PayNLRefund> dbRefunds = await InstanceWriteTransaction.GetRefundsByTransactionIdAsync(transaction.Id);
+
+			if (dbRefunds.Any(r => r.Status != PayNLRefundStatus.Rejected)) {
+				await WritePluginLogAsync(
+					$"[{source}] Транзакция {transaction.Stamp} Конфликт возвратов при удалении заказа. REFUND={string.Join(", ", dbRefunds.Select(r => r.Id + "-" + r.Status))}");
+
+				return PayNLConfirmResult.Failed([transaction.Note], dbRefunds.Any(r => r.Status is PayNLRefundStatus.Completed or PayNLRefundStatus.Requested));
+			}
+
+			var (createdOrder, orderErrors, _) = await TryCreateOrderAsync(transaction);
+
+			if (createdOrder == null) {
+				transaction.Status = PayNLTransactionStatus.OrderFailed;
+				transaction.OrderAttempts++;
+				CopyBaseData(transaction, data);
+
+				transaction.Note = string.Join("\r\n", orderErrors.Where(w => !string.IsNullOrWhiteSpace(w)));
+				await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+				var nopNote = new StringBuilder();
+
+				nopNote.AppendLine(
+					$"[PayNL.ЭквайрингPayNL] Попытка создать заказ для транзакции {FormatOrderIds(transaction)}, Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, " +
+					$"Данные: {FormatDebugData(data)}, ClientID: {transaction.CustomerId}, OrderGuid: {transaction.OrderGuid}, StoreId: {transaction.StoreId}, ПОПЫТОК: {transaction.OrderAttempts}, MAX_TRY: {PayNLDefaults.MaxOrderAttempts}, Источник: {source}, Заказ {GetOrderInfo(transaction, data)}");
+
+				foreach (string orderError in orderErrors) {
+					nopNote.AppendLine($"[PayNL.ЭквайрингPayNL] {orderError}");
+				}
+
+				bool doErrorLog = false;
+
+				if (settings.AutoRefundUnusedPayments) {
+					doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, "Заказ не был создан");
+				}
+
+				nopNote.AppendLine(!doErrorLog ? "Заказ не был создан, ожидаем повтор..." : "Не удалось вернуть переплату. Возврат будет произведён позднее. Ожидаем повтор создания заказа...");
+
+				if (transaction.OrderAttempts <= 1 || doErrorLog) {
+					await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] {nopNote}");
+				} else {
+					await InstanceNopLogger.WarningAsync(nopNote.ToString());
+				}
+
+				await WritePluginLogAsync(nopNote.ToString());
+
+				return PayNLConfirmResult.Failed(orderErrors, doErrorLog);
+			}
+
+			nopOrder = createdOrder;
+			transaction.OrderId = nopOrder.Id;
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+		}
+
+		nopOrder = await InstanceOrder.GetOrderByIdAsync(nopOrder.Id);
+		if (!string.Equals(nopOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase)) {
+			string duplicateMessage = $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} пытается подтвердить чужой c id {nopOrder.Id} способом оплаты {nopOrder.PaymentMethodSystemName}";
+			await InstanceNopLogger.WarningAsync($"[PayNL] {duplicateMessage}");
+
+			transaction.Status = PayNLTransactionStatus.Duplicate;
+			CopyBaseData(transaction, data);
+			transaction.Note = duplicateMessage;
+			transaction.OrderId = nopOrder.Id;
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+			await SaveOrderNoteAsync(nopOrder, duplicateMessage, false, false);
+
+			return PayNLConfirmResult.Final(duplicateMessage, nopOrder);
+		}
+
+		IList<PayNLTransaction> transactions = await InstanceWriteTransaction.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
+		transactions = transactions.Concat(await InstanceWriteTransaction.GetTransactionsByOrderIdAsync(nopOrder.Id)).ToList();
+
+		bool existsTransaction = transactions.Any(t => t.Id != transaction.Id && t.Status is PayNLTransactionStatus.Paid or PayNLTransactionStatus.Authorized or PayNLTransactionStatus.Refunded);
+		bool isPaid = nopOrder.PaymentStatus is PaymentStatus.Paid or PaymentStatus.PartiallyRefunded or PaymentStatus.Refunded;
+		bool isDeleted = nopOrder.Deleted || nopOrder.OrderStatus == OrderStatus.Cancelled;
+
+		bool isDifferentPayment = transaction.Status is not (PayNLTransactionStatus.Pending or PayNLTransactionStatus.Authorized);
+
+		if (isDeleted || existsTransaction || (isPaid && isDifferentPayment)) {
+
+			string duplicateMessage = !isDeleted ? "[PayNL.ЭквайрингPayNL] Заказ уже был оплачен. Получен дубликат транзакции." :
+				"[PayNL.ЭквайрингPayNL] Заказ уже был удален или отменен. Получена повторная регистрация транзакции.";
+
+			transaction.Status = PayNLTransactionStatus.Duplicate;
+			CopyBaseData(transaction, data);
+			transaction.OrderId = nopOrder.Id;
+			transaction.Note = duplicateMessage;
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+			bool doErrorLog = false;
+
+			if (settings.AutoRefundUnusedPayments) {
+				doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, duplicateMessage);
+			}
+			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {FormatDebugData(data)}" +
+				$". Получен дубликат транзакции. {(!doErrorLog ? String.Empty : "[ВОЗВРАТ НЕ ПРОИЗВЕДЁН]")}", true, false);
+
+			return isPaid || existsTransaction ? PayNLConfirmResult.Paid(nopOrder) : PayNLConfirmResult.Final(duplicateMessage, nopOrder);
+		}
+
+		var orderPaymentMethod = await GetMethodNameAsync(transaction.StoreId,
+			data.PaidMethodId > 0 ? data.PaidMethodId : transaction.MethodId, nopOrder.CustomerLanguageId);
+
+		if (data.IsVerify || data.IsPendingConfirmed) {
+			doUpdate = transaction.Status != PayNLTransactionStatus.Pending || transaction.PayStatusCode != data.StatusCode;
+			transaction.Status = PayNLTransactionStatus.Pending;
+			CopyBaseData(transaction, data);
+			transaction.OrderId = nopOrder.Id;
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+			try {
+				await AssignTransactionToOrderAsync(nopOrder, transaction, data, false, orderPaymentMethod);
+				if (doUpdate) {
+					await SaveOrderNoteAsync(nopOrder,
+						data.IsVerify
+							? $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"} получила подтверждающий статус. {GetOrderInfo(transaction, data)}"
+							: $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"} получила статус на подтверждении. {GetOrderInfo(transaction, data)}",
+						false, false);
+				}
+			} catch (Exception ex) {
+				await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось разместить транзакцию {FormatOrderIds(transaction)} в заказе {nopOrder.Id}. {ex.Message}", ex);
+			}
+
+			return PayNLConfirmResult.Pending(nopOrder);
+		}
+
+		if (data.IsAuthorized) {
+			doUpdate = transaction.Status != PayNLTransactionStatus.Authorized;
+			bool doNotify = transaction.PayStatusCode != data.StatusCode;
+
+			transaction.Status = PayNLTransactionStatus.Authorized;
+			CopyBaseData(transaction, data);
+			transaction.OrderId = nopOrder.Id;
+
+			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+			try {
+				await AssignTransactionToOrderAsync(nopOrder, transaction, data, false, orderPaymentMethod);
+				if (doUpdate) {
+					await NotifyOrderPaymentAsync(nopOrder, transaction, data, orderPaymentMethod, source);
+					await UpdateOrderPaymentMethodAsync(orderPaymentMethod, nopOrder);
+				}
+			} catch (Exception ex) {
+				await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось разместить транзакцию {FormatOrderIds(transaction)} в заказе {nopOrder.Id}. {ex.Message}", ex);
+			}
+
+			nopOrder = await InstanceOrder.GetOrderByIdAsync(nopOrder.Id);
+
+			if (doUpdate) {
+				long projectedRefundedMinor = await GetProjectedRefundedMinorAsync(nopOrder, transaction);
+
+				if (Math.Abs(projectedRefundedMinor - transaction.Amount) <= 1) {
+					if (InstanceOrderPayments.CanMarkOrderAsAuthorized(nopOrder)) {
+						await InstanceOrderPayments.MarkAsAuthorizedAsync(nopOrder);
+					}
+
+					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} ожидает подтверждения получения, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"}. {GetOrderInfo(transaction, data)}", false, false);
+				} else {
+					string messageType = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
+					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {FormatOrderIds(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} удержана в PayNL {PayNLMoney.Format(projectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
+				}
+			}
+
+			if (data.StatusCode == 97 && (doUpdate || doNotify)) {
+				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} Сумма (заказанная) {PayNLMoney.Format(data.CapturedMinor, data.Currency)} Сумма удержанная {PayNLMoney.Format(data.AmountMinor, data.Currency)}.", false, false);
+			}
+
+			return PayNLConfirmResult.Authorized(nopOrder);
+		}
+
+		bool isVoidedPayment = transaction.Status == PayNLTransactionStatus.Authorized;
+
+		transaction.Status = PayNLTransactionStatus.Paid;
+		CopyBaseData(transaction, data);
+		transaction.PaidOnUtc = DateTime.UtcNow;
+		transaction.OrderId = nopOrder.Id;
+		transaction.Note = default!;
+		await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+
+		try {
+			await AssignTransactionToOrderAsync(nopOrder, transaction, data, true, orderPaymentMethod);
+
+			if (isVoidedPayment) {
+				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}, сумма холда списана {PayNLMoney.Format(data.CapturedMinor > 0 ? data.CapturedMinor : data.AmountMinor, data.Currency)}.", false, false);
+			} else {
+				await NotifyOrderPaymentAsync(nopOrder, transaction, data, orderPaymentMethod, source);
+				await UpdateOrderPaymentMethodAsync(orderPaymentMethod, nopOrder);
+			}
+		} catch (Exception ex) {
+			await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось провести заказ для транзакции {FormatOrderIds(transaction)} - заказ {nopOrder.Id}. {ex.Message}", ex);
+		}
+
+		nopOrder = await InstanceOrder.GetOrderByIdAsync(nopOrder.Id);
+		long paidProjectedRefundedMinor = await GetProjectedRefundedMinorAsync(nopOrder, transaction);
+		long difference = Math.Abs(paidProjectedRefundedMinor - transaction.Amount);
+
+		if (difference <= 1) {
+			if (difference == 1) {
+				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {FormatOrderIds(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} отличается от суммы PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)} на округление.", false, false);
+			}
+
+			if (InstanceOrderPayments.CanMarkOrderAsPaid(nopOrder)) {
+				await InstanceOrderPayments.MarkOrderAsPaidAsync(nopOrder);
+			}
+		} else {
+			string messageType = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
+			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {FormatOrderIds(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} СПИСАНА PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
+		}
+
+		if (IsDebugLogging) {
+			object?[] vars = [transaction.Stamp, nopOrder.Id, paidProjectedRefundedMinor, transaction.Amount, (await InstanceOrder.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus];
+			await WritePluginLogAsync(string.Format("[PayNL.ЭквайрингPayNL] Проведение заказа. Транзакция {0}, Заказ {1}, AmountRefund {2}, Amount {3}, PaymentStatus {4}", vars));
+		}
+
+		return PayNLConfirmResult.Paid(nopOrder);
+	}
+}
