@@ -3,7 +3,6 @@
  */
 using Nop.Core;
 using Nop.Data;
-using Nop.Data.Migrations;
 
 namespace MelveVo.Plugin.Payments.PayNLPayment.Domain;
 

@@ -13,7 +13,6 @@ using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
 using Nop.Core.Domain.Stores;
-using Nop.Core.Events;
 using Nop.Services.Configuration;
 using Nop.Services.Directory;
 using Nop.Services.Logging;

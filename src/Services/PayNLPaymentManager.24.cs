@@ -7,7 +7,6 @@ using Nop.Core;
 using Nop.Core.Domain.Catalog;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
-using Nop.Services.Attributes;
 using Nop.Services.Common;
 using Nop.Services.Configuration;
 using Nop.Services.Localization;

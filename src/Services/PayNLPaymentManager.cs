@@ -9,7 +9,6 @@ using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Orders;
 using Nop.Core.Domain.Payments;
 using Nop.Core.Domain.Shipping;
-using Nop.Core.Domain.Tax;
 using Nop.Services;
 using Nop.Services.Catalog;
 using Nop.Services.Common;
