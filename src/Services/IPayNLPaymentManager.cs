@@ -32,16 +32,16 @@ public interface IPayNLPaymentManager
     bool IsPublicUrl(string url);
 
     /// <summary>
-    /// Gives the charge three ways: minor units, the currency entity and the decimal amount; for
-    /// example, 12.34 in a two-decimal currency gives 1234.
+    /// Gives the charge as minor units, the currency entity and the rate from the primary store
+    /// currency; for example, 12.34 in a two-decimal currency gives 1234.
     /// </summary>
-    Task<(long AmountMinor, Currency Currency, decimal Amount)> GetCartChargeAsync(decimal orderTotalPrimary,
+    Task<(long AmountMinor, Currency Currency, decimal Rate)> GetCartChargeAsync(decimal orderTotalPrimary,
         PayNLPaymentSettings settings);
 
     /// <summary>
     /// Same triple for a placed order, except that the currency comes back as a string.
     /// </summary>
-    Task<(long AmountMinor, string Currency, decimal Amount)> GetOrderAmountAsync(Order order, PayNLPaymentSettings settings);
+    Task<(long AmountMinor, string CurrencyCode, decimal Rate)> GetOrderAmountAsync(Order order, PayNLPaymentSettings settings);
 
     Task<PayNLServiceConfig> GetServiceConfigAsync(PayNLPaymentSettings settings);
 

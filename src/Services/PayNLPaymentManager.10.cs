@@ -44,10 +44,10 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         string ipAddress)
     {
         var email = PayNLTextHelper.PickEmail(billingAddress?.Email, customer?.Email)
-            ?? throw new NopException(await GetLocalizedStringAsync(PayNLLocaleStringResources.Error.EmailRequired));
+            ?? throw new NopException(await GetResourceAsync(PayNLLocaleStringResources.Error.EmailRequired));
 
         var phone = PayNLTextHelper.Phone(billingAddress?.PhoneNumber);
-        var countryCode = await GetCountryCodeAsync(billingAddress);
+        var countryCode = await GetRequestCountryCodeAsync(billingAddress);
 
         var request = new PayNLOrderCreateRequest
         {
@@ -92,8 +92,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         var order = new PayNLOrderDetails
         {
             CountryCode = countryCode,
-            InvoiceAddress = await CreateAddressAsync(billingAddress),
-            DeliveryAddress = await CreateAddressAsync(shippingAddress)
+            InvoiceAddress = await BuildAddressAsync(billingAddress),
+            DeliveryAddress = await BuildAddressAsync(shippingAddress)
         };
 
         request.Order = order;

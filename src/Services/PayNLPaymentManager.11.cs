@@ -27,14 +27,7 @@ using System.Threading.Tasks;
 
 namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 {
-    public partial class PayNLPaymentManager(IGenericAttributeService genericAttributeService,
-    ILocalizationService localizationService,
-    IOrderTotalCalculationService orderTotalCalculationService,
-    IPaymentService paymentService,
-    IProductService productService,
-    IShoppingCartService shoppingCartService,
-    ITaxService taxService,
-    ShippingSettings shippingSettings) : IPayNLPaymentManager
+    public partial class PayNLPaymentManager : IPayNLPaymentManager
     {
         /// <summary>
         /// Gets the snapshot
@@ -60,12 +53,12 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
             foreach (var item in cart)
             {
-                var product = await productService.GetProductByIdAsync(item.ProductId);
+                var product = await _productService.GetProductByIdAsync(item.ProductId);
                 if (product == null)
                     continue;
 
-                var unitPrice = await shoppingCartService.GetUnitPriceAsync(item, true);
-                var subTotal = await shoppingCartService.GetSubTotalAsync(item, true);
+                var unitPrice = await _shoppingCartService.GetUnitPriceAsync(item, true);
+                var subTotal = await _shoppingCartService.GetSubTotalAsync(item, true);
 
                 var unitPriceInclTax = unitPrice.unitPrice;
                 var itemSubTotal = subTotal.subTotal;
@@ -75,47 +68,47 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                     Reference = item.Id,
                     ProductId = product.Id,
                     Sku = product.Sku,
-                    Name = await localizationService.GetLocalizedAsync(product, x => x.Name, languageId, returnDefaultValue: true),
+                    Name = await _localizationService.GetLocalizedAsync(product, x => x.Name, languageId, returnDefaultValue: true),
                     Quantity = item.Quantity,
-                    UnitPriceInclTax = (await taxService.GetProductPriceAsync(product, unitPriceInclTax, true, customer)).price,
-                    PriceInclTax = (await taxService.GetProductPriceAsync(product, itemSubTotal, true, customer)).price,
-                    PriceExclTax = (await taxService.GetProductPriceAsync(product, itemSubTotal, false, customer)).price
+                    UnitPriceInclTax = (await _taxService.GetProductPriceAsync(product, unitPriceInclTax, true, customer)).price,
+                    PriceInclTax = (await _taxService.GetProductPriceAsync(product, itemSubTotal, true, customer)).price,
+                    PriceExclTax = (await _taxService.GetProductPriceAsync(product, itemSubTotal, false, customer)).price
                 });
             }
 
-            var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalInclTax, subTotalExclTax, _, _, _) = await orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
+            var (subTotalDiscountInclTax, subTotalDiscountExclTax, _, subTotalInclTax, subTotalExclTax, _, _, _) = await _orderTotalCalculationService.GetShoppingCartSubTotalsAsync(cart);
             result.SubTotalInclTax = subTotalInclTax;
             result.SubTotalExclTax = subTotalExclTax;
             result.SubTotalDiscountInclTax = subTotalDiscountInclTax;
             result.SubTotalDiscountExclTax = subTotalDiscountExclTax;
 
-            var (shippingInclTax, shippingExclTax, _, _) = await orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
+            var (shippingInclTax, shippingExclTax, _, _) = await _orderTotalCalculationService.GetShoppingCartShippingTotalsAsync(cart);
             if (!shippingInclTax.HasValue || !shippingExclTax.HasValue)
                 throw new NopException("Shipping total calculation error");
 
             result.ShippingInclTax = shippingInclTax.Value;
             result.ShippingExclTax = shippingExclTax.Value;
 
-            var shippingMethod = await genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
+            var shippingMethod = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
             result.ShippingMethod = shippingMethod?.Name;
 
-            if (shippingSettings.AllowPickupInStore && await genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id) != null)
+            if (_shippingSettings.AllowPickupInStore && await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id) != null)
                 result.PickupInStore = true;
             else
                 result.PickupInStore = false;
 
-            var additionalHandlingFee = await paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
+            var additionalHandlingFee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, PluginLog.SystemName);
 
-            var paymentMethodAdditionalFee = await taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, true, customer);
+            var paymentMethodAdditionalFee = await _taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, true, customer);
             result.PaymentFeeInclTax = paymentMethodAdditionalFee.price;
 
-            paymentMethodAdditionalFee = await taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, false, customer);
+            paymentMethodAdditionalFee = await _taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, false, customer);
             result.PaymentFeeExclTax = paymentMethodAdditionalFee.price;
 
-            var btwParams = await orderTotalCalculationService.GetTaxTotalAsync(cart, true);
+            var btwParams = await _orderTotalCalculationService.GetTaxTotalAsync(cart, true);
             result.TaxRatesMinor = (btwParams.taxRates?.Keys ?? Enumerable.Empty<decimal>()).Where(r => r >= 0 && r < 100).Select(r => (long)Math.Round(r * 100)).Distinct().ToList();
 
-            var shoppingCartTotal = await orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
+            var shoppingCartTotal = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
             if (shoppingCartTotal.shoppingCartTotal == null)
                 throw new NopException("Order total prepearing exeption");
 

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Payments.PayNLPayment.Domain;
 using MelveVo.Plugin.Payments.PayNLPayment.Helpers;
-using MelveVo.Plugin.Payments.PayNLPayment.Infrastructure;
 using Nop.Core.Domain.Orders;
 
 namespace MelveVo.Plugin.Payments.PayNLPayment.Services;
@@ -33,16 +32,16 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             LanguageId = order.CustomerLanguageId
         };
 
-        foreach (var item in await orderService.GetOrderItemsAsync(order.Id))
+        foreach (var item in await _orderService.GetOrderItemsAsync(order.Id))
         {
-            var product = await productService.GetProductByIdAsync(item.ProductId);
+            var product = await _productService.GetProductByIdAsync(item.ProductId);
 
             snapshot.Items.Add(new PayNLSnapshotItem
             {
                 Reference = item.Id,
                 ProductId = item.ProductId,
                 Sku = product?.Sku,
-                Name = product == null ? null : await localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId, true, true),
+                Name = product == null ? null : await _localizationService.GetLocalizedAsync(product, p => p.Name, order.CustomerLanguageId, true, true),
                 Quantity = item.Quantity,
                 UnitPriceInclTax = item.UnitPriceInclTax,
                 PriceInclTax = item.PriceInclTax,
@@ -51,7 +50,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         }
 
         // Voucher (gift card) portions of the order total.
-        foreach (var usage in await giftCardService.GetGiftCardUsageHistoryAsync(order))
+        foreach (var usage in await _giftCardService.GetGiftCardUsageHistoryAsync(order))
         {
             if (usage.UsedValue > decimal.Zero)
                 snapshot.GiftCards.Add(usage.UsedValue);
@@ -60,7 +59,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         // Reward-points discount portion.
         if (order.RedeemedRewardPointsEntryId.HasValue)
         {
-            var rewardPointsEntry = await rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
+            var rewardPointsEntry = await _rewardPointService.GetRewardPointsHistoryEntryByIdAsync(order.RedeemedRewardPointsEntryId.Value);
             if (rewardPointsEntry != null && rewardPointsEntry.UsedAmount > decimal.Zero)
                 snapshot.RewardPointsAmount = rewardPointsEntry.UsedAmount;
         }
@@ -70,9 +69,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
     public async Task<string?> ToCurrencyCodeAsync(long amountMinor)
     {
-        if (amountMinor <= 0) return await EurAsync("value_missing");
+        if (amountMinor <= 0) return await GetResourceAsync("value_missing");
         if (amountMinor > PayNLDefaults.MaxAmountMinor)
-            return await EurAsync("value_is_too_big");
+            return await GetResourceAsync("value_is_too_big");
         return null;
     }
 }

@@ -13,7 +13,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
     {
         private async Task PollUnknownRefundsAsync(DateTime fromUtc, DateTime toUtc)
         {
-            IList<PayNLRefund> unknownRefunds = await _payNLDataService.GetUnknownRefundsAsync(fromUtc, toUtc, PayNLDefaults.ReconcileBatchSize);
+            IList<PayNLRefund> unknownRefunds = await _transactionService.GetUnknownRefundsAsync(fromUtc, toUtc, PayNLDefaults.ReconcileBatchSize);
             foreach (PayNLRefund unknownRefund in unknownRefunds)
             {
                 try
@@ -25,7 +25,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                     }
 
                     PayNLTransaction transaction = unknownRefund.TransactionId > 0
-                        ? await _payNLDataService.GetTransactionByIdAsync(unknownRefund.TransactionId)
+                        ? await _transactionService.GetTransactionByIdAsync(unknownRefund.TransactionId)
                         : null;
 
                     Order order = unknownRefund.OrderId > 0
@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                             continue;
                         }
 
-                        PayNLRefund refund = await _payNLDataService.GetRefundByIdAsync(unknownRefund.Id);
+                        PayNLRefund refund = await _transactionService.GetRefundByIdAsync(unknownRefund.Id);
                         if (refund == null || refund.Status != PayNLRefundStatus.Unknown)
                         {
                             continue;
@@ -58,30 +58,30 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                         PayNLTransactionInfo transactionInfo;
                         try
                         {
-                            transactionInfo = await _payNLApiClient.GetTransactionAsync(GetCredentials(settings), refund.PayOrderId);
+                            transactionInfo = await _apiClient.GetTransactionAsync(GetCredentials(settings), refund.PayOrderId);
                         }
                         catch (Exception ex)
                         {
-                            await LogWarningAsync($"Could not query PAY.nl order {refund.PayOrderId} for unknown refund #{refund.Id} from PAY.nl API: {ex.Message}");
+                            await _logger.WarningAsync($"Could not query PAY.nl order {refund.PayOrderId} for unknown refund #{refund.Id} from PAY.nl API: {ex.Message}");
                             continue;
                         }
 
-                        IList<PayNLRefund> payOrderRefunds = await _payNLDataService.GetRefundsByPayOrderIdAsync(refund.PayOrderId);
+                        IList<PayNLRefund> payOrderRefunds = await _transactionService.GetRefundsByPayOrderIdAsync(refund.PayOrderId);
                         long refundedAmount = transactionInfo?.AmountRefunded?.Value ?? 0;
-                        if (transactionInfo != null && refundedAmount >= GetKnownRefundedAmount(payOrderRefunds, refund) + refund.Amount)
+                        if (transactionInfo != null && refundedAmount >= SumOtherRefunds(payOrderRefunds, refund) + refund.Amount)
                         {
-                            await ConfirmRefundAsync(refund, "Unknown refund now confirmed by PAY.nl polling.");
+                            await CompleteRefundAsync(refund, "PAY.nl polling");
                         }
                         else if (DateTime.UtcNow - refund.CreatedOnUtc > TimeSpan.FromHours(PayNLDefaults.UnknownRefundMaxAgeHours))
                         {
                             refund.Status = PayNLRefundStatus.Rejected;
                             refund.Message = "Unknown refund not confirmed by PAY.nl within the active reconciliation window.";
-                            await _payNLDataService.UpdateRefundAsync(refund);
+                            await _transactionService.UpdateRefundAsync(refund);
                             string note = $"PAY.nl refund #{refund.Id} stale (UNKNOWN). Amount {PayNLMoney.Format(refund.Amount, refund.CurrencyCode)}, PAY.nl order {refund.PayOrderId}. Check manually.";
                             await _logger.WarningAsync("PAY.nl unknown refund stale: " + note);
                             if (refund.Automatic)
                             {
-                                await HandleFailedRefundAsync(refund, transaction, order, false);
+                                await FinishRefundAsync(refund, transaction, order, false);
                             }
                             else if (order != null)
                             {

@@ -1,6 +1,5 @@
 using MelveVo.Plugin.Payments.PayNLPayment.Domain;
 using MelveVo.Plugin.Payments.PayNLPayment.Domain.Api;
-using MelveVo.Plugin.Payments.PayNLPayment.Domain.Api.WebHooks;
 using MelveVo.Plugin.Payments.PayNLPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Domain.Catalog;
@@ -82,38 +81,18 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         var customer = await _customerService.GetCustomerByIdAsync(transaction.CustomerId);
         if (customer == null || customer.Deleted)
         {
-            warnings.Add(string.Format(await GetLocaleResourceAsync("ShoppingCart.LiveValidation.CustomerNotFoundDuringPayNLCallback"), transaction.CustomerId));
+            warnings.Add(string.Format(await GetResourceAsync("ShoppingCart.LiveValidation.CustomerNotFoundDuringPayNLCallback"), transaction.CustomerId));
             return (null, warnings, false);
         }
 
         var store = await _storeService.GetStoreByIdAsync(transaction.StoreId)
             ?? await _storeContext.GetCurrentStoreAsync();
 
-        var cartChanged = false;
+        var context = new PlaceOrderContext(this, customer, store, transaction, warnings);
 
-        var placedOrder = await PlaceOrderFromCustomer(customer, transaction.LanguageId, transaction.CurrencyId, async () =>
-        {
-            var state = this.parseState(customer);
-            var cartItems = _shoppingCartRepository.Table
-                .Where(x => x.ShoppingCartTypeId == (int)ShoppingCartType.ShoppingCart &&
-                            x.CustomerId == customer.Id &&
-                            x.StoreId == store.Id)
-                .OrderByDescending(x => x.Id)
-                .ToList();
+        var placedOrder = await BuildWorkContextAsync(customer, transaction.LanguageId, transaction.CurrencyId, context.PlaceOrder);
 
-            return await ProcessCheckoutStateAsync
-            (
-                customer,
-                await _customerService.GetAddressesByCustomerIdAsync(customer.Id),
-                state,
-                cartItems,
-                languageId: transaction.LanguageId,
-                currencyId: transaction.CurrencyId,
-                storeId: store.Id
-            );
-        });
-
-        return (placedOrder, warnings, cartChanged);
+        return (placedOrder, warnings, context.cartChanged);
     }
 
     #endregion

@@ -27,10 +27,10 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
         /// An existing transaction of the same order that is already being processed is returned instead.
         /// </summary>
         /// <param name="order">Order being paid.</param>
-        /// <param name="returnUrl">Return URL passed to the order create request.</param>
         /// <param name="customer">The order customer; loaded from the order when null.</param>
+        /// <param name="returnUrl">Return URL passed to the order create request.</param>
         /// <returns>The transaction and whether an existing transaction was re-used.</returns>
-        public async Task<(PayNLTransaction Transaction, bool Created)> MakePaymentAsync(Order order, string returnUrl, Customer customer)
+        public async Task<(PayNLTransaction, bool)> CreateOrderForOrderAsync(Order order, Customer customer, string returnUrl)
         {
             ArgumentNullException.ThrowIfNull(order);
 
@@ -39,36 +39,36 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 throw new NopException(await this.GetResourceAsync("MelveVo.PayNLPayment.Configuration"));
 
             var (amountMinor, currencyCode, currencyRate) = await this.GetOrderAmountAsync(order, settings);
-            var billing = await this.addressService.GetAddressByIdAsync(order.BillingAddressId);
-            var shipping = order.PickupInStore ? null : order.ShippingAddressId is { } shippingAddressId ? await this.addressService.GetAddressByIdAsync(shippingAddressId) : null;
-            var language = await this.GetLanguageAsync(order.CustomerLanguageId);
-            customer ??= await this.customerService.GetCustomerByIdAsync(order.CustomerId);
-            var fullName = await this.GetCustomerFullNameAsync(billing);
+            var billing = await this._addressService.GetAddressByIdAsync(order.BillingAddressId);
+            var shipping = order.PickupInStore ? null : order.ShippingAddressId is { } shippingAddressId ? await this._addressService.GetAddressByIdAsync(shippingAddressId) : null;
+            var language = await this.GetRequestLanguageAsync(order.CustomerLanguageId);
+            customer ??= await this._customerService.GetCustomerByIdAsync(order.CustomerId);
+            var billingCountry = await this.GetRequestCountryCodeAsync(billing);
             var email = PayNLTextHelper.PickEmail(billing?.Email, customer?.Email);
-            var selection = await this.SelectPaymentMethodAsync(settings, this.GetSelectionFromOrder(order), amountMinor, currencyCode, fullName, email, false);
+            var selection = await this.ResolveInputAsync(this.GetSelectionFromOrder(order), settings, amountMinor, currencyCode, billingCountry, false, email);
             var method = selection.Item1;
             var methodTag = selection.Item2;
 
-            var existing = (await this.transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault(i => i.Mode == CreateOrderMode.BeforePayment && i.Amount == amountMinor && i.CurrencyCode == currencyCode && i.MethodTag == (methodTag ?? ""));
+            var existing = (await this._transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault(i => i.Mode == CreateOrderMode.BeforePayment && i.Amount == amountMinor && i.CurrencyCode == currencyCode && i.MethodTag == (methodTag ?? ""));
             if (existing != null)
             {
                 try
                 {
                     var paymentData = await this.GetPaymentDataAsync(existing);
-                    if (paymentData is { StatusCode: 20 })
+                    if (paymentData is { IsPaid: true })
                     {
-                        await this.LogDebugAsync($"Pay start, order {order.Id}, PayNL order {existing.TguOrderId} is already paid, the payment callback has not updated this order yet.");
+                        await this.LogAsync($"Pay start, order {order.Id}, PayNL order {existing.TguOrderId} is already paid, the payment callback has not updated this order yet.");
 
                         return (existing, true);
                     }
                 }
                 catch (PayNLException e)
                 {
-                    await this.LogDebugAsync($"Pay start, order {order.Id}, the existing PayNL order {existing.TguOrderId} can not be re-used: {e.Message}");
+                    await this.LogAsync($"Pay start, order {order.Id}, the existing PayNL order {existing.TguOrderId} can not be re-used: {e.Message}");
                 }
             }
 
-            var currency = await this.currencyService.GetCurrencyByCodeAsync(currencyCode);
+            var currency = await this._currencyService.GetCurrencyByCodeAsync(currencyCode);
             var transaction = new PayNLTransaction
             {
                 StoreId = order.StoreId,
@@ -76,7 +76,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 OrderGuid = order.OrderGuid,
                 OrderId = order.Id,
                 Mode = CreateOrderMode.BeforePayment,
-                Stamp = GetStamp(order.OrderGuid),
+                Stamp = GenerateOrderNumber(order.OrderGuid),
                 Reference = PayNLTextHelper.Reference(order.CustomOrderNumber, order.Id.ToString(CultureInfo.InvariantCulture)),
                 Amount = amountMinor,
                 CurrencyCode = currencyCode,
@@ -89,48 +89,48 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 CurrencyId = currency?.Id ?? 0
             };
 
-            await this.transactionService.InsertTransactionAsync(transaction);
+            await this._transactionService.InsertTransactionAsync(transaction);
             PayNLOrderCreateRequest request;
             try
             {
-                request = await this.BuildOrderCreateRequestAsync(settings, transaction, billing, shipping, customer, language, order.CustomerIp, returnUrl, order.CustomOrderNumber, method);
+                request = await this.CreateOrderRequestAsync(settings, order.CustomOrderNumber, transaction, returnUrl, method, billing, shipping, customer, language, order.CustomerIp);
                 PayNLCartSnapshot snapshot = null;
                 if (settings.SendOrderLines)
                 {
                     try
                     {
-                        snapshot = await this.BuildSnapshotFromOrderAsync(order);
+                        snapshot = await this.GetOrderSnapshotAsync(order);
                     }
                     catch (Exception e)
                     {
-                        await this.logger.WarningAsync($"Pay start, order {order.Id}, the snapshot fallback failed: {e.Message}", e);
+                        await this._logger.WarningAsync($"Pay start, order {order.Id}, the snapshot fallback failed: {e.Message}", e);
                     }
                 }
 
-                await this.ApplyOrderLinesAsync(request, settings, snapshot, currencyRate, transaction);
+                await this.ConfigurePaymentRequestAsync(transaction, settings, snapshot, currencyRate, request);
 
-                await this.transactionService.UpdateTransactionAsync(transaction);
+                await this._transactionService.UpdateTransactionAsync(transaction);
             }
             catch (Exception e)
             {
                 transaction.Status = PayNLTransactionStatus.Error;
                 transaction.Note = e.Message;
-                await this.transactionService.UpdateTransactionAsync(transaction);
+                await this._transactionService.UpdateTransactionAsync(transaction);
                 throw;
             }
 
-            if (this.debugMode)
-                await this.LogDebugAsync($"Pay start, order {order.Id}, stamp {transaction.Stamp}, amount {PayNLMoney.Format(amountMinor, currencyCode)}, method {GetMethodLabel(transaction)}, products mode {transaction.ProductsMode}, exchange {request.ExchangeUrl != null}");
+            if (this._showDebugInfo)
+                await this.LogAsync($"Pay start, order {order.Id}, stamp {transaction.Stamp}, amount {PayNLMoney.Format(amountMinor, currencyCode)}, method {DescribeMethod(transaction)}, products mode {transaction.ProductsMode}, exchange {request.ExchangeUrl != null}");
 
             var response = await this.CreatePayNLOrderAsync(settings, transaction, request);
 
-            order = await this.orderService.GetOrderByIdAsync(order.Id);
+            order = await this._orderService.GetOrderByIdAsync(order.Id);
             order.AuthorizationTransactionId = transaction.TguOrderId;
             order.AuthorizationTransactionCode = transaction.PayOrderId;
             order.AuthorizationTransactionResult = PayNLTextHelper.Truncate(response.Status?.Action, 200);
-            await this.orderService.UpdateOrderAsync(order);
+            await this._orderService.UpdateOrderAsync(order);
 
-            await this.SaveOrderNoteAsync(order, $"Pay.nl transaction created, PayNL order {transaction.TguOrderId}, payment {transaction.PayOrderId}, transaction amount {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, reference {transaction.Reference}, method {GetMethodLabel(transaction)}, products mode {transaction.ProductsMode}{(settings.TestMode || transaction.IsTest ? " (test)" : "")}", false, false);
+            await this.SaveOrderNoteAsync(order, $"Pay.nl transaction created, PayNL order {transaction.TguOrderId}, payment {transaction.PayOrderId}, transaction amount {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, reference {transaction.Reference}, method {DescribeMethod(transaction)}, products mode {transaction.ProductsMode}{(settings.TestMode || transaction.IsTest ? " (test)" : "")}", false, false);
 
             return (transaction, false);
         }

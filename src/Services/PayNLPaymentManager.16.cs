@@ -26,10 +26,10 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 {
     private async Task<(PayNLTransaction? Transaction, string? ApiOrderId, string? StatusUrl)> ResolveTransactionAsync(Order order)
     {
-        var transactions = await this.payNLTransactionService.GetTransactionsByOrderIdAsync(order.Id);
+        var transactions = await this._transactionService.GetTransactionsByOrderIdAsync(order.Id);
 
         var transaction = transactions
-            .Concat(await this.payNLTransactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
+            .Concat(await this._transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
             .FirstOrDefault(t => t.Status == PayNLTransactionStatus.Authorized && !string.IsNullOrWhiteSpace(t.TguOrderId));
 
         if (transaction != null)
@@ -60,7 +60,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (!this.HasCredentials(settings))
             return null;
 
-        var order = await this.payNLApiClient.GetOrderStatusAsync(
+        var order = await this._apiClient.GetOrderStatusAsync(
             this.GetCredentials(settings),
             string.IsNullOrWhiteSpace(orderId) ? transaction.StatusUrl : null,
             apiReference);
@@ -80,13 +80,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             ? !matchesTguOrderId && !matchesPayOrderId
             : !matchesStamp)
         {
-            await this.logger.WarningAsync($"Rejected PayNL status response for order {apiReference}: TguOrderId={paymentData.TguOrderId}, PayOrderId={paymentData.PayOrderId}, Stamp={paymentData.Extra1}, Expected={GetExpectedTransactionReferences(transaction)}.");
+            await this._logger.WarningAsync($"Rejected PayNL status response for order {apiReference}: TguOrderId={paymentData.TguOrderId}, PayOrderId={paymentData.PayOrderId}, Stamp={paymentData.Extra1}, Expected={GetOrderIdentity(transaction)}.");
             return null;
         }
 
         if (!string.IsNullOrWhiteSpace(paymentData.Extra1) && !matchesStamp)
         {
-            await this.logger.WarningAsync($"Ignoring PayNL status stamp mismatch for order {apiReference}: Actual={paymentData.Extra1}, Expected={transaction.Stamp}.");
+            await this._logger.WarningAsync($"Ignoring PayNL status stamp mismatch for order {apiReference}: Actual={paymentData.Extra1}, Expected={transaction.Stamp}.");
             return null;
         }
 
@@ -98,19 +98,19 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (address?.CountryId is not int countryId)
             return null;
 
-        var country = await this.countryService.GetCountryByIdAsync(countryId);
+        var country = await this._countryService.GetCountryByIdAsync(countryId);
         var countryCode = (country?.TwoLetterIsoCode ?? string.Empty).Trim().ToUpperInvariant();
         return countryCode.Length == 2 ? countryCode : null;
     }
 
     private async Task<long> GetShopOrderAmountInMinorAsync(Order order, PayNLTransaction transaction)
     {
-        var primaryCurrency = await this.GetPrimaryStoreCurrencyAsync();
+        var primaryCurrency = await this.GetPrimaryCurrencyAsync();
         var amount = order.OrderTotal;
 
-        if (!IsSameCurrencyCode(transaction.CurrencyCode, primaryCurrency?.CurrencyCode))
+        if (!SameText(transaction.CurrencyCode, primaryCurrency?.CurrencyCode))
         {
-            var currencyRate = IsSameCurrencyCode(order.CustomerCurrencyCode, transaction.CurrencyCode) &&
+            var currencyRate = SameText(order.CustomerCurrencyCode, transaction.CurrencyCode) &&
                                order.CurrencyRate > 0
                 ? order.CurrencyRate
                 : transaction.CurrencyRate > 0
@@ -120,8 +120,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             amount *= currencyRate;
         }
 
-        var currency = await this.currencyService.GetCurrencyByCodeAsync(transaction.CurrencyCode) ?? primaryCurrency;
-        amount = await this.RoundAmountForCurrencyAsync(amount, currency);
+        var currency = await this._currencyService.GetCurrencyByCodeAsync(transaction.CurrencyCode) ?? primaryCurrency;
+        amount = await this.RoundToCurrencyAsync(amount, currency);
 
         return PayNLMoney.ToMinor(amount);
     }
@@ -129,17 +129,17 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     private async Task<Language> GetRequestLanguageAsync(int languageId)
     {
         var language = languageId > 0
-            ? await this.languageService.GetLanguageByIdAsync(languageId)
+            ? await this._languageService.GetLanguageByIdAsync(languageId)
             : null;
 
-        return language ?? await this.workContext.GetWorkingLanguageAsync();
+        return language ?? await this._workContext.GetWorkingLanguageAsync();
     }
 
     private async Task<Order?> GetOrderForTransactionAsync(PayNLTransaction transaction)
     {
         return (transaction.OrderId > 0
-                   ? await this.orderService.GetOrderByIdAsync(transaction.OrderId)
+                   ? await this._orderService.GetOrderByIdAsync(transaction.OrderId)
                    : null)
-               ?? await this.orderService.GetOrderByGuidAsync(transaction.OrderGuid);
+               ?? await this._orderService.GetOrderByGuidAsync(transaction.OrderGuid);
     }
 }

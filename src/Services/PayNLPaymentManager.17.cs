@@ -1,7 +1,7 @@
 /*
  * Keeps stored payment transactions current. Each public handler reloads a transaction by its id,
  * sets its status, copies in any payment data and saves it back through the transaction service.
- * Private helpers pick an exchange rate for an order's currency and write log messages.
+ * Private helpers pick an exchange rate for an order's currency.
  */
 using System;
 using System.Threading.Tasks;
@@ -30,28 +30,17 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     {
         var currentCurrency = await GetCurrentCurrencyAsync();
 
-        if (IsSameCurrency(currencyCode, currentCurrency?.CurrencyCode))
+        if (SameText(currencyCode, currentCurrency?.CurrencyCode))
         {
             return 1;
         }
 
-        if (IsSameCurrency(order.CustomerCurrencyCode, currencyCode) && order.CurrencyRate > 0)
+        if (SameText(order.CustomerCurrencyCode, currencyCode) && order.CurrencyRate > 0)
         {
             return order.CurrencyRate;
         }
 
         return transactionRate > 0 ? transactionRate : 1;
-    }
-
-    /// <summary>
-    /// Writes only when logging is on and a logger is set; otherwise the message is dropped.
-    /// </summary>
-    private async Task LogAsync(string message)
-    {
-        if (_logging && _logger is not null)
-        {
-            await _logger.LogMessageAsync(message);
-        }
     }
 
     #endregion
@@ -63,7 +52,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         {
             // Works on the stored copy when one exists, falling back to the caller's object if the
             // lookup returns null.
-            var refreshedTransaction = await _payNLTransactionService.GetTransactionByIdAsync(transaction.Id);
+            var refreshedTransaction = await _transactionService.GetTransactionByIdAsync(transaction.Id);
             transaction = refreshedTransaction ?? transaction;
 
             transaction.Status = PayNLTransactionStatus.Paid;
@@ -72,13 +61,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
             if (data is not null)
             {
-                UpdateTransactionOrderData(transaction, data);
+                ApplyStatus(transaction, data);
             }
 
             // Clears any earlier note once paid; the void handler leaves the note as it is.
             transaction.Note = null;
 
-            await _payNLTransactionService.UpdateTransactionAsync(transaction);
+            await _transactionService.UpdateTransactionAsync(transaction);
         }
     }
 
@@ -87,17 +76,17 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (transaction is not null)
         {
             // Same reload as the paid handler, but no paid time is recorded.
-            var refreshedTransaction = await _payNLTransactionService.GetTransactionByIdAsync(transaction.Id);
+            var refreshedTransaction = await _transactionService.GetTransactionByIdAsync(transaction.Id);
             transaction = refreshedTransaction ?? transaction;
 
             transaction.Status = PayNLTransactionStatus.Voided;
 
             if (data is not null)
             {
-                UpdateTransactionOrderData(transaction, data);
+                ApplyStatus(transaction, data);
             }
 
-            await _payNLTransactionService.UpdateTransactionAsync(transaction);
+            await _transactionService.UpdateTransactionAsync(transaction);
         }
     }
     #endregion

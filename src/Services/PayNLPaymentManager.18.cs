@@ -53,41 +53,41 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
             var refundTotalMinor = info?.AmountRefunded?.Value ?? 0L;
             var statusAction = (exchange.Action ?? string.Empty).Trim();
-            var refunds = await _paynlRefundService.GetRefundsByPayOrderIdAsync(payOrderId);
+            var refunds = await _transactionService.GetRefundsByPayOrderIdAsync(payOrderId);
             var requestedAmount = exchange.AmountMinor is null
                 ? string.Empty
                 : PayNLMoney.Format(exchange.AmountMinor.Value, transaction.CurrencyCode);
             var latestRefund = refunds
-                .Where(r => r.Status == PayNLRefundStatus.Pending ||
+                .Where(r => r.Status == PayNLRefundStatus.Requested ||
                             r.Status == PayNLRefundStatus.Unknown)
                 .OrderBy(r => r.CreatedOnUtc)
                 .ThenBy(r => r.Id)
                 .FirstOrDefault();
-            if (_verboseLogging)
+            if (_showDebugInfo)
                 await LogAsync($"PAY.nl transaction {payOrderId} exchange parsed: action={statusAction} amount={requestedAmount} refundTotal={refundTotalMinor} refundId={latestRefund?.Id} ({latestRefund?.Status})");
 
             if (PayNLStatus.IsRefundReceived(statusAction) || PayNLStatus.IsRefundInProgress(statusAction))
             {
                 if (latestRefund is not null)
                 {
-                    var refundTotalCovered = refundTotalMinor >= GetAlreadyCreditedAmount(refunds, latestRefund) + latestRefund.Amount;
-                    if (latestRefund.Status == PayNLRefundStatus.Pending && PayNLStatus.IsRefundReceived(statusAction))
+                    var refundTotalCovered = refundTotalMinor >= SumOtherRefunds(refunds, latestRefund) + latestRefund.Amount;
+                    if (latestRefund.Status == PayNLRefundStatus.Requested && PayNLStatus.IsRefundReceived(statusAction))
                     {
                         if (!refundTotalCovered)
                             return PayNLExchangeResult.Retry("PAY.nl refunded total does not cover the refund yet");
 
                         latestRefund.Status = PayNLRefundStatus.Completed;
                         latestRefund.Message = "PAY.nl reported the refund as received.";
-                        await _paynlRefundService.UpdateRefundAsync(latestRefund);
+                        await _transactionService.UpdateRefundAsync(latestRefund);
 
                         if (latestRefund.Automatic)
-                            await ApplyAfterRefundAsync(latestRefund, transaction, order, true);
+                            await FinishRefundAsync(latestRefund, transaction, order, true);
                         else if (order is not null)
                             await SaveOrderNoteAsync(order, $"PAY.nl received manual refund {latestRefund.RefundCode ?? latestRefund.Id.ToString()} ({PayNLMoney.Format(latestRefund.Amount, latestRefund.CurrencyCode)}).");
                     }
                     else if (latestRefund.Status == PayNLRefundStatus.Unknown && refundTotalCovered)
                     {
-                        await ConfirmUnknownRefundAsync(latestRefund, statusAction);
+                        await CompleteRefundAsync(latestRefund, statusAction);
                     }
                     return PayNLExchangeResult.Success($"Status {statusAction}");
                 }
@@ -102,7 +102,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             if (PayNLStatus.IsRefundFailed(statusAction))
             {
                 var failedRefund = refunds
-                    .Where(r => r.Status == PayNLRefundStatus.Pending)
+                    .Where(r => r.Status == PayNLRefundStatus.Requested)
                     .OrderBy(r => r.CreatedOnUtc)
                     .ThenBy(r => r.Id)
                     .FirstOrDefault();
@@ -114,7 +114,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                     return PayNLExchangeResult.Success($"Status {statusAction}");
                 }
 
-                if (refundTotalMinor >= GetAlreadyCreditedAmount(refunds, failedRefund) + failedRefund.Amount)
+                if (refundTotalMinor >= SumOtherRefunds(refunds, failedRefund) + failedRefund.Amount)
                 {
                     await LogAsync($"PAY.nl transaction {payOrderId} reported refund failure (status {statusAction}), but the refunded total covers refund {failedRefund.Id}");
                     return PayNLExchangeResult.Success($"Status {statusAction}");
@@ -122,12 +122,12 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
                 failedRefund.Status = PayNLRefundStatus.Rejected;
                 failedRefund.Message = $"PAY.nl reported mutation failure (status {statusAction})";
-                await _paynlRefundService.UpdateRefundAsync(failedRefund);
+                await _transactionService.UpdateRefundAsync(failedRefund);
 
                 var failedAmount = PayNLMoney.Format(failedRefund.Amount, failedRefund.CurrencyCode);
                 if (failedRefund.Automatic)
                 {
-                    await ApplyAfterRefundAsync(failedRefund, transaction, order, false);
+                    await FinishRefundAsync(failedRefund, transaction, order, false);
                 }
                 else if (failedRefund.Booked && order is not null)
                 {

@@ -1,6 +1,9 @@
 using MelveVo.Plugin.Payments.PayNLPayment.Domain;
 using MelveVo.Plugin.Payments.PayNLPayment.Domain.Api;
 using MelveVo.Plugin.Payments.PayNLPayment.Helpers;
+using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Payments;
+using Nop.Services.Payments;
 
 namespace MelveVo.Plugin.Payments.PayNLPayment.Services;
 
@@ -17,10 +20,10 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             return false;
 
         PayNLPaymentSettings settings = await LoadSettingsAsync(transaction.StoreId);
-        IList<PayNLRefund> refunds = await _repository.GetRefundsByTransactionIdAsync(transaction.Id);
+        IList<PayNLRefund> refunds = await _transactionService.GetRefundsByTransactionIdAsync(transaction.Id);
         if (refunds.Any(r => r.Status != PayNLRefundStatus.Rejected))
         {
-            await LogAsync($"{GetChannelDescription(transaction)} / Refund already exists: {string.Join(", ", refunds.Select(r => r.Id + ": " + r.Status))}");
+            await LogAsync($"{GetOrderIdentity(transaction)} / Refund already exists: {string.Join(", ", refunds.Select(r => r.Id + ": " + r.Status))}");
             return refunds.Any(r => r.Status is PayNLRefundStatus.Completed or PayNLRefundStatus.Requested);
         }
 
@@ -38,12 +41,12 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             Status = PayNLRefundStatus.Unknown,
             Message = reason
         };
-        await _repository.InsertRefundAsync(refund);
+        await _transactionService.InsertRefundAsync(refund);
 
         try
         {
             string? exchangeUrl = GetExchangeUrl();
-            PayNLRefundResponse response = await _service.RefundAsync(
+            PayNLRefundResponse response = await _apiClient.RefundAsync(
                 GetCredentials(settings),
                 transaction.PayOrderId,
                 new PayNLRefundRequest
@@ -56,43 +59,145 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             refund.Status = PayNLRefundStatus.Requested;
             refund.RefundCode = response.RefundedTransactions?.LastOrDefault(r => !string.IsNullOrWhiteSpace(r?.Refund?.Id))?.Refund?.Id;
             refund.Message = reason + "\n send refund";
-            await _repository.UpdateRefundAsync(refund);
+            await _transactionService.UpdateRefundAsync(refund);
 
             transaction.Status = PayNLTransactionStatus.Refunded;
             transaction.Note = reason + "\n refund: " + (refund.RefundCode ?? refund.Id.ToString()) + "\n o";
-            await _repository.UpdateTransactionAsync(transaction);
+            await _transactionService.UpdateTransactionAsync(transaction);
 
-            await _logger.WarningAsync($"{GetChannelDescription(transaction)} / Refunded {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} reason: {reason} RefundCode: {refund.RefundCode}");
+            await _logger.WarningAsync($"{GetOrderIdentity(transaction)} / Refunded {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} reason: {reason} RefundCode: {refund.RefundCode}");
             return true;
         }
         catch (Exception ex)
         {
-            refund.Status = ex is PayNLException { IsTransport: true } ? PayNLRefundStatus.GatewayFailure : PayNLRefundStatus.Failed;
+            refund.Status = ex is PayNLException { IsTransport: true } ? PayNLRefundStatus.Unknown : PayNLRefundStatus.Rejected;
             refund.Message = reason + " error:" + ex.Message;
-            await _repository.UpdateRefundAsync(refund);
+            await _transactionService.UpdateRefundAsync(refund);
 
-            await _logger.ErrorAsync($"{GetChannelDescription(transaction)} / Refunded {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} reason: {reason} error: {ex.Message}", ex);
+            await _logger.ErrorAsync($"{GetOrderIdentity(transaction)} / Refunded {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} reason: {reason} error: {ex.Message}", ex);
 
             return false;
         }
     }
 
-    #endregion
-
-    #region [ Methods #6 - Status update logic ]
-
     /// <summary>
-    /// Applies the payment data to the transaction: a paid payment first, otherwise an authorized one.
+    /// Refunds a paid order, in full or in part, at PAY. A repeat of the same request within
+    /// RefundDoubleClickSeconds returns success without another PAY. call; when PAY.'s answer is lost,
+    /// the refund stays Unknown and the reconcile pass confirms and books it.
     /// </summary>
-    private async Task<bool> UpdateTransactionStatusAsync(PayNLTransaction transaction, PayNLPaymentData data, string? reason)
+    public virtual async Task<RefundPaymentResult> RefundAsync(RefundPaymentRequest refundPaymentRequest)
     {
-        if (data.IsPaid)
-            return await PayAsync(transaction, reason);
+        RefundPaymentResult result = new();
+        Order order = refundPaymentRequest.Order;
+        PaymentStatus refundedStatus = refundPaymentRequest.IsPartialRefund ? PaymentStatus.PartiallyRefunded : PaymentStatus.Refunded;
 
-        if (data.IsAuthorized)
-            return await AuthorizeAsync(transaction, reason);
+        PayNLPaymentSettings settings = await LoadSettingsAsync(order.StoreId);
+        if (!HasCredentials(settings))
+        {
+            result.AddError("PAY. is not configured for this store.");
+            return result;
+        }
 
-        return false;
+        PayNLTransaction? transaction = (await _transactionService.GetTransactionsByOrderIdAsync(order.Id))
+            .Concat(await _transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid))
+            .FirstOrDefault(t => t.Status == PayNLTransactionStatus.Paid && PayNLTextHelper.IsPayOrderId(t.PayOrderId));
+        if (transaction == null)
+        {
+            result.AddError("No paid PAY. transaction found for this order.");
+            return result;
+        }
+
+        using PayNLOrderLock.Handle orderLock = await PayNLOrderLock.LockAsync(order.OrderGuid, PayNLDefaults.OrderLockWaitMs);
+        if (!orderLock.Entered)
+        {
+            result.AddError("Another operation on this order is in progress.");
+            return result;
+        }
+
+        IList<PayNLRefund> refunds = await _transactionService.GetRefundsByTransactionIdAsync(transaction.Id);
+        if (refunds.Any(r => r.Status is PayNLRefundStatus.Completed or PayNLRefundStatus.Requested && r.AmountPrimary == refundPaymentRequest.AmountToRefund
+            && DateTime.UtcNow - r.CreatedOnUtc < TimeSpan.FromSeconds(PayNLDefaults.RefundDoubleClickSeconds)))
+        {
+            result.NewPaymentStatus = refundedStatus;
+            return result;
+        }
+
+        if (refunds.Any(r => r.Status == PayNLRefundStatus.Unknown))
+        {
+            result.AddError("An earlier refund of this order has an unknown outcome at PAY.; it is checked first, try again later.");
+            return result;
+        }
+
+        //the request is in the primary store currency; a full refund takes what is left, to avoid rounding drift
+        long refundable = transaction.Amount - SumOtherRefunds(refunds, null);
+        long amount = refundable;
+        if (refundPaymentRequest.IsPartialRefund)
+        {
+            decimal rate = await GetCurrencyRateAsync(order, transaction.CurrencyCode, transaction.CurrencyRate);
+            amount = PayNLMoney.ToMinor(await RoundToCurrencyAsync(refundPaymentRequest.AmountToRefund * rate,
+                await _currencyService.GetCurrencyByCodeAsync(transaction.CurrencyCode) ?? await GetPrimaryCurrencyAsync()));
+        }
+
+        if (amount <= 0 || amount > refundable)
+        {
+            result.AddError($"The refund exceeds the amount still refundable at PAY. ({PayNLMoney.Format(refundable, transaction.CurrencyCode)}).");
+            return result;
+        }
+
+        PayNLRefund refund = new()
+        {
+            TransactionId = transaction.Id,
+            OrderId = order.Id,
+            StoreId = transaction.StoreId,
+            PayOrderId = transaction.PayOrderId,
+            Amount = amount,
+            CurrencyCode = transaction.CurrencyCode,
+            AmountPrimary = refundPaymentRequest.AmountToRefund,
+            Automatic = false,
+            Booked = false,
+            Status = PayNLRefundStatus.Unknown
+        };
+        await _transactionService.InsertRefundAsync(refund);
+
+        try
+        {
+            string? exchangeUrl = GetExchangeUrl();
+            PayNLRefundResponse response = await _apiClient.RefundAsync(
+                GetCredentials(settings),
+                transaction.PayOrderId,
+                new PayNLRefundRequest
+                {
+                    Amount = new PayNLAmount { Value = refund.Amount, Currency = refund.CurrencyCode },
+                    Description = PayNLTextHelper.Truncate($"refund {transaction.Reference}", PayNLDefaults.DescriptionMaxLength),
+                    ExchangeUrl = IsPublicUrl(exchangeUrl) ? exchangeUrl : null
+                });
+
+            //the shop books this refund itself from the result
+            refund.Status = PayNLRefundStatus.Requested;
+            refund.RefundCode = response.RefundedTransactions?.LastOrDefault(r => !string.IsNullOrWhiteSpace(r?.Refund?.Id))?.Refund?.Id;
+            refund.Booked = true;
+            await _transactionService.UpdateRefundAsync(refund);
+
+            await SaveOrderNoteAsync(order, $"PAY.nl refund {refund.RefundCode ?? refund.Id.ToString()} of {PayNLMoney.Format(refund.Amount, refund.CurrencyCode)} requested.");
+            result.NewPaymentStatus = refundedStatus;
+        }
+        catch (PayNLException ex) when (ex.IsTransport)
+        {
+            refund.Message = "error:" + ex.Message;
+            await _transactionService.UpdateRefundAsync(refund);
+
+            result.AddError($"PAY. did not confirm the refund, its outcome is checked later: {ex.Message}");
+        }
+        catch (Exception ex)
+        {
+            refund.Status = PayNLRefundStatus.Rejected;
+            refund.Message = "error:" + ex.Message;
+            await _transactionService.UpdateRefundAsync(refund);
+
+            result.AddError("PAY. refund failed: " + ex.Message);
+        }
+
+        return result;
     }
 
     #endregion

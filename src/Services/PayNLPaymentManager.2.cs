@@ -63,7 +63,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            var statusJson = await wt.GetOrderStatusAsync(credentials, statusUrl, tguOrderId);
+            var statusJson = await _apiClient.GetOrderStatusAsync(credentials, statusUrl, tguOrderId);
             var current = PayNLPaymentData.FromOrder(statusJson, "void status");
             if (current == null)
             {
@@ -73,7 +73,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
             if (current.IsCancelled)
             {
-                await SaveTransactionAsync(transaction, current);
+                await TransactionVoidedAsync(transaction, current);
                 result.NewPaymentStatus = PaymentStatus.Voided;
                 await SaveOrderNoteAsync(order, $"Order [{tguOrderId}] already canceled in Pay. (status {current.StatusAction} {current.StatusCode}).", false, false);
                 return result;
@@ -91,7 +91,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            var cancelledJson = await wt.VoidOrderAsync(credentials, statusUrl, tguOrderId);
+            var cancelledJson = await _apiClient.VoidOrderAsync(credentials, statusUrl, tguOrderId);
             var cancelled = PayNLPaymentData.FromOrder(cancelledJson, "void");
             if (cancelled == null || cancelled.StatusCode >= 0)
             {
@@ -99,26 +99,26 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            await SaveTransactionAsync(transaction, cancelled);
+            await TransactionVoidedAsync(transaction, cancelled);
 
             result.NewPaymentStatus = PaymentStatus.Voided;
             await SaveOrderNoteAsync(order,
                 $"Order [{tguOrderId}] cancelled in Pay.. Refund amount should be {PayNLMoney.Format(
                     current.AuthorizedMinor > 0 ? current.AuthorizedMinor : current.AmountMinor, current.Currency)}.", false, false);
 
-            if (yb)
-                await InsertLogAsync($"NopOrderID: {order.Id}; PayNL transaction.cancel fired manualy by user: TGU-ID: {tguOrderId}; TransactionStatus: {cancelled.StatusAction}; StatusCode: {cancelled.StatusCode};");
+            if (_showDebugInfo)
+                await LogAsync($"NopOrderID: {order.Id}; PayNL transaction.cancel fired manualy by user: TGU-ID: {tguOrderId}; TransactionStatus: {cancelled.StatusAction}; StatusCode: {cancelled.StatusCode};");
         }
         catch (PayNLException exc)
         {
-            if (yb)
-                await InsertLogAsync($"NopOrderID: {order.Id}; PayNLException VoidOrderAsync: status={exc.Status}; code={exc.Code}; message={exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"NopOrderID: {order.Id}; PayNLException VoidOrderAsync: status={exc.Status}; code={exc.Code}; message={exc.Message}");
             result.AddError("Processing error: " + exc.Message);
         }
         catch (Exception exc)
         {
-            if (yb)
-                await InsertLogAsync($"NopOrderID: {order.Id}; Exception VoidOrderAsync: message={exc.Message}");
+            if (_showDebugInfo)
+                await LogAsync($"NopOrderID: {order.Id}; Exception VoidOrderAsync: message={exc.Message}");
             result.AddError(exc.InnerException != null ? exc.InnerException.Message : exc.Message);
         }
 
@@ -139,7 +139,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             return transaction.TguOrderId;
         }
 
-        return $"stamp {transaction.Stamp})";
+        return $"stamp {transaction.Stamp}";
     }
 
     private static string GetStatusLog(PayNLPaymentData data)

@@ -28,37 +28,37 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services;
 
 public partial class PayNLPaymentManager : IPayNLPaymentManager {
 	public async Task<PayNLConfirmResult?> ConfirmPaymentAsync(int transactionId, string source, PayNLPaymentData data) {
-		var transaction = await InstanceWriteTransaction.GetTransactionByIdAsync(transactionId);
+		var transaction = await _transactionService.GetTransactionByIdAsync(transactionId);
 		if (transaction == null) {
 			return PayNLConfirmResult.Final("Транзакция не найдена", null);
 		}
 
 		var settings = await LoadSettingsAsync(transaction.StoreId);
 
-		if (IsDebugLogging) {
-			await WritePluginLogAsync(
+		if (_showDebugInfo) {
+			await LogAsync(
 				$"[{source}] Транзакция {transaction.Stamp} статус={transaction.Status} режим={transaction.Mode} " +
-				$"данные={FormatDebugData(data)} origin={data.Origin} tgu={data.TguOrderId} pay={data.PayOrderId} " +
+				$"данные={GetStatusLog(data)} origin={data.Origin} tgu={data.TguOrderId} pay={data.PayOrderId} " +
 				$"сум={PayNLMoney.Format(data.AmountMinor, data.Currency)} методId={data.PaidMethodId} тест={data.IsTest}");
 		}
 
 		switch (transaction.Status) {
 			case PayNLTransactionStatus.Paid:
-				Order? paidOrder = await GetOrderForVerificationAsync(transaction);
+				Order? paidOrder = await GetOrderForTransactionAsync(transaction);
 
 				if (data.IsAfterPaid && transaction.PayStatusCode != data.StatusCode) {
 					if (data.StatusCode is -71 or -70) {
-						string retryNote = $"Ретрасил PayNL {FormatOrderIds(transaction)}, полученная сумма {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}. {FormatDebugData(data)}";
+						string retryNote = $"Ретрасил PayNL {GetOrderIdentity(transaction)}, полученная сумма {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}. {GetStatusLog(data)}";
 						if (paidOrder != null) {
 							await SaveOrderNoteAsync(paidOrder, retryNote, true, false);
 						} else {
-							await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] {retryNote}");
+							await _logger.ErrorAsync($"[PayNL.ЭквайрингPayNL] {retryNote}");
 						}
 					}
 
 					transaction.PayStatusCode = data.StatusCode;
 					transaction.PayStatusAction = data.StatusAction;
-					await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+					await _transactionService.UpdateTransactionAsync(transaction);
 				}
 
 				return PayNLConfirmResult.Paid(paidOrder);
@@ -66,10 +66,10 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 			case PayNLTransactionStatus.Duplicate:
 			case PayNLTransactionStatus.Refunded:
 				string duplicateNote = transaction.Note;
-				return PayNLConfirmResult.Final(duplicateNote, await GetOrderForVerificationAsync(transaction));
+				return PayNLConfirmResult.Final(duplicateNote, await GetOrderForTransactionAsync(transaction));
 
 			case PayNLTransactionStatus.Voided:
-				return PayNLConfirmResult.NotPaid(await GetOrderForVerificationAsync(transaction));
+				return PayNLConfirmResult.NotPaid(await GetOrderForTransactionAsync(transaction));
 
 			case PayNLTransactionStatus.OrderFailed:
 				if (transaction.OrderAttempts >= PayNLDefaults.MaxOrderAttempts) {
@@ -78,7 +78,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 				break;
 
 			case PayNLTransactionStatus.Failed when data.IsCancelled:
-				return PayNLConfirmResult.NotPaid(await GetOrderForVerificationAsync(transaction));
+				return PayNLConfirmResult.NotPaid(await GetOrderForTransactionAsync(transaction));
 		}
 
 		if (!string.IsNullOrWhiteSpace(data.TguOrderId) && !string.IsNullOrWhiteSpace(transaction.TguOrderId) &&
@@ -86,9 +86,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 
 			string note = $"PayNL TguOrderId={data.TguOrderId} не совпал с транзакцией {transaction.Stamp} (TguOrderId={transaction.TguOrderId}). Проверьте метод оплаты.";
 
-			await InstanceNopLogger.WarningAsync($"[PayNL] {note}");
+			await _logger.WarningAsync($"[PayNL] {note}");
 			string errorNote = note;
-			return PayNLConfirmResult.Final(errorNote, await GetOrderForVerificationAsync(transaction));
+			return PayNLConfirmResult.Final(errorNote, await GetOrderForTransactionAsync(transaction));
 		}
 
 		bool doUpdate = false;
@@ -109,18 +109,18 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 		}
 
 		if (doUpdate) {
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			await _transactionService.UpdateTransactionAsync(transaction);
 		}
 
 		if (data.IsOpen) {
-			return PayNLConfirmResult.NotPaid(await GetOrderForVerificationAsync(transaction));
+			return PayNLConfirmResult.NotPaid(await GetOrderForTransactionAsync(transaction));
 		}
 
 		if (data.IsCancelled) {
-			var order = await GetOrderForVerificationAsync(transaction);
+			var order = await GetOrderForTransactionAsync(transaction);
 			var previousStatus = transaction.Status;
 
-			if (previousStatus is PayNLTransactionStatus.New or PayNLTransactionStatus.Pending or PayNLTransactionStatus.Expired
+			if (previousStatus is PayNLTransactionStatus.Created or PayNLTransactionStatus.Pending or PayNLTransactionStatus.Expired
 				or PayNLTransactionStatus.Error or PayNLTransactionStatus.OrderFailed) {
 				transaction.Status = PayNLTransactionStatus.Failed;
 			} else if (previousStatus == PayNLTransactionStatus.Authorized) {
@@ -128,30 +128,30 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 			}
 
 			bool statusChanged = transaction.Status != previousStatus || transaction.PayStatusCode != data.StatusCode;
-			CopyBaseData(transaction, data);
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			ApplyStatus(transaction, data);
+			await _transactionService.UpdateTransactionAsync(transaction);
 
 			if (order != null && statusChanged) {
 				switch (previousStatus) {
 					case PayNLTransactionStatus.Authorized:
-						order = await InstanceOrder.GetOrderByIdAsync(order.Id);
-						if (order.PaymentStatus == PaymentStatus.Authorized && InstanceOrderPayments.CanVoidOffline(order)) {
-							await InstanceOrderPayments.VoidOfflineAsync(order);
+						order = await _orderService.GetOrderByIdAsync(order.Id);
+						if (order.PaymentStatus == PaymentStatus.Authorized && _orderProcessingService.CanVoidOffline(order)) {
+							await _orderProcessingService.VoidOfflineAsync(order);
 						}
 
-						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Расхолдирование суммы {FormatOrderIds(transaction)}. {FormatDebugData(data)}", false, false);
+						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Расхолдирование суммы {GetOrderIdentity(transaction)}. {GetStatusLog(data)}", false, false);
 						break;
 
 					case PayNLTransactionStatus.Pending:
-						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Заказ ожидает подтверждение суммы {FormatOrderIds(transaction)}. {data.StatusAction} ({data.StatusCode})", true, false);
+						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Заказ ожидает подтверждение суммы {GetOrderIdentity(transaction)}. {data.StatusAction} ({data.StatusCode})", true, false);
 						break;
 
 					default:
-						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Неудачная оплата {FormatOrderIds(transaction)}. {data.StatusAction} ({data.StatusCode})", false, false);
+						await SaveOrderNoteAsync(order, $"[PayNL.ЭквайрингPayNL] Неудачная оплата {GetOrderIdentity(transaction)}. {data.StatusAction} ({data.StatusCode})", false, false);
 						break;
 				}
 			} else if (order == null && previousStatus == PayNLTransactionStatus.OrderFailed) {
-				await InstanceNopLogger.WarningAsync($"[PayNL.ЭквайрингPayNL] Оплата отменена для транзакции {FormatOrderIds(transaction)}, заказ не был создан. {FormatDebugData(data)}");
+				await _logger.WarningAsync($"[PayNL.ЭквайрингPayNL] Оплата отменена для транзакции {GetOrderIdentity(transaction)}, заказ не был создан. {GetStatusLog(data)}");
 			}
 
 			return PayNLConfirmResult.NotPaid(order);
@@ -159,17 +159,17 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 
 		if (data.IsCheckAmount || (data.IsStarted && !data.AmountMatches(transaction.Amount, transaction.CurrencyCode))) {
 			transaction.Status = PayNLTransactionStatus.Error;
-			CopyBaseData(transaction, data);
-			transaction.Note = $"PayNL подтверждает {PayNLMoney.Format(data.AmountMinor, data.Currency)} для транзакции {FormatDebugData(data)}, а ожидается {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}.";
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			ApplyStatus(transaction, data);
+			transaction.Note = $"PayNL подтверждает {PayNLMoney.Format(data.AmountMinor, data.Currency)} для транзакции {GetStatusLog(data)}, а ожидается {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}.";
+			await _transactionService.UpdateTransactionAsync(transaction);
 
-			string errorNote = $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}. {transaction.Note}";
+			string errorNote = $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)}. {transaction.Note}";
 
-			await InstanceNopLogger.ErrorAsync(errorNote);
+			await _logger.ErrorAsync(errorNote);
 
-			await WritePluginLogAsync(errorNote);
+			await LogAsync(errorNote);
 
-			var order = await GetOrderForVerificationAsync(transaction);
+			var order = await GetOrderForTransactionAsync(transaction);
 			if (order != null) {
 				await SaveOrderNoteAsync(order, errorNote, false, false);
 			}
@@ -177,56 +177,56 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 		}
 
 		if (data.IsAfterPaid || !data.IsStarted) {
-			var order = await GetOrderForVerificationAsync(transaction);
+			var order = await GetOrderForTransactionAsync(transaction);
 			string nopNote = data.IsAfterPaid ?
-				$"[PayNL.ЭквайрингPayNL] Статус PayNL для транзакции {FormatOrderIds(transaction)} изменился на {data.StatusAction} ({data.StatusCode})." :
-				$"[PayNL.ЭквайрингPayNL] Все варианты оплаты исчерпаны {FormatOrderIds(transaction)}. Результат последней попытки: {FormatDebugData(data)}";
+				$"[PayNL.ЭквайрингPayNL] Статус PayNL для транзакции {GetOrderIdentity(transaction)} изменился на {data.StatusAction} ({data.StatusCode})." :
+				$"[PayNL.ЭквайрингPayNL] Все варианты оплаты исчерпаны {GetOrderIdentity(transaction)}. Результат последней попытки: {GetStatusLog(data)}";
 
-			await InstanceNopLogger.WarningAsync($"[PayNL] {nopNote}");
+			await _logger.WarningAsync($"[PayNL] {nopNote}");
 
 			if (order != null && transaction.PayStatusCode != data.StatusCode) {
 				await SaveOrderNoteAsync(order, nopNote, false, false);
 			}
 
-			CopyBaseData(transaction, data);
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			ApplyStatus(transaction, data);
+			await _transactionService.UpdateTransactionAsync(transaction);
 			return PayNLConfirmResult.Final(nopNote, order);
 		}
 
-		Order? nopOrder = await GetOrderForVerificationAsync(transaction);
-		if (nopOrder == null && transaction.Mode == CreateOrderMode.OnTheSpot) {
+		Order? nopOrder = await GetOrderForTransactionAsync(transaction);
+		if (nopOrder == null && transaction.Mode == CreateOrderMode.BeforePayment) {
 			nopOrder = await GetNopCommerceOrderAsync(transaction.OrderGuid);
 
 			if (nopOrder == null) {
-				throw new NoFoundOrderException($"[PayNL.ЭквайрингPayNL] Не найден заказ NopCommerce для транзакции {FormatOrderIds(transaction)} с OrderGuid {transaction.OrderGuid}.");
+				throw new NoFoundOrderException($"[PayNL.ЭквайрингPayNL] Не найден заказ NopCommerce для транзакции {GetOrderIdentity(transaction)} с OrderGuid {transaction.OrderGuid}.");
 			}
 		}
 
 		if (nopOrder == null) {
-			IList<PayNLRefund> dbRefunds = await InstanceWriteTransaction.GetRefundsByTransactionIdAsync(transaction.Id);
+			IList<PayNLRefund> dbRefunds = await _transactionService.GetRefundsByTransactionIdAsync(transaction.Id);
 
 			if (dbRefunds.Any(r => r.Status != PayNLRefundStatus.Rejected)) {
-				await WritePluginLogAsync(
+				await LogAsync(
 					$"[{source}] Транзакция {transaction.Stamp} Конфликт возвратов при удалении заказа. REFUND={string.Join(", ", dbRefunds.Select(r => r.Id + "-" + r.Status))}");
 
 				return PayNLConfirmResult.Failed([transaction.Note], dbRefunds.Any(r => r.Status is PayNLRefundStatus.Completed or PayNLRefundStatus.Requested));
 			}
 
-			var (createdOrder, orderErrors, _) = await TryCreateOrderAsync(transaction);
+			var (createdOrder, orderErrors, _) = await TryCreateOrderFromCheckoutStateAsync(transaction);
 
 			if (createdOrder == null) {
 				transaction.Status = PayNLTransactionStatus.OrderFailed;
 				transaction.OrderAttempts++;
-				CopyBaseData(transaction, data);
+				ApplyStatus(transaction, data);
 
 				transaction.Note = string.Join("\r\n", orderErrors.Where(w => !string.IsNullOrWhiteSpace(w)));
-				await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+				await _transactionService.UpdateTransactionAsync(transaction);
 
 				var nopNote = new StringBuilder();
 
 				nopNote.AppendLine(
-					$"[PayNL.ЭквайрингPayNL] Попытка создать заказ для транзакции {FormatOrderIds(transaction)}, Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, " +
-					$"Данные: {FormatDebugData(data)}, ClientID: {transaction.CustomerId}, OrderGuid: {transaction.OrderGuid}, StoreId: {transaction.StoreId}, ПОПЫТОК: {transaction.OrderAttempts}, MAX_TRY: {PayNLDefaults.MaxOrderAttempts}, Источник: {source}, Заказ {GetOrderInfo(transaction, data)}");
+					$"[PayNL.ЭквайрингPayNL] Попытка создать заказ для транзакции {GetOrderIdentity(transaction)}, Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, " +
+					$"Данные: {GetStatusLog(data)}, ClientID: {transaction.CustomerId}, OrderGuid: {transaction.OrderGuid}, StoreId: {transaction.StoreId}, ПОПЫТОК: {transaction.OrderAttempts}, MAX_TRY: {PayNLDefaults.MaxOrderAttempts}, Источник: {source}, Заказ {GetTestLabel(transaction, data)}");
 
 				foreach (string orderError in orderErrors) {
 					nopNote.AppendLine($"[PayNL.ЭквайрингPayNL] {orderError}");
@@ -235,45 +235,45 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 				bool doErrorLog = false;
 
 				if (settings.AutoRefundUnusedPayments) {
-					doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, "Заказ не был создан");
+					doErrorLog = await BookedAsync(transaction, "Заказ не был создан");
 				}
 
-				nopNote.AppendLine(!doErrorLog ? "Заказ не был создан, ожидаем повтор..." : "Не удалось вернуть переплату. Возврат будет произведён позднее. Ожидаем повтор создания заказа...");
+				nopNote.AppendLine(doErrorLog ? "Заказ не был создан, ожидаем повтор..." : "Не удалось вернуть переплату. Возврат будет произведён позднее. Ожидаем повтор создания заказа...");
 
 				if (transaction.OrderAttempts <= 1 || doErrorLog) {
-					await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] {nopNote}");
+					await _logger.ErrorAsync($"[PayNL.ЭквайрингPayNL] {nopNote}");
 				} else {
-					await InstanceNopLogger.WarningAsync(nopNote.ToString());
+					await _logger.WarningAsync(nopNote.ToString());
 				}
 
-				await WritePluginLogAsync(nopNote.ToString());
+				await LogAsync(nopNote.ToString());
 
 				return PayNLConfirmResult.Failed(orderErrors, doErrorLog);
 			}
 
 			nopOrder = createdOrder;
 			transaction.OrderId = nopOrder.Id;
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			await _transactionService.UpdateTransactionAsync(transaction);
 		}
 
-		nopOrder = await InstanceOrder.GetOrderByIdAsync(nopOrder.Id);
+		nopOrder = await _orderService.GetOrderByIdAsync(nopOrder.Id);
 		if (!string.Equals(nopOrder.PaymentMethodSystemName, PluginLog.SystemName, StringComparison.OrdinalIgnoreCase)) {
-			string duplicateMessage = $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} пытается подтвердить чужой c id {nopOrder.Id} способом оплаты {nopOrder.PaymentMethodSystemName}";
-			await InstanceNopLogger.WarningAsync($"[PayNL] {duplicateMessage}");
+			string duplicateMessage = $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} пытается подтвердить чужой c id {nopOrder.Id} способом оплаты {nopOrder.PaymentMethodSystemName}";
+			await _logger.WarningAsync($"[PayNL] {duplicateMessage}");
 
 			transaction.Status = PayNLTransactionStatus.Duplicate;
-			CopyBaseData(transaction, data);
+			ApplyStatus(transaction, data);
 			transaction.Note = duplicateMessage;
 			transaction.OrderId = nopOrder.Id;
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			await _transactionService.UpdateTransactionAsync(transaction);
 
 			await SaveOrderNoteAsync(nopOrder, duplicateMessage, false, false);
 
 			return PayNLConfirmResult.Final(duplicateMessage, nopOrder);
 		}
 
-		IList<PayNLTransaction> transactions = await InstanceWriteTransaction.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
-		transactions = transactions.Concat(await InstanceWriteTransaction.GetTransactionsByOrderIdAsync(nopOrder.Id)).ToList();
+		IList<PayNLTransaction> transactions = await _transactionService.GetTransactionsByOrderGuidAsync(transaction.OrderGuid);
+		transactions = transactions.Concat(await _transactionService.GetTransactionsByOrderIdAsync(nopOrder.Id)).ToList();
 
 		bool existsTransaction = transactions.Any(t => t.Id != transaction.Id && t.Status is PayNLTransactionStatus.Paid or PayNLTransactionStatus.Authorized or PayNLTransactionStatus.Refunded);
 		bool isPaid = nopOrder.PaymentStatus is PaymentStatus.Paid or PaymentStatus.PartiallyRefunded or PaymentStatus.Refunded;
@@ -287,18 +287,18 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 				"[PayNL.ЭквайрингPayNL] Заказ уже был удален или отменен. Получена повторная регистрация транзакции.";
 
 			transaction.Status = PayNLTransactionStatus.Duplicate;
-			CopyBaseData(transaction, data);
+			ApplyStatus(transaction, data);
 			transaction.OrderId = nopOrder.Id;
 			transaction.Note = duplicateMessage;
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			await _transactionService.UpdateTransactionAsync(transaction);
 
 			bool doErrorLog = false;
 
 			if (settings.AutoRefundUnusedPayments) {
-				doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, duplicateMessage);
+				doErrorLog = await BookedAsync(transaction, duplicateMessage);
 			}
-			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {FormatDebugData(data)}" +
-				$". Получен дубликат транзакции. {(!doErrorLog ? String.Empty : "[ВОЗВРАТ НЕ ПРОИЗВЕДЁН]")}", true, false);
+			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {GetStatusLog(data)}" +
+				$". Получен дубликат транзакции. {(doErrorLog ? String.Empty : "[ВОЗВРАТ НЕ ПРОИЗВЕДЁН]")}", true, false);
 
 			return isPaid || existsTransaction ? PayNLConfirmResult.Paid(nopOrder) : PayNLConfirmResult.Final(duplicateMessage, nopOrder);
 		}
@@ -309,21 +309,21 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 		if (data.IsVerify || data.IsPendingConfirmed) {
 			doUpdate = transaction.Status != PayNLTransactionStatus.Pending || transaction.PayStatusCode != data.StatusCode;
 			transaction.Status = PayNLTransactionStatus.Pending;
-			CopyBaseData(transaction, data);
+			ApplyStatus(transaction, data);
 			transaction.OrderId = nopOrder.Id;
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			await _transactionService.UpdateTransactionAsync(transaction);
 
 			try {
 				await AssignTransactionToOrderAsync(nopOrder, transaction, data, false, orderPaymentMethod);
 				if (doUpdate) {
 					await SaveOrderNoteAsync(nopOrder,
 						data.IsVerify
-							? $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"} получила подтверждающий статус. {GetOrderInfo(transaction, data)}"
-							: $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"} получила статус на подтверждении. {GetOrderInfo(transaction, data)}",
+							? $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)}, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"} получила подтверждающий статус. {GetTestLabel(transaction, data)}"
+							: $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)}, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"} получила статус на подтверждении. {GetTestLabel(transaction, data)}",
 						false, false);
 				}
 			} catch (Exception ex) {
-				await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось разместить транзакцию {FormatOrderIds(transaction)} в заказе {nopOrder.Id}. {ex.Message}", ex);
+				await _logger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось разместить транзакцию {GetOrderIdentity(transaction)} в заказе {nopOrder.Id}. {ex.Message}", ex);
 			}
 
 			return PayNLConfirmResult.Pending(nopOrder);
@@ -334,40 +334,40 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 			bool doNotify = transaction.PayStatusCode != data.StatusCode;
 
 			transaction.Status = PayNLTransactionStatus.Authorized;
-			CopyBaseData(transaction, data);
+			ApplyStatus(transaction, data);
 			transaction.OrderId = nopOrder.Id;
 
-			await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+			await _transactionService.UpdateTransactionAsync(transaction);
 
 			try {
 				await AssignTransactionToOrderAsync(nopOrder, transaction, data, false, orderPaymentMethod);
 				if (doUpdate) {
 					await NotifyOrderPaymentAsync(nopOrder, transaction, data, orderPaymentMethod, source);
-					await UpdateOrderPaymentMethodAsync(orderPaymentMethod, nopOrder);
+					await UpdateOrderMethodAsync(nopOrder, orderPaymentMethod);
 				}
 			} catch (Exception ex) {
-				await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось разместить транзакцию {FormatOrderIds(transaction)} в заказе {nopOrder.Id}. {ex.Message}", ex);
+				await _logger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось разместить транзакцию {GetOrderIdentity(transaction)} в заказе {nopOrder.Id}. {ex.Message}", ex);
 			}
 
-			nopOrder = await InstanceOrder.GetOrderByIdAsync(nopOrder.Id);
+			nopOrder = await _orderService.GetOrderByIdAsync(nopOrder.Id);
 
 			if (doUpdate) {
-				long projectedRefundedMinor = await GetProjectedRefundedMinorAsync(nopOrder, transaction);
+				long projectedRefundedMinor = await GetShopOrderAmountInMinorAsync(nopOrder, transaction);
 
 				if (Math.Abs(projectedRefundedMinor - transaction.Amount) <= 1) {
-					if (InstanceOrderPayments.CanMarkOrderAsAuthorized(nopOrder)) {
-						await InstanceOrderPayments.MarkAsAuthorizedAsync(nopOrder);
+					if (_orderProcessingService.CanMarkOrderAsAuthorized(nopOrder)) {
+						await _orderProcessingService.MarkAsAuthorizedAsync(nopOrder);
 					}
 
-					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} ожидает подтверждения получения, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"}. {GetOrderInfo(transaction, data)}", false, false);
+					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} ожидает подтверждения получения, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"}. {GetTestLabel(transaction, data)}", false, false);
 				} else {
 					string messageType = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
-					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {FormatOrderIds(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} удержана в PayNL {PayNLMoney.Format(projectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
+					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} удержана в PayNL {PayNLMoney.Format(projectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
 				}
 			}
 
 			if (data.StatusCode == 97 && (doUpdate || doNotify)) {
-				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)} Сумма (заказанная) {PayNLMoney.Format(data.CapturedMinor, data.Currency)} Сумма удержанная {PayNLMoney.Format(data.AmountMinor, data.Currency)}.", false, false);
+				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} Сумма (заказанная) {PayNLMoney.Format(data.CapturedMinor, data.Currency)} Сумма удержанная {PayNLMoney.Format(data.AmountMinor, data.Currency)}.", false, false);
 			}
 
 			return PayNLConfirmResult.Authorized(nopOrder);
@@ -376,45 +376,45 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 		bool isVoidedPayment = transaction.Status == PayNLTransactionStatus.Authorized;
 
 		transaction.Status = PayNLTransactionStatus.Paid;
-		CopyBaseData(transaction, data);
+		ApplyStatus(transaction, data);
 		transaction.PaidOnUtc = DateTime.UtcNow;
 		transaction.OrderId = nopOrder.Id;
 		transaction.Note = default!;
-		await InstanceWriteTransaction.UpdateTransactionAsync(transaction);
+		await _transactionService.UpdateTransactionAsync(transaction);
 
 		try {
 			await AssignTransactionToOrderAsync(nopOrder, transaction, data, true, orderPaymentMethod);
 
 			if (isVoidedPayment) {
-				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {FormatOrderIds(transaction)}, сумма холда списана {PayNLMoney.Format(data.CapturedMinor > 0 ? data.CapturedMinor : data.AmountMinor, data.Currency)}.", false, false);
+				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)}, сумма холда списана {PayNLMoney.Format(data.CapturedMinor > 0 ? data.CapturedMinor : data.AmountMinor, data.Currency)}.", false, false);
 			} else {
 				await NotifyOrderPaymentAsync(nopOrder, transaction, data, orderPaymentMethod, source);
-				await UpdateOrderPaymentMethodAsync(orderPaymentMethod, nopOrder);
+				await UpdateOrderMethodAsync(nopOrder, orderPaymentMethod);
 			}
 		} catch (Exception ex) {
-			await InstanceNopLogger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось провести заказ для транзакции {FormatOrderIds(transaction)} - заказ {nopOrder.Id}. {ex.Message}", ex);
+			await _logger.ErrorAsync($"[PayNL.ЭквайрингPayNL] Не удалось провести заказ для транзакции {GetOrderIdentity(transaction)} - заказ {nopOrder.Id}. {ex.Message}", ex);
 		}
 
-		nopOrder = await InstanceOrder.GetOrderByIdAsync(nopOrder.Id);
-		long paidProjectedRefundedMinor = await GetProjectedRefundedMinorAsync(nopOrder, transaction);
+		nopOrder = await _orderService.GetOrderByIdAsync(nopOrder.Id);
+		long paidProjectedRefundedMinor = await GetShopOrderAmountInMinorAsync(nopOrder, transaction);
 		long difference = Math.Abs(paidProjectedRefundedMinor - transaction.Amount);
 
 		if (difference <= 1) {
 			if (difference == 1) {
-				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {FormatOrderIds(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} отличается от суммы PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)} на округление.", false, false);
+				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} отличается от суммы PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)} на округление.", false, false);
 			}
 
-			if (InstanceOrderPayments.CanMarkOrderAsPaid(nopOrder)) {
-				await InstanceOrderPayments.MarkOrderAsPaidAsync(nopOrder);
+			if (_orderProcessingService.CanMarkOrderAsPaid(nopOrder)) {
+				await _orderProcessingService.MarkOrderAsPaidAsync(nopOrder);
 			}
 		} else {
 			string messageType = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
-			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {FormatOrderIds(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} СПИСАНА PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
+			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} СПИСАНА PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
 		}
 
-		if (IsDebugLogging) {
-			object?[] vars = [transaction.Stamp, nopOrder.Id, paidProjectedRefundedMinor, transaction.Amount, (await InstanceOrder.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus];
-			await WritePluginLogAsync(string.Format("[PayNL.ЭквайрингPayNL] Проведение заказа. Транзакция {0}, Заказ {1}, AmountRefund {2}, Amount {3}, PaymentStatus {4}", vars));
+		if (_showDebugInfo) {
+			object?[] vars = [transaction.Stamp, nopOrder.Id, paidProjectedRefundedMinor, transaction.Amount, (await _orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus];
+			await LogAsync(string.Format("[PayNL.ЭквайрингPayNL] Проведение заказа. Транзакция {0}, Заказ {1}, AmountRefund {2}, Amount {3}, PaymentStatus {4}", vars));
 		}
 
 		return PayNLConfirmResult.Paid(nopOrder);

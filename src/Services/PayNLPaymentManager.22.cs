@@ -12,14 +12,6 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 {
     public partial class PayNLPaymentManager : IPayNLPaymentManager
     {
-        private async Task<decimal> RoundAsync(decimal amount, Currency? currency)
-        {
-            if (_paymentSettings.RoundPricesDuringCalculation && currency is not null)
-                amount = await _priceFormatter.RoundPriceAsync(amount, currency);
-
-            return Math.Round(amount, 2, MidpointRounding.AwayFromZero);
-        }
-
         private async Task<T> BuildWorkContextAsync<T>(Customer customer, int languageId, int currencyId, Func<Task<T>> action)
         {
             var currentCustomer = await _workContext.GetCurrentCustomerAsync();
@@ -66,9 +58,9 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             var customValues = new CustomValues();
             customValues.FillByXml(order.CustomValuesXml);
 
-            var name = await GetResourceAsync(PayNLPaymentDefaults.MethodResource.CustomName);
+            var name = await GetResourceAsync(PayNLDefaults.MethodResource.CustomName);
             if (string.IsNullOrWhiteSpace(name))
-                name = PayNLPaymentDefaults.MethodResource.CustomNameFallback;
+                name = PayNLDefaults.MethodResource.CustomNameFallback;
 
             if (customValues.Any(value => value.Name == name))
                 return;
@@ -78,7 +70,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             await _orderService.UpdateOrderAsync(order);
         }
 
-        private async Task SaveOrderNoteAsync(Order order, PayNLTransaction transaction, PayNLPaymentData data, string? methodName, string source)
+        private async Task NotifyOrderPaymentAsync(Order order, PayNLTransaction transaction, PayNLPaymentData data, string? methodName, string source)
         {
             var text = new System.Text.StringBuilder();
             text.AppendLine(PayNLText.NoteHeader);
@@ -88,7 +80,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             text.AppendLine($"Order: {transaction.PayOrderId}");
             text.AppendLine($"{PayNLText.NoteReferenceLabel}: {transaction.Reference}");
             text.AppendLine($"{PayNLText.NoteAmountLabel}: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}");
-            text.AppendLine($"{PayNLText.NoteStatusLabel}: {GetStatusDescription(data)}");
+            text.AppendLine($"{PayNLText.NoteStatusLabel}: {GetStatusLog(data)}");
             text.AppendLine($"Method ID: {transaction.PaidMethodId}{(string.IsNullOrWhiteSpace(methodName) ? string.Empty : $"{PayNLText.NoteMethodNameSuffixOpen}{methodName}{PayNLText.NoteMethodNameSuffixClose}")}");
             if (!string.IsNullOrWhiteSpace(data.MethodText))
                 text.AppendLine($"{PayNLText.NoteMethodLabel}: {data.MethodText}");
@@ -98,11 +90,6 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 text.AppendLine(PayNLText.NoteTestMode);
 
             await SaveOrderNoteAsync(order, text.ToString(), false, false);
-        }
-
-        private async Task<string> GetResourceAsync(string resource)
-        {
-            return await _localizationService.GetResourceAsync(resource);
         }
     }
 }

@@ -19,7 +19,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     /// <summary>
     /// Stores the PayNL transaction references on the order.
     /// </summary>
-    private async Task MarkOrderAsPaidAsync(Order order, PayNLTransaction transaction, PayNLPaymentData data, bool paid, string? methodName)
+    private async Task AssignTransactionToOrderAsync(Order order, PayNLTransaction transaction, PayNLPaymentData data, bool paid, string? methodName)
     {
         order = await _orderService.GetOrderByIdAsync(order.Id);
 
@@ -44,7 +44,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         {
             if (!PayNLSignature.IsSupportedAlgorithm(exchange.SignatureAlgorithm))
             {
-                await _logger.WarningAsync($"PayNL refused exchange {FormatTransaction(transaction)}: signature algorithm {exchange.SignatureAlgorithm} is not supported");
+                await _logger.WarningAsync($"PayNL refused exchange {GetOrderIdentity(transaction)}: signature algorithm {exchange.SignatureAlgorithm} is not supported");
 
                 return;
             }
@@ -65,7 +65,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
             if (string.IsNullOrWhiteSpace(key))
             {
-                await LogAsync($"PayNL has no signature secret configured for clientId {keyId}, refused exchange {FormatTransaction(transaction)}");
+                await LogAsync($"PayNL has no signature secret configured for clientId {keyId}, refused exchange {GetOrderIdentity(transaction)}");
 
                 return;
             }
@@ -73,13 +73,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             var expected = PayNLSignature.Compute(exchange.RawBody, key, exchange.SignatureAlgorithm);
 
             if (PayNLSignature.Matches(expected, exchange.Signature))
-                await LogAsync($"PayNL verified exchange {FormatTransaction(transaction)}: signed by key {keyId} with {exchange.SignatureAlgorithm}");
+                await LogAsync($"PayNL verified exchange {GetOrderIdentity(transaction)}: signed by key {keyId} with {exchange.SignatureAlgorithm}");
             else
-                await _logger.WarningAsync($"PayNL exchange {FormatTransaction(transaction)} signature did not match the configured secret for key {keyId} and {exchange.SignatureAlgorithm}");
+                await _logger.WarningAsync($"PayNL exchange {GetOrderIdentity(transaction)} signature did not match the configured secret for key {keyId} and {exchange.SignatureAlgorithm}");
         }
         catch (Exception ex)
         {
-            await LogAsync($"PayNL refused exchange {FormatTransaction(transaction)}: signature verification failed: {ex.Message}");
+            await LogAsync($"PayNL refused exchange {GetOrderIdentity(transaction)}: signature verification failed: {ex.Message}");
         }
     }
 }

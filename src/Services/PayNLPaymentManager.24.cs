@@ -42,7 +42,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         {
             var credentials = GetCredentials(ppsettings);
 
-            var response = await _payNLHttpClient.VoidOrderAsync(credentials, transaction.StatusUrl, transaction.TguOrderId);            
+            var response = await _apiClient.VoidOrderAsync(credentials, transaction.StatusUrl, transaction.TguOrderId);            
 
             var statusCode = response?.Status?.Code ?? 0;
 
@@ -51,21 +51,21 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 transaction.Status = PayNLTransactionStatus.Refunded;
                 transaction.PayStatusCode = statusCode;
                 transaction.PayStatusAction = response!.Status?.Action;
-                transaction.Note = reason + PayNLPaymentDefaults.RefundRequested;
-                await _payNLTransactionService.UpdateTransactionAsync(transaction);
+                transaction.Note = reason + PayNLDefaults.RefundRequested;
+                await _transactionService.UpdateTransactionAsync(transaction);
 
-                await _logger.WarningAsync($"Pay.nl refund requested for transaction {ComposeOrderId(transaction)} " +
+                await _logger.WarningAsync($"Pay.nl refund requested for transaction {GetOrderIdentity(transaction)} " +
                     $"(amount {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}) - reason: {reason}");
                 return true;
             }
 
-            await _logger.ErrorAsync($"Pay.nl refund requested for transaction {ComposeOrderId(transaction)} " +
+            await _logger.ErrorAsync($"Pay.nl refund requested for transaction {GetOrderIdentity(transaction)} " +
                 $"(reason: {reason}) but API returned status {response?.Status?.Action} (code {statusCode})");
             return false;
         }
         catch (Exception ex)
         {
-            await _logger.ErrorAsync($"Pay.nl refund failed for transaction {ComposeOrderId(transaction)} " +
+            await _logger.ErrorAsync($"Pay.nl refund failed for transaction {GetOrderIdentity(transaction)} " +
                 $"(amount {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, reason: {reason}): {ex.Message}", ex);
             return false;
         }

@@ -42,21 +42,21 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         {
             if (!orderLock.Entered)
             {
-                await s($"PayNL {source} | stamp {transaction.Stamp} | busy");
-                return PayNLConfirmResult.Busy(await xb.GetOrderByGuidAsync(transaction.OrderGuid));
+                await LogAsync($"PayNL {source} | stamp {transaction.Stamp} | busy");
+                return PayNLConfirmResult.Busy(await _orderService.GetOrderByGuidAsync(transaction.OrderGuid));
             }
 
             PayNLConfirmResult result = null;
             Exception error = null;
 
-            var handled = await xr.PerformActionWithLockAsync(
-                string.Format(PayNLDefaults.CreateOrderLockKey, transaction.OrderGuid),
+            var handled = await _locker.PerformActionWithLockAsync(
+                $"{PayNLDefaults.CreateOrderLockKey}-{transaction.OrderGuid}",
                 TimeSpan.FromSeconds(PayNLDefaults.CreateOrderLockSeconds),
                 async () =>
                 {
                     try
                     {
-                        result = await q(transaction.Id, data, source);
+                        result = await ConfirmPaymentAsync(transaction.Id, source, data);
                     }
                     catch (Exception ex)
                     {
@@ -76,7 +76,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
             if (quick)
             {
-                return PayNLConfirmResult.Busy(await xb.GetOrderByGuidAsync(transaction.OrderGuid));
+                return PayNLConfirmResult.Busy(await _orderService.GetOrderByGuidAsync(transaction.OrderGuid));
             }
         }
 
@@ -84,21 +84,21 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         {
             await Task.Delay(PayNLDefaults.CreateOrderWaitDelayMs);
 
-            var busyOrder = await xb.GetOrderByGuidAsync(transaction.OrderGuid);
+            var busyOrder = await _orderService.GetOrderByGuidAsync(transaction.OrderGuid);
             if (busyOrder != null)
             {
                 return PayNLConfirmResult.Busy(busyOrder);
             }
         }
 
-        await s(
+        await LogAsync(
             $"PayNL {source} | stamp {transaction.Stamp} | still busy after {PayNLDefaults.CreateOrderWaitRetries * PayNLDefaults.CreateOrderWaitDelayMs / 1000}s");
         return PayNLConfirmResult.Busy(null);
     }
 
     public virtual async Task<PayNLPaymentData> GetPaymentDataAsync(PayNLTransaction transaction)
     {
-        return await p(transaction, null);
+        return await GetRemoteOrderAsync(transaction, null);
     }
 
     public virtual async Task<Order> GetNopCommerceOrderAsync(Guid orderGuid)
@@ -108,19 +108,19 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             return null;
         }
 
-        var order = await xb.GetOrderByGuidAsync(orderGuid);
+        var order = await _orderService.GetOrderByGuidAsync(orderGuid);
 
         // Retry briefly: order may still be inserting when exchange arrives.
         for (var attempt = 0; order == null && attempt < PayNLDefaults.OrderLookupRetries; attempt++)
         {
             await Task.Delay(PayNLDefaults.OrderLookupDelayMs);
-            order = await xb.GetOrderByGuidAsync(orderGuid);
+            order = await _orderService.GetOrderByGuidAsync(orderGuid);
         }
 
         // Reload by id to pick up fresh order_status / payment_status from DB.
         if (order != null)
         {
-            order = await xb.GetOrderByIdAsync(order.Id);
+            order = await _orderService.GetOrderByIdAsync(order.Id);
         }
 
         return order;
@@ -137,44 +137,44 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         if (PayNLTextHelper.IsTguOrderId(exchange.TguOrderId))
         {
-            transaction = await wu.GetTransactionByTguOrderIdAsync(exchange.TguOrderId);
+            transaction = await _transactionService.GetTransactionByTguOrderIdAsync(exchange.TguOrderId);
         }
 
         if (transaction == null && PayNLTextHelper.IsPayOrderId(exchange.PayOrderId))
         {
-            transaction = await wu.GetTransactionByPayOrderIdAsync(exchange.PayOrderId);
+            transaction = await _transactionService.GetTransactionByPayOrderIdAsync(exchange.PayOrderId);
         }
 
         if (transaction == null
             && !string.IsNullOrWhiteSpace(exchange.Extra1)
             && exchange.Extra1.Trim().Length <= PayNLDefaults.StampMaxLength)
         {
-            transaction = await wu.GetTransactionByStampAsync(exchange.Extra1);
+            transaction = await _transactionService.GetTransactionByStampAsync(exchange.Extra1);
         }
 
         if (transaction == null)
         {
-            await s($"PayNL exchange: no matching transaction | tgu {exchange.TguOrderId} payOrder {exchange.PayOrderId} extra1 {exchange.Extra1} | ignored");
+            await LogAsync($"PayNL exchange: no matching transaction | tgu {exchange.TguOrderId} payOrder {exchange.PayOrderId} extra1 {exchange.Extra1} | ignored");
             return PayNLExchangeResult.Success("unknown order");
         }
 
         var settings = await LoadSettingsAsync(transaction.StoreId);
         if (!HasCredentials(settings))
         {
-            await s($"PayNL exchange: {e(transaction)} | no credentials for store {transaction.StoreId} | ignored");
+            await LogAsync($"PayNL exchange: {GetOrderIdentity(transaction)} | no credentials for store {transaction.StoreId} | ignored");
             return PayNLExchangeResult.Success("no settings");
         }
 
         if (exchange.Signed)
         {
-            await r(exchange, transaction, settings);
+            await VerifyExchangeSignatureAsync(exchange, transaction, settings);
         }
 
         try
         {
             if (exchange.IsRefund)
             {
-                return await @as(transaction, exchange);
+                return await HandleExchangeAsync(transaction, exchange);
             }
 
             PayNLPaymentData data;
@@ -183,7 +183,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 if (string.IsNullOrWhiteSpace(transaction.TguOrderId)
                    && PayNLTextHelper.IsTguOrderId(exchange.TguOrderId))
                 {
-                    data = await p(transaction, exchange.TguOrderId);
+                    data = await GetRemoteOrderAsync(transaction, exchange.TguOrderId);
                 }
                 else
                 {
@@ -192,7 +192,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             }
             catch (Exception statusEx)
             {
-                await s($"PayNL exchange status lookup failed: {e(transaction)} | {statusEx.Message}");
+                await LogAsync($"PayNL exchange status lookup failed: {GetOrderIdentity(transaction)} | {statusEx.Message}");
                 return PayNLExchangeResult.Retry("status lookup failed");
             }
 
@@ -203,9 +203,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
             var confirm = await ProcessPaymentResultAsync(transaction, data, "Exchange", true);
 
-            if (yb)
+            if (_showDebugInfo)
             {
-                await s($"PayNL exchange: {e(transaction)} | status {f(data)} | {confirm.State} busy={confirm.IsBusy} order={confirm.Order?.Id}");
+                await LogAsync($"PayNL exchange: {GetOrderIdentity(transaction)} | status {GetStatusLog(data)} | {confirm.State} busy={confirm.IsBusy} order={confirm.Order?.Id}");
             }
 
             if (confirm.IsBusy)
@@ -217,13 +217,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         }
         catch (NoFoundOrderException notFoundEx)
         {
-            await s($"PayNL exchange: {notFoundEx.Message}");
+            await LogAsync($"PayNL exchange: {notFoundEx.Message}");
             return PayNLExchangeResult.Retry("not found");
         }
         catch (Exception exchangeEx)
         {
-            await xw.ErrorAsync(
-                $"PayNL exchange processing failed: {e(transaction)} | {exchangeEx.Message}",
+            await _logger.ErrorAsync(
+                $"PayNL exchange processing failed: {GetOrderIdentity(transaction)} | {exchangeEx.Message}",
                 exchangeEx);
             return PayNLExchangeResult.Retry(exchangeEx.Message);
         }

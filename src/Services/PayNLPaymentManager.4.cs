@@ -160,7 +160,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                     }
 
                     var result = await ProcessPaymentResultAsync(transaction, data, "reconcile", false);
-                    await LogAsync($"Reconcile: {DescribeTransaction(transaction)} -> {DescribeStatus(data)} ({result.State}, order {result.Order?.Id})");
+                    await LogAsync($"Reconcile: {GetOrderIdentity(transaction)} -> {GetStatusLog(data)} ({result.State}, order {result.Order?.Id})");
 
                     var updated = await _transactionService.GetTransactionByIdAsync(transaction.Id);
                     if (updated != null && updated.UpdatedOnUtc < now)
@@ -172,7 +172,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 }
                 catch (Exception exception)
                 {
-                    await _logger.ErrorAsync($"PayNL reconcile failed for {DescribeTransaction(transaction)}: {exception.Message}", exception);
+                    await _logger.ErrorAsync($"PayNL reconcile failed for {GetOrderIdentity(transaction)}: {exception.Message}", exception);
                 }
             }
 
@@ -192,22 +192,22 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                     transaction.Note = $"Stopped checking ({previousStatus}, {transaction.PayStatusAction} {transaction.PayStatusCode}) after {PayNLDefaults.ReconcileLongMaxAgeDays} days";
                     await _transactionService.UpdateTransactionAsync(transaction);
 
-                    var message = $"Payment not confirmed: {DescribeTransaction(transaction)}, {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} ({transaction.PayStatusAction}, {transaction.PayStatusCode}) after {PayNLDefaults.ReconcileLongMaxAgeDays} days, no further status changes received. Check the order manually.";
+                    var message = $"Payment not confirmed: {GetOrderIdentity(transaction)}, {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} ({transaction.PayStatusAction}, {transaction.PayStatusCode}) after {PayNLDefaults.ReconcileLongMaxAgeDays} days, no further status changes received. Check the order manually.";
                     await _logger.WarningAsync($"PayNL {message}");
 
-                    var order = await GetOrderAsync(transaction);
+                    var order = await GetOrderForTransactionAsync(transaction);
                     if (order != null)
                         await SaveOrderNoteAsync(order, message, false, false);
                 }
                 catch (Exception exception)
                 {
-                    await _logger.ErrorAsync($"PayNL stale cleanup failed for {DescribeTransaction(transaction)}: {exception.Message}", exception);
+                    await _logger.ErrorAsync($"PayNL stale cleanup failed for {GetOrderIdentity(transaction)}: {exception.Message}", exception);
                 }
             }
 
             try
             {
-                await CheckUnknownRefundsAsync(now.AddDays(-PayNLDefaults.ReconcileLongMaxAgeDays), now.AddMinutes(-PayNLDefaults.UnknownRefundMinAgeMinutes));
+                await PollUnknownRefundsAsync(now.AddDays(-PayNLDefaults.ReconcileLongMaxAgeDays), now.AddMinutes(-PayNLDefaults.UnknownRefundMinAgeMinutes));
             }
             catch (Exception exception)
             {
@@ -300,71 +300,6 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
         #endregion
 
-        #region API building blocks
-
-        /// <summary>
-        /// Formats an amount in minor units of the working currency for display.
-        /// </summary>
-        private async Task<string> GetAmountAsync(long amountMinor)
-        {
-            var currencyCode = (await _workContext.GetWorkingCurrencyAsync())?.CurrencyCode;
-            return $"{PayNLMoney.GetCurrencyName(currencyCode)} {PayNLMoney.Format(amountMinor, currencyCode)}";
-        }
-
-        /// <summary>
-        /// Maps a nopCommerce address to the PAY. address block. The street is split into street
-        /// name and house number.
-        /// </summary>
-        private async Task<PayNLAddress> MapAddressAsync(Address address)
-        {
-            var country = address == null ? null : await _countryService.GetCountryByAddressAsync(address);
-            var stateProvince = address == null ? null : await _stateProvinceService.GetStateProvinceByAddressAsync(address);
-            var streetAddress = PayNLTextHelper.SplitStreetAndNumber(address?.Address1, address?.Address2);
-            return new PayNLAddress
-            {
-                CompanyName = string.IsNullOrWhiteSpace(address?.Company) ? "-" : PayNLTextHelper.Truncate(address.Company, 25),
-                FirstName = PayNLTextHelper.Truncate(address?.FirstName, 25),
-                LastName = PayNLTextHelper.Truncate(address?.LastName, 40),
-                StreetName = PayNLTextHelper.Truncate(streetAddress.Street, 30),
-                StreetNumber = PayNLTextHelper.Truncate(streetAddress.Number, 12),
-                StreetNumberAdd = PayNLTextHelper.Truncate(streetAddress.Extension, 25) ?? "",
-                ZipCode = PayNLTextHelper.Truncate(address?.ZipPostalCode, 10),
-                City = PayNLTextHelper.Truncate(address?.City, 25),
-                CountryCode = PayNLMoney.GetCountryName(country?.TwoLetterIsoCode),
-                RegionName = stateProvince == null ? "" : PayNLMoney.GetSubdivisionName(stateProvince.CountryId, stateProvince.Name)
-            };
-        }
-
-        /// <summary>
-        /// Builds a human readable cart summary (for the "details" field) from the shopping cart and
-        /// the order total.
-        /// </summary>
-        private async Task<string> BuildOrderDetailsAsync(IList<ShoppingCartItem> cart, Customer customer, int storeId, decimal orderTotal, string currencyCode)
-        {
-            var lines = new List<string>
-            {
-                string.Format(await GetResourceAsync("Plugins.Payments.PayNL.OrderDetails.Cart"), cart?.Count ?? 0)
-            };
-
-            foreach (var item in cart ?? Enumerable.Empty<ShoppingCartItem>())
-            {
-                var product = await _productService.GetProductByIdAsync(item.ProductId);
-                var unitPrice = (await _shoppingCartService.GetUnitPriceAsync(item, true)).unitPrice;
-
-                lines.Add(string.Format(
-                    await GetResourceAsync("Plugins.Payments.PayNL.OrderDetails.Line"),
-                    product?.Name ?? item.ProductId.ToString(),
-                    item.Quantity,
-                    PayNLMoney.Format(PayNLMoney.ToMinor(unitPrice, currencyCode), currencyCode)));
-            }
-
-            lines.Add(string.Format(await GetResourceAsync("Plugins.Payments.PayNL.OrderDetails.Total"), PayNLMoney.Format(orderTotal, currencyCode)));
-
-            return string.Join("<br />", lines);
-        }
-
-        #endregion
-
         #region Settings
 
         public virtual async Task<PayNLPaymentSettings> LoadSettingsAsync(int storeId)
@@ -406,7 +341,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
         /// The PAY. cart charge for an order total: the amount in minor units, the currency it is in
         /// and at what rate the shop's primary store currency converts to it.
         /// </summary>
-        public virtual async Task<(long amountMinor, Currency currency, decimal rate)> GetCartChargeAsync(decimal orderTotalPrimary, PayNLPaymentSettings settings)
+        public virtual async Task<(long AmountMinor, Currency Currency, decimal Rate)> GetCartChargeAsync(decimal orderTotalPrimary, PayNLPaymentSettings settings)
         {
             var primaryCurrency = await GetPrimaryCurrencyAsync();
             var primary = primaryCurrency ?? throw new NopException("Primary store currency could not be loaded");

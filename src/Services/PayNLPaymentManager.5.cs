@@ -31,7 +31,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     {
         ArgumentNullException.ThrowIfNull(order);
 
-        var primary = await w() ?? throw new NopException("Primary store currency is not set.");
+        var primary = await GetPrimaryCurrencyAsync() ?? throw new NopException("Primary store currency is not set.");
 
         var currency = primary;
         var currencyCode = primary.CurrencyCode;
@@ -40,26 +40,26 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         if ((settings?.SupportMultiCurrency ?? false) &&
             !string.IsNullOrWhiteSpace(order.CustomerCurrencyCode) &&
-            !x(order.CustomerCurrencyCode, primary.CurrencyCode))
+            !SameText(order.CustomerCurrencyCode, primary.CurrencyCode))
         {
-            currency = await xc.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) ?? primary;
+            currency = await _currencyService.GetCurrencyByCodeAsync(order.CustomerCurrencyCode) ?? primary;
             currencyCode = order.CustomerCurrencyCode;
             rate = order.CurrencyRate > decimal.Zero ? order.CurrencyRate : decimal.One;
             amount = order.OrderTotal * rate;
         }
 
-        amount = await y(amount, currency);
+        amount = await RoundToCurrencyAsync(amount, currency);
 
         var minor = PayNLMoney.ToMinor(amount);
         currencyCode = (currencyCode ?? string.Empty).Trim().ToUpperInvariant();
 
-        if (yb)
+        if (_showDebugInfo)
         {
-            await s($"Order amount: order #{order.Id}, order total {order.OrderTotal}, customer currency {order.CustomerCurrencyCode}, " +
+            await LogAsync($"Order amount: order #{order.Id}, order total {order.OrderTotal}, customer currency {order.CustomerCurrencyCode}, " +
                 $"currency rate {order.CurrencyRate}, multi-currency {settings?.SupportMultiCurrency}, amount {PayNLMoney.Format(minor, currencyCode)}, rate {rate}");
         }
 
-        var mismatch = await ac(minor);
+        var mismatch = await ToCurrencyCodeAsync(minor);
         if (mismatch is not null)
             throw new NopException(mismatch);
 
@@ -68,18 +68,18 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
     public virtual async Task<PayNLServiceConfig> GetServiceConfigUncachedAsync(PayNLCredentials credentials)
     {
-        var config = await wt.GetServiceConfigAsync(credentials);
+        var config = await _apiClient.GetServiceConfigAsync(credentials);
 
         try
         {
-            await xq.SetAsync(u(PayNLDefaults.ConfigCacheKey, PayNLDefaults.ConfigCacheMinutes,
+            await _staticCacheManager.SetAsync(GetCacheKey(PayNLDefaults.ConfigCacheKey, PayNLDefaults.ConfigCacheMinutes,
                 credentials.TokenCode, credentials.ServiceId), config);
-            await xq.RemoveAsync(u(PayNLDefaults.ConfigFailedCacheKey, PayNLDefaults.ConfigFailedCacheMinutes,
+            await _staticCacheManager.RemoveAsync(GetCacheKey(PayNLDefaults.ConfigFailedCacheKey, PayNLDefaults.ConfigFailedCacheMinutes,
                 credentials.TokenCode, credentials.ServiceId));
         }
         catch (Exception ex)
         {
-            await s("Could not cache the service config: " + ex.Message);
+            await LogAsync("Could not cache the service config: " + ex.Message);
         }
 
         return config;
@@ -94,17 +94,17 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         try
         {
-            var cacheKey = u(PayNLDefaults.ConfigCacheKey, PayNLDefaults.ConfigCacheMinutes,
+            var cacheKey = GetCacheKey(PayNLDefaults.ConfigCacheKey, PayNLDefaults.ConfigCacheMinutes,
                 credentials.TokenCode, credentials.ServiceId);
 
-            var cached = await xq.GetAsync(cacheKey, (PayNLServiceConfig)null);
+            var cached = await _staticCacheManager.GetAsync(cacheKey, (PayNLServiceConfig)null);
             if (cached is not null)
                 return cached;
 
-            var failedKey = u(PayNLDefaults.ConfigFailedCacheKey, PayNLDefaults.ConfigFailedCacheMinutes,
+            var failedKey = GetCacheKey(PayNLDefaults.ConfigFailedCacheKey, PayNLDefaults.ConfigFailedCacheMinutes,
                 credentials.TokenCode, credentials.ServiceId);
 
-            var failed = await xq.GetAsync(failedKey, (PayNLServiceConfig)null);
+            var failed = await _staticCacheManager.GetAsync(failedKey, (PayNLServiceConfig)null);
             if (failed is not null)
                 return failed;
 
@@ -114,7 +114,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             }
             catch (Exception ex)
             {
-                await xw.WarningAsync(
+                await _logger.WarningAsync(
                     "Could not fetch the service config for service " + credentials.ServiceId + ": " + ex.Message,
                     ex);
                 var empty = new PayNLServiceConfig
@@ -124,13 +124,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                     CheckoutOptions = []
                 };
 
-                await xq.SetAsync(failedKey, empty);
+                await _staticCacheManager.SetAsync(failedKey, empty);
                 return empty;
             }
         }
         catch (Exception ex)
         {
-            await xw.WarningAsync("Could not fetch the service config: " + ex.Message, ex);
+            await _logger.WarningAsync("Could not fetch the service config: " + ex.Message, ex);
             return new PayNLServiceConfig
             {
                 IsEmpty = true,
@@ -148,8 +148,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         try
         {
             var credentials = GetCredentials(settings);
-            return await xq.GetAsync(
-                u(PayNLDefaults.ConfigCacheKey, PayNLDefaults.ConfigCacheMinutes,
+            return await _staticCacheManager.GetAsync(
+                GetCacheKey(PayNLDefaults.ConfigCacheKey, PayNLDefaults.ConfigCacheMinutes,
                     credentials.TokenCode, credentials.ServiceId),
                 (PayNLServiceConfig)null);
         }
@@ -161,7 +161,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
     public virtual async Task ClearServiceConfigCacheAsync()
     {
-        await xq.RemoveByPrefixAsync(PayNLDefaults.ConfigCachePrefix);
+        await _staticCacheManager.RemoveByPrefixAsync(PayNLDefaults.ConfigCachePrefix);
     }
 
     #endregion
@@ -212,20 +212,20 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             if (config?.CheckoutOptions is null)
                 return null;
 
-            var language = await ab(languageId);
+            var language = await GetConfirmLanguageAsync(languageId);
 
             foreach (var option in config.CheckoutOptions.Where(o => o is not null))
             {
                 var method = option.PaymentMethods?.FirstOrDefault(m => m is not null && m.Id == methodId);
                 if (method is not null)
-                    return PayNLLocaleHelper.Pick(method.Translations, "en", language?.LanguageCulture) ?? method.Name?.Trim();
+                    return PayNLLocaleHelper.Pick(method.Translations, "Name", language?.LanguageCulture) ?? method.Name?.Trim();
             }
 
             var match = config.CheckoutOptions.FirstOrDefault(o => o is not null && GetMethodId(o) == methodId);
             if (match is null)
                 return null;
 
-            return PayNLLocaleHelper.Pick(match.Translations, "en", language?.LanguageCulture) ?? match.Name?.Trim();
+            return PayNLLocaleHelper.Pick(match.Translations, "Name", language?.LanguageCulture) ?? match.Name?.Trim();
         }
         catch
         {
@@ -266,64 +266,64 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         if (cart is null || !cart.Any())
         {
-            warnings.Add(await t("Plugins.Payments.PayNLPayment.Warnings.CartEmpty"));
+            warnings.Add(await GetResourceAsync("Plugins.Payments.PayNLPayment.Warnings.CartEmpty"));
             return warnings;
         }
 
-        var cartTotal = (await xe.GetShoppingCartTotalAsync(cart, null, true)).Item1;
+        var cartTotal = (await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart, null, true)).Item1;
         if (!cartTotal.HasValue || cartTotal.Value <= decimal.Zero)
         {
-            warnings.Add(await t("Plugins.Payments.PayNLPayment.Warnings.CartTotalZero"));
+            warnings.Add(await GetResourceAsync("Plugins.Payments.PayNLPayment.Warnings.CartTotalZero"));
             return warnings;
         }
 
-        var checkoutAttributesXml = await wz.GetAttributeAsync<string>(customer,
+        var checkoutAttributesXml = await _genericAttributeService.GetAttributeAsync<string>(customer,
             NopCustomerDefaults.CheckoutAttributes, store.Id);
-        warnings.AddRange(await xd.GetShoppingCartWarningsAsync(cart, checkoutAttributesXml, true));
+        warnings.AddRange(await _shoppingCartService.GetShoppingCartWarningsAsync(cart, checkoutAttributesXml, true));
 
         foreach (var sci in cart)
         {
-            var product = await xa.GetProductByIdAsync(sci.ProductId);
-            warnings.AddRange(await xd.GetShoppingCartItemWarningsAsync(customer, sci.ShoppingCartType, product,
+            var product = await _productService.GetProductByIdAsync(sci.ProductId);
+            warnings.AddRange(await _shoppingCartService.GetShoppingCartItemWarningsAsync(customer, sci.ShoppingCartType, product,
                 store.Id, sci.AttributesXml, sci.CustomerEnteredPrice, sci.RentalStartDateUtc, sci.RentalEndDateUtc,
                 sci.Quantity, false, sci.Id, true, true, true, true, true));
         }
 
-        var workingCurrency = await xt.GetWorkingCurrencyAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
 
-        if (!await xf.ValidateMinOrderSubtotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderSubtotalAmountAsync(cart))
         {
-            var minAmount = await xc.ConvertFromPrimaryStoreCurrencyAsync(xy.MinOrderSubtotalAmount, workingCurrency);
-            warnings.Add(string.Format(await t("Plugins.Payments.PayNLPayment.Warnings.MinOrderSubtotalAmount"),
-                await xh.FormatPriceAsync(minAmount, true, false)));
+            var minAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderSubtotalAmount, workingCurrency);
+            warnings.Add(string.Format(await GetResourceAsync("Plugins.Payments.PayNLPayment.Warnings.MinOrderSubtotalAmount"),
+                await _priceFormatter.FormatPriceAsync(minAmount, true, false)));
         }
 
-        if (!await xf.ValidateMinOrderTotalAmountAsync(cart))
+        if (!await _orderProcessingService.ValidateMinOrderTotalAmountAsync(cart))
         {
-            var minAmount = await xc.ConvertFromPrimaryStoreCurrencyAsync(xy.MinOrderTotalAmount, workingCurrency);
-            warnings.Add(string.Format(await t("Plugins.Payments.PayNLPayment.Warnings.MinOrderTotalAmount"),
-                await xh.FormatPriceAsync(minAmount, true, false)));
+            var minAmount = await _currencyService.ConvertFromPrimaryStoreCurrencyAsync(_orderSettings.MinOrderTotalAmount, workingCurrency);
+            warnings.Add(string.Format(await GetResourceAsync("Plugins.Payments.PayNLPayment.Warnings.MinOrderTotalAmount"),
+                await _priceFormatter.FormatPriceAsync(minAmount, true, false)));
         }
 
-        var billingAddress = await wy.GetCustomerBillingAddressAsync(customer);
+        var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
         if (billingAddress is null)
-            warnings.Add(await t("Plugins.Payments.PayNLPayment.Warnings.BillingAddressMissing"));
+            warnings.Add(await GetResourceAsync("Plugins.Payments.PayNLPayment.Warnings.BillingAddressMissing"));
         else if (PayNLTextHelper.PickEmail(new[] { billingAddress.Email, customer.Email }) is null)
-            warnings.Add(await t("Plugins.Payments.PayNLPayment.Warnings.EmailMissing"));
+            warnings.Add(await GetResourceAsync("Plugins.Payments.PayNLPayment.Warnings.EmailMissing"));
 
-        if (await xd.ShoppingCartRequiresShippingAsync(cart))
+        if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
         {
-            var pickupPoint = await wz.GetAttributeAsync<PickupPoint>(customer,
+            var pickupPoint = await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer,
                 NopCustomerDefaults.SelectedPickupPointAttribute, store.Id);
 
-            if (!xz.AllowPickupInStore || pickupPoint is null)
+            if (!_shippingSettings.AllowPickupInStore || pickupPoint is null)
             {
-                var shippingAddress = await wy.GetCustomerShippingAddressAsync(customer);
-                var shippingOption = await wz.GetAttributeAsync<ShippingOption>(customer,
+                var shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
+                var shippingOption = await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer,
                     NopCustomerDefaults.SelectedShippingOptionAttribute, store.Id);
 
                 if (shippingAddress is null || shippingOption is null)
-                    warnings.Add(await t("Plugins.Payments.PayNLPayment.Warnings.ShippingMissing"));
+                    warnings.Add(await GetResourceAsync("Plugins.Payments.PayNLPayment.Warnings.ShippingMissing"));
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
 using Nop.Core;
@@ -38,35 +39,35 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         settings ??= await LoadSettingsAsync(store.Id);
 
         // Mark this payment method as the one the customer selected.
-        await wz.SaveAttributeAsync(customer,
+        await _genericAttributeService.SaveAttributeAsync(customer,
             NopCustomerDefaults.SelectedPaymentMethodAttribute, PluginLog.SystemName, store.Id);
 
         //an order total is only present after all the totals calculation (discounts, shipping, reward points...)
-        var (orderTotal, _, _, _, _, _) = await xe.GetShoppingCartTotalAsync(cart);
+        var (orderTotal, _, _, _, _, _) = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
 
         if (!orderTotal.HasValue || orderTotal.Value <= decimal.Zero)
-            throw new NopException(await T("Plugins.Payments.PayNL.Order.EmptyCart"));
+            throw new NopException(await GetResourceAsync("Plugins.Payments.PayNL.Order.EmptyCart"));
 
         //the language and currency the customer is paying in
-        var language = await xt.GetWorkingLanguageAsync();
-        var workingCurrency = await xt.GetWorkingCurrencyAsync();
+        var language = await _workContext.GetWorkingLanguageAsync();
+        var workingCurrency = await _workContext.GetWorkingCurrencyAsync();
 
         //the current customer carries their own language and currency: put them back if they no longer
         //match the working ones
-        var currentCustomer = await xt.GetCurrentCustomerAsync();
+        var currentCustomer = await _workContext.GetCurrentCustomerAsync();
         if (currentCustomer != null && currentCustomer.Id == customer.Id)
         {
             if (language != null && currentCustomer.LanguageId != language.Id)
-                await xt.SetWorkingLanguageAsync(language);
+                await _workContext.SetWorkingLanguageAsync(language);
 
             if (workingCurrency != null && currentCustomer.CurrencyId != workingCurrency.Id)
-                await xt.SetWorkingCurrencyAsync(workingCurrency);
+                await _workContext.SetWorkingCurrencyAsync(workingCurrency);
         }
 
         var (amountMinor, currency, rate) = await GetCartChargeAsync(orderTotal.Value, settings);
 
         //a message here means the amount cannot be charged
-        var capReached = await GetCartAmountCapReachedAsync(amountMinor);
+        var capReached = await ToCurrencyCodeAsync(amountMinor);
         if (capReached != null)
             throw new NopException(capReached);
         var currencyCode = (currency.CurrencyCode ?? "").Trim().ToUpperInvariant();
@@ -78,7 +79,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             Currency = currency,
             CurrencyCode = currencyCode,
             Rate = rate,
-            Fingerprint = await ComputeCartFingerprintAsync(cart, customer, store.Id, orderTotal.Value, currencyCode),
+            Fingerprint = await GetCartFingerprintAsync(customer, cart, store.Id, orderTotal.Value, currencyCode),
             LanguageId = language?.Id ?? 0,
             CurrencyId = workingCurrency?.Id ?? 0,
             Locale = PayNLLocaleHelper.ToLocale(language?.LanguageCulture)
@@ -89,27 +90,27 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (settings.SendOrderLines)
             try
             {
-                quote.Snapshot = await BuildSnapshotFromCartAsync(cart, customer, store, quote.LanguageId);
+                quote.Snapshot = await GetCartSnapshotAsync(cart, customer, store, quote.LanguageId);
             }
             catch (Exception exception)
             {
-                await xw.WarningAsync($"Building the PAY. order lines for customer #{customer.Id} failed: " +
+                await _logger.WarningAsync($"Building the PAY. order lines for customer #{customer.Id} failed: " +
                     $"{exception.Message}. The order will carry no lines (evaluation degrades only).", exception);
                 quote.Snapshot = null;
             }
 
         //a recent transaction of the same checkout is reused, so its order guid stays the same
-        var reuse = await wu.GetReusableAfterPaymentTransactionAsync(
+        var reuse = await _transactionService.GetReusableAfterPaymentTransactionAsync(
             customer.Id, store.Id, quote.Fingerprint, DateTime.UtcNow.AddMinutes(-PayNLDefaults.OrderGuidReuseMinutes));
         //...but not when an order has already been placed under its guid
-        if (reuse is not null && await xb.GetOrderByGuidAsync(reuse.OrderGuid) != null)
+        if (reuse is not null && await _orderService.GetOrderByGuidAsync(reuse.OrderGuid) != null)
             reuse = null;
 
         quote.OrderGuid = reuse?.OrderGuid ?? Guid.NewGuid();
         quote.Reused = reuse != null;
 
-        if (yb)
-            await LogInformationAsync($"PAY.: Cart quote for customer #{customer.Id} on store #{store.Id}: " +
+        if (_showDebugInfo)
+            await LogAsync($"PAY.: Cart quote for customer #{customer.Id} on store #{store.Id}: " +
                 $"{orderTotal.Value} (base) -> {PayNLMoney.Format(quote.AmountMinor, quote.CurrencyCode)}, rate {rate}, " +
                 $"multi-currency {settings.SupportMultiCurrency}, pay-in locale {quote.Locale}, fingerprint {quote.Fingerprint}, " +
                 $"order guid {quote.OrderGuid} (reused: {quote.Reused}), line snapshot {quote.Snapshot != null}.");
@@ -130,32 +131,32 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     {
         ArgumentNullException.ThrowIfNull(quote);
         if (cart == null || !cart.Any())
-            throw new NopException(await T("Plugins.Payments.PayNL.Order.CartEmpty"));
+            throw new NopException(await GetResourceAsync("Plugins.Payments.PayNL.Order.CartEmpty"));
 
         var settings = await LoadSettingsAsync(store.Id);
         if (!HasCredentials(settings))
-            throw new NopException(await T("Plugins.Payments.PayNL.Order.NotConfigured"));
+            throw new NopException(await GetResourceAsync("Plugins.Payments.PayNL.Order.NotConfigured"));
 
-        var billingAddress = await wy.GetCustomerBillingAddressAsync(customer);
+        var billingAddress = await _customerService.GetCustomerBillingAddressAsync(customer);
 
         //no shipping address is sent when the customer picks the order up
         Address? shippingAddress = null;
-        if (await xd.ShoppingCartRequiresShippingAsync(cart))
+        if (await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart))
         {
-            var pickupPoint = xz.AllowPickupInStore
-                ? await wz.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id)
+            var pickupPoint = _shippingSettings.AllowPickupInStore
+                ? await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, store.Id)
                 : null;
 
             if (pickupPoint == null)
-                shippingAddress = await wy.GetCustomerShippingAddressAsync(customer);
+                shippingAddress = await _customerService.GetCustomerShippingAddressAsync(customer);
         }
 
-        var language = await GetQuoteLanguageAsync(quote.LanguageId);
-        var countryCode = await GetCountryCodeAsync(billingAddress);
+        var language = await GetRequestLanguageAsync(quote.LanguageId);
+        var countryCode = await GetRequestCountryCodeAsync(billingAddress);
         var email = PayNLTextHelper.PickEmail(new[] { billingAddress?.Email, customer?.Email });
 
-        var (paymentMethod, resolvedMethodTag) = await ResolvePaymentMethodAsync(settings, methodTag, quote.AmountMinor,
-            quote.CurrencyCode, countryCode, email, true);
+        var (paymentMethod, resolvedMethodTag) = await ResolveInputAsync(methodTag, settings, quote.AmountMinor,
+            quote.CurrencyCode, countryCode, true, email);
 
         var transaction = new PayNLTransaction
         {
@@ -164,8 +165,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             OrderGuid = quote.OrderGuid,
             OrderId = 0,
             Mode = CreateOrderMode.AfterPayment,
-            Stamp = CreateStamp(quote.OrderGuid),
-            Reference = CreateReference(quote.OrderGuid),
+            Stamp = GenerateOrderNumber(quote.OrderGuid),
+            Reference = GetShortId(quote.OrderGuid),
             Amount = quote.AmountMinor,
             CurrencyCode = quote.CurrencyCode,
             CurrencyRate = quote.Rate,
@@ -178,32 +179,32 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             CurrencyId = quote.CurrencyId
         };
 
-        await wu.InsertTransactionAsync(transaction);
+        await _transactionService.InsertTransactionAsync(transaction);
 
         PayNLOrderCreateRequest request;
         try
         {
-            request = await BuildOrderRequestAsync(settings, transaction, billingAddress, shippingAddress, customer,
-                language, ipAddress, returnUrl, transaction.Reference, paymentMethod);
-            await ApplyOrderProductsAsync(request, settings, quote.Snapshot, quote.Rate, transaction);
+            request = await CreateOrderRequestAsync(settings, transaction.Reference, transaction, returnUrl, paymentMethod,
+                billingAddress, shippingAddress, customer, language, ipAddress);
+            await ConfigurePaymentRequestAsync(transaction, settings, quote.Snapshot, quote.Rate, request);
 
-            await wu.UpdateTransactionAsync(transaction);
+            await _transactionService.UpdateTransactionAsync(transaction);
         }
         catch (Exception exception)
         {
             transaction.Status = PayNLTransactionStatus.Error;
             transaction.Note = exception.Message;
-            await wu.UpdateTransactionAsync(transaction);
+            await _transactionService.UpdateTransactionAsync(transaction);
 
             throw;
         }
 
-        if (yb)
-            await LogInformationAsync($"PAY.: Order started for customer #{customer.Id}, order guid {quote.OrderGuid} " +
+        if (_showDebugInfo)
+            await LogAsync($"PAY.: Order started for customer #{customer.Id}, order guid {quote.OrderGuid} " +
                 $"(reused: {quote.Reused}), stamp {transaction.Stamp}: {PayNLMoney.Format(quote.AmountMinor, quote.CurrencyCode)} " +
                 $"({FormatTransactionTotal(transaction)}). Order lines: {transaction.ProductsMode}, exchange URL configured: {request.ExchangeUrl != null}.");
 
-        await RefreshPaymentStateAsync(settings, transaction, request);
+        await CreatePayNLOrderAsync(settings, transaction, request);
 
         return transaction;
     }
@@ -221,9 +222,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             return;
 
         if (error)
-            await xw.ErrorAsync(note);
+            await _logger.ErrorAsync(note);
 
-        await xb.InsertOrderNoteAsync(new OrderNote
+        await _orderService.InsertOrderNoteAsync(new OrderNote
         {
             OrderId = order.Id,
             Note = note,
@@ -231,6 +232,43 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             CreatedOnUtc = DateTime.UtcNow
         });
     }
+
+    /// <summary>
+    /// Sends the order create request to PAY. and stores on the transaction what PAY. returns: the TGU
+    /// and PAY order ids, the status URL, the payment URL the customer is sent to and the expiry.
+    /// </summary>
+    private async Task<PayNLOrder> CreatePayNLOrderAsync(PayNLPaymentSettings settings, PayNLTransaction transaction,
+        PayNLOrderCreateRequest request)
+    {
+        PayNLOrder order;
+        try
+        {
+            order = await _apiClient.CreateOrderAsync(GetCredentials(settings), request);
+        }
+        catch (Exception exception)
+        {
+            transaction.Status = PayNLTransactionStatus.Error;
+            transaction.Note = exception.Message;
+            await _transactionService.UpdateTransactionAsync(transaction);
+
+            throw;
+        }
+
+        var data = PayNLPaymentData.FromOrder(order, "create");
+        transaction.TguOrderId = data.TguOrderId;
+        transaction.PayOrderId = data.PayOrderId;
+        ApplyStatus(transaction, data);
+        transaction.RedirectUrl = order.Links["payment"];
+        if (DateTimeOffset.TryParse(data.ExpiresAt, CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiresAt))
+            transaction.ExpiresOnUtc = expiresAt.UtcDateTime;
+        await _transactionService.UpdateTransactionAsync(transaction);
+
+        return order;
+    }
+
+    /// <summary>The order total in the primary store currency and the rate the transaction converts it at.</summary>
+    private static string FormatTransactionTotal(PayNLTransaction transaction) =>
+        $"order total {transaction.OrderTotal:0.00} at rate {transaction.CurrencyRate}";
 
     #endregion
 

@@ -1,7 +1,9 @@
+using MelveVo.Plugin.Payments.PayNLPayment.Domain;
 using MelveVo.Plugin.Payments.PayNLPayment.Helpers;
 using Microsoft.AspNetCore.Http;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Orders;
+using Nop.Core.Domain.Stores;
 using Nop.Core.Http.Extensions;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
@@ -12,6 +14,28 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 {
     private sealed partial class PlaceOrderContext
     {
+        private const string LocalePrefix = "Plugins.Payments.PayNLPayment.Checkout";
+
+        private readonly PayNLPaymentManager manager;
+        private readonly Customer customer;
+        private readonly Store store;
+        private readonly PayNLTransaction transaction;
+        private readonly IList<string> warnings;
+
+        /// <summary>
+        /// True when the cart no longer matches the cart the transaction was paid for.
+        /// </summary>
+        public bool cartChanged;
+
+        public PlaceOrderContext(PayNLPaymentManager manager, Customer customer, Store store, PayNLTransaction transaction, IList<string> warnings)
+        {
+            this.manager = manager;
+            this.customer = customer;
+            this.store = store;
+            this.transaction = transaction;
+            this.warnings = warnings;
+        }
+
         /// <summary>
         /// Places the order for the current cart and PayNL transaction.
         /// </summary>
@@ -34,9 +58,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return null;
             }
 
-            var cartFingerprint = await manager.ComputeCartFingerprintAsync(
-                cart,
+            var cartFingerprint = await manager.GetCartFingerprintAsync(
                 customer,
+                cart,
                 store.Id,
                 cartTotal.shoppingCartTotal.Value,
                 transaction.CurrencyCode);
@@ -63,7 +87,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             {
                 warnings.Add(await manager.GetResourceAsync($"{LocalePrefix}.SessionUnavailable"));
                 await manager._logger.WarningAsync(
-                    $"PayNL order creation session was unavailable. Order: {OrderReference(transaction)}");
+                    $"PayNL order creation session was unavailable. Order: {GetOrderIdentity(transaction)}");
                 return null;
             }
             await session.SetAsync(PayNLDefaults.SessionToken, transaction.OrderGuid);
@@ -108,13 +132,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 {
                     await manager.SaveOrderNoteAsync(
                         order,
-                        $"PayNL transaction {OrderReference(transaction)} was used. Paid {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} for {transaction.OrderTotal:0.00}; checkout currently calculates {order.OrderTotal:0.00}.",
+                        $"PayNL transaction {GetOrderIdentity(transaction)} was used. Paid {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} for {transaction.OrderTotal:0.00}; checkout currently calculates {order.OrderTotal:0.00}.",
                         true);
                 }
 
-                if (manager._debugMode)
+                if (manager._showDebugInfo)
                 {
-                    await manager.LogDebugAsync(
+                    await manager.LogAsync(
                         $"Order placed. Id {order.Id}, CustomOrderNumber {order.CustomOrderNumber}, OrderGuid {transaction.OrderGuid}, " +
                         $"PayNLTransactionId {transaction.Stamp}, Total {order.OrderTotal}, PayNLTotal {transaction.OrderTotal}, " +
                         $"CartChanged {cartChanged}, Customer {customer.Id}, Store {store.Id}");
@@ -123,7 +147,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             catch (Exception ex)
             {
                 await manager._logger.ErrorAsync(
-                    $"PayNL-order #{order.Id} payment information cannot be stored. Order: {OrderReference(transaction)}. {ex.Message}",
+                    $"PayNL-order #{order.Id} payment information cannot be stored. Order: {GetOrderIdentity(transaction)}. {ex.Message}",
                     ex);
             }
 

@@ -35,8 +35,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             {
                 var products = PayNLProductBuilder.Build(snapshot, rate, transaction.CurrencyCode, transaction.Amount, out var roundingDelta);
 
-                if (_logRoundingDetails && Math.Abs(roundingDelta) > 1)
-                    await LogDebugAsync($"PayNL: order lines for cart \"{snapshot.Label}\" were adjusted by {roundingDelta} minor units to match the transaction amount ({transaction.Amount} minor units).");
+                if (_showDebugInfo && Math.Abs(roundingDelta) > 1)
+                    await LogAsync($"PayNL: order lines for cart \"{snapshot.Label}\" were adjusted by {roundingDelta} minor units to match the transaction amount ({transaction.Amount} minor units).");
 
                 if (products.Any())
                 {
@@ -68,7 +68,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (address == null)
             return null;
 
-        var country = await ResolveCountryCodeAsync(address);
+        var country = await GetRequestCountryCodeAsync(address);
         var parts = PayNLAddressHelper.Split(address.Address1, address.Address2);
         var zip = PayNLTextHelper.Zip(address.ZipPostalCode);
         var city = PayNLTextHelper.Truncate(address.City, PayNLDefaults.CityMaxLength);
@@ -129,6 +129,6 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         }
 
         refund.Booked = true;
-        await _refundService.UpdateRefundAsync(refund);
+        await _transactionService.UpdateRefundAsync(refund);
     }
 }

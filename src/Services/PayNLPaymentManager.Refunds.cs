@@ -29,7 +29,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             var refundRef = refund.RefundCode ?? refund.Id.ToString();
 
             transaction = transaction != null
-                ? await _repository.GetTransactionByIdAsync(transaction.Id)
+                ? await _transactionService.GetTransactionByIdAsync(transaction.Id)
                 : null;
 
             if (completed)
@@ -38,10 +38,10 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 {
                     transaction.Status = PayNLTransactionStatus.Refunded;
                     transaction.Note = "Refund " + refundRef + " completed with pay.nl.";
-                    await _repository.UpdateTransactionAsync(transaction);
+                    await _transactionService.UpdateTransactionAsync(transaction);
                 }
 
-                await LogInfoAsync($"pay.nl refund {refundRef} of {amount} completed for já{refund.PayOrderId}.");
+                await LogAsync($"pay.nl refund {refundRef} of {amount} completed for já{refund.PayOrderId}.");
 
                 if (order != null)
                 {
@@ -53,12 +53,12 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 if (transaction != null && transaction.Status == PayNLTransactionStatus.Refunded)
                 {
                     transaction.Status = transaction.OrderId > 0
-                        ? PayNLTransactionStatus.Ordered
+                        ? PayNLTransactionStatus.Duplicate
                         : PayNLTransactionStatus.OrderFailed;
                     if (transaction.Status == PayNLTransactionStatus.OrderFailed)
                         transaction.OrderAttempts = Math.Max(transaction.OrderAttempts, PayNLDefaults.MaxOrderAttempts);
                     transaction.Note = "Refund " + refundRef + " failed with pay.nl – payment status restored.";
-                    await _repository.UpdateTransactionAsync(transaction);
+                    await _transactionService.UpdateTransactionAsync(transaction);
                 }
 
                 var message = $"pay.nl refund {refundRef} of {amount} failed (já{refund.PayOrderId}). The payment status of the transaction was restored.";
@@ -82,10 +82,10 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
         {
             refund.Status = PayNLRefundStatus.Completed;
             refund.Message = "Refund verified via " + how + ".";
-            await _repository.UpdateRefundAsync(refund);
+            await _transactionService.UpdateRefundAsync(refund);
 
             var transaction = refund.TransactionId > 0
-                ? await _repository.GetTransactionByIdAsync(refund.TransactionId)
+                ? await _transactionService.GetTransactionByIdAsync(refund.TransactionId)
                 : null;
             var order = refund.OrderId > 0
                 ? await _orderService.GetOrderByIdAsync(refund.OrderId)
@@ -93,11 +93,11 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
             if (refund.Automatic)
             {
-                await DeferOrderSyncAfterRefundAsync(refund, transaction, order, true);
+                await FinishRefundAsync(refund, transaction, order, true);
             }
             else if (!refund.Booked && refund.OrderId > 0)
             {
-                await BookNewOrderRefundAsync(refund);
+                await BookRefundAsync(refund);
             }
             else if (order != null)
             {

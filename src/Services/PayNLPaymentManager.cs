@@ -1,5 +1,4 @@
 using MelveVo.Plugin.Payments.PayNLPayment.Domain;
-using MelveVo.Plugin.Payments.PayNLPayment.Factories;
 using MelveVo.Plugin.Payments.PayNLPayment.Helpers;
 using Nop.Core;
 using Nop.Core.Caching;
@@ -36,44 +35,44 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services;
 
 public partial class PayNLPaymentManager : IPayNLPaymentManager
 {
-    private readonly IPayNLApiClient _api;
-    private readonly IPayNLTransactionService _trx;
-    private readonly IAddressService _addr;
-    private readonly ICountryService _country;
-    private readonly IStateProvinceService _state;
-    private readonly ICustomerService _cust;
-    private readonly IGenericAttributeService _gen;
-    private readonly IProductService _prod;
-    private readonly IOrderService _ords;
-    private readonly ICurrencyService _currency;
-    private readonly IShoppingCartService _cart;
-    private readonly IOrderTotalCalculationService _totals;
-    private readonly IOrderProcessingService _proc;
-    private readonly IPriceCalculationService _price;
-    private readonly IPriceFormatter _format;
-    private readonly ITaxService _tax;
-    private readonly IGiftCardService _gc;
-    private readonly IRewardPointService _rws;
-    private readonly IPaymentService _pay;
-    private readonly ISettingService _set;
-    private readonly ILocalizationService _loc;
-    private readonly ILanguageService _lang;
-    private readonly IStoreService _sto;
-    private readonly IStaticCacheManager _cache;
+    private readonly IPayNLApiClient _apiClient;
+    private readonly IPayNLTransactionService _transactionService;
+    private readonly IAddressService _addressService;
+    private readonly ICountryService _countryService;
+    private readonly IStateProvinceService _stateProvinceService;
+    private readonly ICustomerService _customerService;
+    private readonly IGenericAttributeService _genericAttributeService;
+    private readonly IProductService _productService;
+    private readonly IOrderService _orderService;
+    private readonly ICurrencyService _currencyService;
+    private readonly IShoppingCartService _shoppingCartService;
+    private readonly IOrderTotalCalculationService _orderTotalCalculationService;
+    private readonly IOrderProcessingService _orderProcessingService;
+    private readonly IPriceCalculationService _priceCalculationService;
+    private readonly IPriceFormatter _priceFormatter;
+    private readonly ITaxService _taxService;
+    private readonly IGiftCardService _giftCardService;
+    private readonly IRewardPointService _rewardPointService;
+    private readonly IPaymentService _paymentService;
+    private readonly ISettingService _settingService;
+    private readonly ILocalizationService _localizationService;
+    private readonly ILanguageService _languageService;
+    private readonly IStoreService _storeService;
+    private readonly IStaticCacheManager _staticCacheManager;
     private readonly ILocker _locker;
-    private readonly IHttpContextAccessor _http;
-    private readonly IWorkContext _work;
-    private readonly IStoreContext _store;
+    private readonly IHttpContextAccessor _httpContextAccessor;
+    private readonly IWorkContext _workContext;
+    private readonly IStoreContext _storeContext;
     private readonly IWebHelper _webHelper;
-    private readonly ILogger _log;
-    private readonly CurrencySettings _moneySet;
-    private readonly OrderSettings _orderSet;
-    private readonly ShippingSettings _shipSet;
-    private readonly ShoppingCartSettings _cartSet;
+    private readonly ILogger _logger;
+    private readonly CurrencySettings _currencySettings;
+    private readonly OrderSettings _orderSettings;
+    private readonly ShippingSettings _shippingSettings;
+    private readonly ShoppingCartSettings _shoppingCartSettings;
 
-    private readonly bool _logRaw;
+    private readonly bool _showDebugInfo;
 
-    private readonly ZENDATRALogger _zendatra;
+    private readonly ZENDATRALogger _zendatraLogger;
 
     public virtual async Task<CapturePaymentResult> CaptureAsync(CapturePaymentRequest capturePaymentRequest)
     {
@@ -91,7 +90,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         try
         {
-            (PayNLTransaction trx, string tguOrderId, string statusUrl) = await _EnsureOrderAsync(order);
+            (PayNLTransaction trx, string tguOrderId, string statusUrl) = await ResolveTransactionAsync(order);
             if (string.IsNullOrWhiteSpace(tguOrderId))
             {
                 result.AddError("error");
@@ -105,7 +104,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            PayNLPaymentData current = PayNLPaymentData.FromOrder(await _api.GetOrderStatusAsync(c, statusUrl, tguOrderId), "error");
+            PayNLPaymentData current = PayNLPaymentData.FromOrder(await _apiClient.GetOrderStatusAsync(c, statusUrl, tguOrderId), "error");
             if (current == null)
             {
                 result.AddError($"PAY.NL GetStatus returned no payment details for order {tguOrderId}.");
@@ -114,8 +113,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
             if (current.IsPaid)
             {
-                await SaveTrxAsync(trx, current);
-                _MarkPaid(current, ref result, ref trx);
+                await TransactionPaidAsync(trx, current);
+                CompletePostProcess(current, result, order, trx);
                 await SaveOrderNoteAsync(order, $"PAY.NL: Payment captured for order {tguOrderId} - {PayNLMoney.Format(current.CapturedMinor > 0 ? current.CapturedMinor : current.AmountMinor, current.Currency)}.", false, false);
                 return result;
             }
@@ -129,11 +128,11 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             PayNLPaymentData captured;
             try
             {
-                captured = PayNLPaymentData.FromOrder(await _api.CaptureOrderAsync(c, statusUrl, tguOrderId), "capture");
+                captured = PayNLPaymentData.FromOrder(await _apiClient.CaptureOrderAsync(c, statusUrl, tguOrderId), "capture");
             }
             catch (PayNLException exc) when (exc.IsCode("ERROR_STATUS", "ERROR_PARAMETER"))
             {
-                captured = PayNLPaymentData.FromOrder(await _api.GetOrderStatusAsync(c, statusUrl, tguOrderId), "error");
+                captured = PayNLPaymentData.FromOrder(await _apiClient.GetOrderStatusAsync(c, statusUrl, tguOrderId), "error");
             }
 
             if (captured == null || !captured.IsPaid)
@@ -142,26 +141,26 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            await SaveTrxAsync(trx, captured);
-            _MarkPaid(captured, ref result, ref trx);
+            await TransactionPaidAsync(trx, captured);
+            CompletePostProcess(captured, result, order, trx);
             await SaveOrderNoteAsync(order, $"PAY.NL: Payment captured for order {tguOrderId} - {PayNLMoney.Format(captured.CapturedMinor > 0 ? captured.CapturedMinor : captured.AmountMinor, captured.Currency)}.", false, false);
 
-            if (_logRaw)
+            if (_showDebugInfo)
             {
-                await _LogAsync($"PayNLPaymentManager.CaptureAsync: Captured order {order.Id}; tgu_orderid={tguOrderId}; status={captured.StatusAction}; code={captured.StatusCode}");
+                await LogAsync($"PayNLPaymentManager.CaptureAsync: Captured order {order.Id}; tgu_orderid={tguOrderId}; status={captured.StatusAction}; code={captured.StatusCode}");
             }
         }
         catch (PayNLException exc)
         {
-            if (this._logRaw)
-                await this._LogAsync($"PayNLPaymentManager.CaptureAsync: Failed for order {order.Id}: {exc.Status} {exc.Code} {exc.Message}");
+            if (this._showDebugInfo)
+                await this.LogAsync($"PayNLPaymentManager.CaptureAsync: Failed for order {order.Id}: {exc.Status} {exc.Code} {exc.Message}");
 
             result.AddError("PAY.NL error " + exc.Message);
         }
         catch (Exception exc)
         {
-            if (this._logRaw)
-                await this._LogAsync($"PayNLPaymentManager.CaptureAsync: Failed for order {order.Id}: {exc.Message}");
+            if (this._showDebugInfo)
+                await this.LogAsync($"PayNLPaymentManager.CaptureAsync: Failed for order {order.Id}: {exc.Message}");
 
             result.AddError(exc.InnerException?.Message ?? exc.Message);
         }
