@@ -253,7 +253,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
         }
 
-        private static bool SameText(string first, string second)
+        private static bool SameText(string? first, string? second)
         {
             return string.Equals((first ?? "").Trim(), (second ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
         }
@@ -261,7 +261,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
         /// <summary>
         /// Rounds an amount with the rounding the given currency uses.
         /// </summary>
-        private async Task<decimal> RoundToCurrencyAsync(decimal amount, Currency currency)
+        private async Task<decimal> RoundToCurrencyAsync(decimal amount, Currency? currency)
         {
             return await _priceCalculationService.RoundPriceAsync(amount, currency);
         }
