@@ -442,4 +442,66 @@ public static class PayNLDefaults
     /// PAY. requires six-digit method ids.
     /// </summary>
     public static string MethodTagPattern => @"^\d{6}$";
+
+    /// <summary>
+    /// Licence server used by the licence check
+    /// </summary>
+    public static string LicenceUrl => "https://licence.melvevo.nl/api/licence";
+
+    /// <summary>
+    /// Default line currency
+    /// </summary>
+    public static string CurrencyEuro => "EUR";
+
+    /// <summary>
+    /// Signature algorithms of signed PAY. status notifications
+    /// </summary>
+    public static string SignatureAlgorithmSha256 => "hmac-sha256-v1";
+
+    public static string SignatureAlgorithmSha512 => "hmac-sha512-v1";
+
+    /// <summary>
+    /// Placeholder in the transaction description replaced by the order number
+    /// </summary>
+    public static string OrderNumberToken => "{ordernumber}";
+
+    /// <summary>
+    /// Transaction description used when none is configured
+    /// </summary>
+    public static string DefaultTransactionDescription => "Order " + OrderNumberToken;
+
+    /// <summary>
+    /// Prefix of a six-digit method tag in front of the method id
+    /// </summary>
+    public static string PaymentMethodTagPrefix => "000";
+
+    /// <summary>
+    /// PAY. error code for a currency the service does not support
+    /// </summary>
+    public static string ErrorUnsupportedCurrencyExceptionCode => "ERROR_CURRENCY";
+
+    /// <summary>
+    /// Date format sent to PAY. (birth date)
+    /// </summary>
+    public static string DateFormat => "yyyy-MM-dd";
+
+    /// <summary>
+    /// Capture result when PAY. gives no action
+    /// </summary>
+    public static string ReturnCompletedAction => "PAID";
+
+    /// <summary>
+    /// Appended to the transaction note after a successful void or refund
+    /// </summary>
+    public static string RefundRequested => " (refund requested at PAY.)";
+
+    /// <summary>
+    /// Order custom value that holds the PAY. method name
+    /// </summary>
+    public static class MethodResource
+    {
+        public const string CustomName = "Plugins.Payments.PayNLPayment.MethodCustomValueName";
+
+        public const string CustomNameFallback = "PAY. method";
+    }
 }

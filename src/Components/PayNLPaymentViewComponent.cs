@@ -49,7 +49,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
         private readonly OrderSettings _orderSettings;
         private readonly TestDataPlugin _vsn;
         private readonly bool _debug;
-        private readonly FNSLogger _fnsLogger;
+        private readonly ZENDATRALogger _fnsLogger;
 
         public PayNLPaymentViewComponent(IPayNLPaymentManager payNLPaymentManager,
             ICountryService countryService,
@@ -66,7 +66,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
             OrderSettings orderSettings,
             PayNLPaymentSettings payNLPaymentSettings,
             TestDataPlugin vsn,
-            FNSLogger fnsLogger
+            ZENDATRALogger fnsLogger
             )
         {
             _manager = payNLPaymentManager;

@@ -106,7 +106,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
 
         private string GetViewPath(string aFile)
         {
-            return PluginLog.Folder + "\\" + aFile + ".txt";
+            return PluginLog.Folder + "/Views/" + aFile + ".cshtml";
         }
 
         private async Task HandleVersionAsync()
@@ -359,7 +359,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
             settings.ShowPaymentMethods = model.ShowPaymentMethods;
             if (model.MethodListLoaded)
             {
-                var selectedTags = (model.SelectedMethodTags ?? new())
+                var selectedTags = (model.SelectedMethodTags ?? new List<string>())
                     .Select(t => (t ?? "").Trim())
                     .Where(PayNLTextHelper.IsMethodTag)
                     .Distinct(StringComparer.OrdinalIgnoreCase)

@@ -13,5 +13,6 @@ public enum PayNLConfirmState
     Failed = 3,
     Final = 4,
     InProgress = 5,
-    NotPaid = 6
+    NotPaid = 6,
+    Busy = 7
 }

@@ -35,9 +35,9 @@ public static class PayNLAddressHelper
 
     private static StreetParts? BuildStreetParts(string? street, string? number, string? ext)
     {
-        street = Clip(street, Domain.PayNLDefaults.StreetMaxLength);
-        number = Clip(number, Domain.PayNLDefaults.StreetNumberMaxLength);
-        ext = Clip(ext, Domain.PayNLDefaults.StreetNumberExtensionMaxLength);
+        street = Clip(street, PayNLDefaults.StreetMaxLength);
+        number = Clip(number, PayNLDefaults.StreetNumberMaxLength);
+        ext = Clip(ext, PayNLDefaults.StreetNumberExtensionMaxLength);
 
         if (street.Length == 0 || number.Length == 0)
             return null;

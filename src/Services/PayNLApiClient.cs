@@ -33,9 +33,9 @@ public class PayNLApiClient : IPayNLApiClient
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly bool _showDebugInfo;
-    private readonly FNSLogger _fnsLogger;
+    private readonly ZENDATRALogger _fnsLogger;
 
-    public PayNLApiClient(IHttpClientFactory httpClientFactory, PayNLPaymentSettings payNLPaymentSettings, FNSLogger fnsLogger)
+    public PayNLApiClient(IHttpClientFactory httpClientFactory, PayNLPaymentSettings payNLPaymentSettings, ZENDATRALogger fnsLogger)
     {
         _httpClientFactory = httpClientFactory;
         _showDebugInfo = payNLPaymentSettings.showDebugInfo;

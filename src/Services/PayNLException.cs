@@ -2,8 +2,8 @@
  * Holds a PayNL API error's HTTP status, error code, violations and detail, and turns the status
  * into classification flags. HasViolation and IsCode search the violations and code so callers can
  * react to specific fields or codes, and HasViolation falls back to the detail text. The
- * constructor sets Status to 0 and an empty violation list and leaves Code, RawBody and Detail
- * null.
+ * connection-error constructor sets Status to 0 and an empty violation list and leaves Code, RawBody
+ * and Detail null; the other takes them from the response.
  */
 using MelveVo.Plugin.Payments.PayNLPayment.Domain.Api;
 using System.Collections.Generic;
@@ -24,6 +24,17 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             // null check.
             Violations = new List<PayNLViolation>();
             IsConnectError = isConnectError;
+        }
+
+        public PayNLException(int status, string message, string code, IList<PayNLViolation> violations, string rawBody, string detail)
+            : base(message)
+        {
+            Status = status;
+            Code = code;
+            Violations = violations ?? new List<PayNLViolation>();
+            RawBody = rawBody;
+            Detail = detail;
+            IsConnectError = false;
         }
 
         public int Status { get; }
