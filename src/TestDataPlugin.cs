@@ -5,6 +5,7 @@ using Newtonsoft.Json.Linq;
 using Nop.Core;
 using Nop.Core.Http;
 using Nop.Services.Configuration;
+using Nop.Services.Helpers;
 using Nop.Services.Localization;
 
 namespace MelveVo.Plugin.Payments.PayNLPayment;
