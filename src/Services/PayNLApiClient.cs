@@ -65,7 +65,7 @@ public class PayNLApiClient : IPayNLApiClient
         return Uri.EscapeDataString(value.Trim());
     }
 
-    private static string ApiBase(string url) => PayNLTextHelper.ApiBaseOf(url) ?? PayNLDefaults.TguUrl;
+    private static string ApiBase(string url) => PayNLTextHelper.ApiBaseOf(url)?.TrimEnd('/') ?? PayNLDefaults.TguUrl;
 
     /// <summary>
     /// Достать информативное сообщение из тела ответа PayNL (title, detail, violations, code).
