@@ -100,11 +100,15 @@ namespace Nop.Core.Infrastructure
     /// <summary>Service locator for code that runs outside dependency injection.</summary>
     public class NopEngine
     {
+        private IServiceScope _scope;
+
         public IServiceProvider ServiceProvider { get; set; }
 
+        /// <summary>Resolves from the current request's scope, else from a scope of its own.</summary>
         public T Resolve<T>() where T : class
         {
-            var provider = ServiceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices ?? ServiceProvider;
+            var provider = ServiceProvider.GetService<IHttpContextAccessor>()?.HttpContext?.RequestServices
+                ?? (_scope ??= ServiceProvider.CreateScope()).ServiceProvider;
             return provider.GetRequiredService<T>();
         }
     }

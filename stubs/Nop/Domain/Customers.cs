@@ -71,6 +71,7 @@ namespace Nop.Core.Domain.Directory
 
     public class Country : BaseEntity
     {
+        public string Name { get; set; }
         public string TwoLetterIsoCode { get; set; }
     }
 
@@ -85,6 +86,7 @@ namespace Nop.Core.Domain.Localization
 {
     public class Language : BaseEntity
     {
+        public string Name { get; set; }
         public string LanguageCulture { get; set; }
         public bool Published { get; set; }
     }
@@ -92,7 +94,11 @@ namespace Nop.Core.Domain.Localization
 
 namespace Nop.Core.Domain.Stores
 {
-    public class Store : BaseEntity { }
+    public class Store : BaseEntity
+    {
+        public string Name { get; set; }
+        public string Url { get; set; }
+    }
 }
 
 namespace Nop.Core.Domain.Shipping
@@ -121,6 +127,7 @@ namespace Nop.Core.Domain.Catalog
     {
         public string Name { get; set; }
         public string Sku { get; set; }
+        public decimal Price { get; set; }
     }
 }
 

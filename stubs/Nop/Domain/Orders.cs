@@ -11,8 +11,8 @@ namespace Nop.Core.Domain.Orders
         public int CustomerId { get; set; }
         public bool Deleted { get; set; }
         public string CustomOrderNumber { get; set; }
-        public PaymentStatus PaymentStatus { get; set; }
-        public OrderStatus OrderStatus { get; set; }
+        public int PaymentStatusId { get; set; }
+        public int OrderStatusId { get; set; }
         public string PaymentMethodSystemName { get; set; }
         public string AuthorizationTransactionId { get; set; }
         public string AuthorizationTransactionCode { get; set; }
@@ -41,6 +41,18 @@ namespace Nop.Core.Domain.Orders
         public int? ShippingAddressId { get; set; }
         public string CustomerIp { get; set; }
         public string CustomValuesXml { get; set; }
+
+        public PaymentStatus PaymentStatus
+        {
+            get => (PaymentStatus)PaymentStatusId;
+            set => PaymentStatusId = (int)value;
+        }
+
+        public OrderStatus OrderStatus
+        {
+            get => (OrderStatus)OrderStatusId;
+            set => OrderStatusId = (int)value;
+        }
     }
 
     public class OrderNote : BaseEntity
@@ -53,6 +65,7 @@ namespace Nop.Core.Domain.Orders
 
     public class OrderItem : BaseEntity
     {
+        public int OrderId { get; set; }
         public int ProductId { get; set; }
         public int Quantity { get; set; }
         public decimal UnitPriceInclTax { get; set; }
@@ -87,11 +100,13 @@ namespace Nop.Core.Domain.Orders
     public enum OrderStatus
     {
         Pending,
+        Processing,
         Cancelled
     }
 
     public class GiftCardUsageHistory : BaseEntity
     {
+        public int UsedWithOrderId { get; set; }
         public decimal UsedValue { get; set; }
     }
 

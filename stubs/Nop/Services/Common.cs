@@ -9,6 +9,7 @@ using Nop.Core.Domain.Common;
 using Nop.Core.Domain.Customers;
 using Nop.Core.Domain.Directory;
 using Nop.Core.Domain.Localization;
+using Nop.Core.Domain.Logging;
 using Nop.Core.Domain.ScheduleTasks;
 using Nop.Core.Domain.Stores;
 
@@ -29,6 +30,7 @@ namespace Nop.Services.Catalog
     public interface IProductService
     {
         Task<Product> GetProductByIdAsync(int productId);
+        Task<IList<Product>> GetAllProductsAsync();
     }
 
     public interface IPriceCalculationService
@@ -146,6 +148,7 @@ namespace Nop.Services.Logging
         Task ErrorAsync(string message, Exception exception = null, Customer customer = null);
         Task WarningAsync(string message, Exception exception = null, Customer customer = null);
         Task InformationAsync(string message, Exception exception = null, Customer customer = null);
+        Task<IList<Log>> GetAllLogsAsync();
     }
 }
 
@@ -156,6 +159,9 @@ namespace Nop.Services.Messages
         void ErrorNotification(string message, bool persistForTheNextRequest = true);
         void WarningNotification(string message, bool persistForTheNextRequest = true);
         void SuccessNotification(string message, bool persistForTheNextRequest = true);
+
+        /// <summary>The kept notifications ("Error: …", "Warning: …", "Success: …"), removed as they are read.</summary>
+        IList<string> TakeAll();
     }
 }
 
@@ -224,5 +230,11 @@ namespace Nop.Services.ScheduleTasks
         Task<ScheduleTask> GetTaskByTypeAsync(string type);
         Task InsertTaskAsync(ScheduleTask task);
         Task DeleteTaskAsync(ScheduleTask task);
+    }
+
+    public interface IScheduleTaskRunner
+    {
+        /// <summary>Runs the task whose type name the task holds.</summary>
+        Task ExecuteAsync(ScheduleTask task);
     }
 }

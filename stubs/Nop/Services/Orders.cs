@@ -19,6 +19,10 @@ namespace Nop.Services.Orders
         Task UpdateOrderAsync(Order order);
         Task InsertOrderNoteAsync(OrderNote orderNote);
         Task<IList<OrderItem>> GetOrderItemsAsync(int orderId);
+        Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId);
+
+        /// <summary>All orders, newest first.</summary>
+        Task<IList<Order>> SearchOrdersAsync();
     }
 
     public interface IOrderProcessingService
@@ -37,6 +41,12 @@ namespace Nop.Services.Orders
         Task MarkOrderAsPaidAsync(Order order);
         Task<bool> ValidateMinOrderSubtotalAmountAsync(IList<ShoppingCartItem> cart);
         Task<bool> ValidateMinOrderTotalAmountAsync(IList<ShoppingCartItem> cart);
+
+        // Admin order page actions, through the order's payment processor; each returns the errors.
+        Task<IList<string>> CaptureAsync(Order order);
+        Task<IList<string>> VoidAsync(Order order);
+        Task<IList<string>> RefundAsync(Order order);
+        Task<IList<string>> PartiallyRefundAsync(Order order, decimal amountToRefund);
     }
 
     public interface IOrderTotalCalculationService
@@ -65,6 +75,9 @@ namespace Nop.Services.Orders
             int shoppingCartItemId, bool checkStandard, bool checkAttributes, bool checkGiftCard, bool checkRequiredProducts, bool checkRental);
 
         Task<bool> ShoppingCartRequiresShippingAsync(IList<ShoppingCartItem> cart);
+
+        /// <summary>Adds the product to the cart (or raises its quantity); returns the warnings.</summary>
+        Task<IList<string>> AddToCartAsync(Customer customer, Product product, ShoppingCartType shoppingCartType, int storeId, int quantity = 1);
     }
 
     public interface IGiftCardService
