@@ -83,16 +83,9 @@ namespace Nop.Core
     }
 
     /// <summary>One store; the store scope of the settings pages is therefore 0 (all stores).</summary>
-    public class StoreContext : IStoreContext
+    public class StoreContext(IRepository<Store> storeRepository) : IStoreContext
     {
-        private readonly IRepository<Store> _storeRepository;
-
-        public StoreContext(IRepository<Store> storeRepository)
-        {
-            _storeRepository = storeRepository;
-        }
-
-        public async Task<Store> GetCurrentStoreAsync() => (await _storeRepository.GetAllAsync(q => q.OrderBy(s => s.Id))).FirstOrDefault();
+        public async Task<Store> GetCurrentStoreAsync() => (await storeRepository.GetAllAsync(q => q.OrderBy(s => s.Id))).FirstOrDefault();
 
         public Task<int> GetActiveStoreScopeConfigurationAsync() => Task.FromResult(0);
     }

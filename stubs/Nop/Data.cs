@@ -188,20 +188,13 @@ namespace Nop.Data.Migrations
         void ApplyUpMigrations(Assembly assembly);
     }
 
-    public class MigrationManager : IMigrationManager
+    public class MigrationManager(NopDataSettings dataSettings) : IMigrationManager
     {
-        private readonly NopDataSettings _dataSettings;
-
-        public MigrationManager(NopDataSettings dataSettings)
-        {
-            _dataSettings = dataSettings;
-        }
-
         public void ApplyUpMigrations(Assembly assembly)
         {
             using var provider = new ServiceCollection()
                 .AddFluentMigratorCore()
-                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(_dataSettings.ConnectionString).ScanIn(assembly).For.Migrations())
+                .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(dataSettings.ConnectionString).ScanIn(assembly).For.Migrations())
                 .BuildServiceProvider(false);
             provider.GetRequiredService<IMigrationRunner>().MigrateUp();
         }

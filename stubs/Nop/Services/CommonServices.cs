@@ -49,18 +49,11 @@ namespace Nop.Services
 
 namespace Nop.Services.Catalog
 {
-    public class ProductService : IProductService
+    public class ProductService(IRepository<Product> productRepository) : IProductService
     {
-        private readonly IRepository<Product> _productRepository;
+        public Task<Product> GetProductByIdAsync(int productId) => productRepository.GetByIdAsync(productId);
 
-        public ProductService(IRepository<Product> productRepository)
-        {
-            _productRepository = productRepository;
-        }
-
-        public Task<Product> GetProductByIdAsync(int productId) => _productRepository.GetByIdAsync(productId);
-
-        public Task<IList<Product>> GetAllProductsAsync() => _productRepository.GetAllAsync(q => q.OrderBy(p => p.Id));
+        public Task<IList<Product>> GetAllProductsAsync() => productRepository.GetAllAsync(q => q.OrderBy(p => p.Id));
     }
 
     public class PriceCalculationService : IPriceCalculationService
@@ -69,19 +62,12 @@ namespace Nop.Services.Catalog
     }
 
     /// <summary>Formats an amount in the working currency, e.g. "12.50 EUR".</summary>
-    public class PriceFormatter : IPriceFormatter
+    public class PriceFormatter(IWorkContext workContext) : IPriceFormatter
     {
-        private readonly IWorkContext _workContext;
-
-        public PriceFormatter(IWorkContext workContext)
-        {
-            _workContext = workContext;
-        }
-
         public async Task<string> FormatPriceAsync(decimal price, bool showCurrency, bool showTax)
         {
             var text = price.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture);
-            return showCurrency ? $"{text} {(await _workContext.GetWorkingCurrencyAsync())?.CurrencyCode}" : text;
+            return showCurrency ? $"{text} {(await workContext.GetWorkingCurrencyAsync())?.CurrencyCode}" : text;
         }
 
         public Task<decimal> RoundPriceAsync(decimal amount, Currency currency) => Task.FromResult(Math.Round(amount, 2));
@@ -90,31 +76,17 @@ namespace Nop.Services.Catalog
 
 namespace Nop.Services.Common
 {
-    public class AddressService : IAddressService
+    public class AddressService(IRepository<Address> addressRepository) : IAddressService
     {
-        private readonly IRepository<Address> _addressRepository;
-
-        public AddressService(IRepository<Address> addressRepository)
-        {
-            _addressRepository = addressRepository;
-        }
-
-        public Task<Address> GetAddressByIdAsync(int addressId) => _addressRepository.GetByIdAsync(addressId);
+        public Task<Address> GetAddressByIdAsync(int addressId) => addressRepository.GetByIdAsync(addressId);
     }
 
-    public class GenericAttributeService : IGenericAttributeService
+    public class GenericAttributeService(IRepository<GenericAttribute> attributeRepository) : IGenericAttributeService
     {
-        private readonly IRepository<GenericAttribute> _attributeRepository;
-
-        public GenericAttributeService(IRepository<GenericAttribute> attributeRepository)
-        {
-            _attributeRepository = attributeRepository;
-        }
-
         private async Task<GenericAttribute> FindAsync(BaseEntity entity, string key, int storeId)
         {
             var group = entity.GetType().Name;
-            return (await _attributeRepository.GetAllAsync(q => q.Where(a => a.EntityId == entity.Id && a.KeyGroup == group && a.Key == key && a.StoreId == storeId))).FirstOrDefault();
+            return (await attributeRepository.GetAllAsync(q => q.Where(a => a.EntityId == entity.Id && a.KeyGroup == group && a.Key == key && a.StoreId == storeId))).FirstOrDefault();
         }
 
         public async Task<TPropType> GetAttributeAsync<TPropType>(BaseEntity entity, string key, int storeId = 0)
@@ -130,14 +102,14 @@ namespace Nop.Services.Common
             if (attribute == null)
             {
                 if (!string.IsNullOrEmpty(text))
-                    await _attributeRepository.InsertAsync(new GenericAttribute { EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = text, StoreId = storeId });
+                    await attributeRepository.InsertAsync(new GenericAttribute { EntityId = entity.Id, KeyGroup = entity.GetType().Name, Key = key, Value = text, StoreId = storeId });
             }
             else if (string.IsNullOrEmpty(text))
-                await _attributeRepository.DeleteAsync(attribute);
+                await attributeRepository.DeleteAsync(attribute);
             else
             {
                 attribute.Value = text;
-                await _attributeRepository.UpdateAsync(attribute);
+                await attributeRepository.UpdateAsync(attribute);
             }
         }
     }
@@ -146,15 +118,8 @@ namespace Nop.Services.Common
 namespace Nop.Services.Configuration
 {
     /// <summary>Settings as rows "type.property" per store; store 0 holds the values for all stores.</summary>
-    public class SettingService : ISettingService
+    public class SettingService(IRepository<Setting> settingRepository) : ISettingService
     {
-        private readonly IRepository<Setting> _settingRepository;
-
-        public SettingService(IRepository<Setting> settingRepository)
-        {
-            _settingRepository = settingRepository;
-        }
-
         public static string GetKey(Type type, string propertyName) => $"{type.Name}.{propertyName}".ToLowerInvariant();
 
         private static string GetKey<T, TPropType>(Expression<Func<T, TPropType>> keySelector)
@@ -166,7 +131,7 @@ namespace Nop.Services.Configuration
         public async Task<Setting> GetSettingAsync(string key, int storeId = 0, bool loadSharedValueIfNotFound = false)
         {
             key = key.ToLowerInvariant();
-            var settings = await _settingRepository.GetAllAsync(q => q.Where(s => s.Name == key && (s.StoreId == storeId || (loadSharedValueIfNotFound && s.StoreId == 0))));
+            var settings = await settingRepository.GetAllAsync(q => q.Where(s => s.Name == key && (s.StoreId == storeId || (loadSharedValueIfNotFound && s.StoreId == 0))));
             return settings.OrderByDescending(s => s.StoreId).FirstOrDefault();
         }
 
@@ -174,11 +139,11 @@ namespace Nop.Services.Configuration
         {
             var setting = await GetSettingAsync(key, storeId);
             if (setting == null)
-                await _settingRepository.InsertAsync(new Setting { Name = key.ToLowerInvariant(), Value = value, StoreId = storeId });
+                await settingRepository.InsertAsync(new Setting { Name = key.ToLowerInvariant(), Value = value, StoreId = storeId });
             else
             {
                 setting.Value = value;
-                await _settingRepository.UpdateAsync(setting);
+                await settingRepository.UpdateAsync(setting);
             }
         }
 
@@ -213,14 +178,14 @@ namespace Nop.Services.Configuration
             if (overrideForStore || storeId == 0)
                 await SaveSettingAsync(settings, keySelector, storeId, clearCache);
             else if (await GetSettingAsync(GetKey(keySelector), storeId) is { } setting)
-                await _settingRepository.DeleteAsync(setting);
+                await settingRepository.DeleteAsync(setting);
         }
 
         public async Task DeleteSettingAsync<T>() where T : ISettings, new()
         {
             var prefix = typeof(T).Name.ToLowerInvariant() + ".";
-            foreach (var setting in await _settingRepository.GetAllAsync(q => q.Where(s => s.Name.StartsWith(prefix))))
-                await _settingRepository.DeleteAsync(setting);
+            foreach (var setting in await settingRepository.GetAllAsync(q => q.Where(s => s.Name.StartsWith(prefix))))
+                await settingRepository.DeleteAsync(setting);
         }
 
         public Task ClearCacheAsync() => Task.CompletedTask;
@@ -229,81 +194,49 @@ namespace Nop.Services.Configuration
 
 namespace Nop.Services.Customers
 {
-    public class CustomerService : ICustomerService
+    public class CustomerService(IRepository<Customer> customerRepository, IRepository<Address> addressRepository) : ICustomerService
     {
-        private readonly IRepository<Customer> _customerRepository;
-        private readonly IRepository<Address> _addressRepository;
+        public Task<Customer> GetCustomerByIdAsync(int customerId) => customerRepository.GetByIdAsync(customerId);
 
-        public CustomerService(IRepository<Customer> customerRepository, IRepository<Address> addressRepository)
-        {
-            _customerRepository = customerRepository;
-            _addressRepository = addressRepository;
-        }
+        public Task<Address> GetCustomerBillingAddressAsync(Customer customer) => addressRepository.GetByIdAsync(customer?.BillingAddressId);
 
-        public Task<Customer> GetCustomerByIdAsync(int customerId) => _customerRepository.GetByIdAsync(customerId);
-
-        public Task<Address> GetCustomerBillingAddressAsync(Customer customer) => _addressRepository.GetByIdAsync(customer?.BillingAddressId);
-
-        public Task<Address> GetCustomerShippingAddressAsync(Customer customer) => _addressRepository.GetByIdAsync(customer?.ShippingAddressId);
+        public Task<Address> GetCustomerShippingAddressAsync(Customer customer) => addressRepository.GetByIdAsync(customer?.ShippingAddressId);
 
         public async Task<IList<Address>> GetAddressesByCustomerIdAsync(int customerId)
         {
             var customer = await GetCustomerByIdAsync(customerId);
             var ids = new[] { customer?.BillingAddressId, customer?.ShippingAddressId }.Where(id => id != null).Select(id => id.Value).Distinct().ToList();
-            return await _addressRepository.GetAllAsync(q => q.Where(a => ids.Contains(a.Id)));
+            return await addressRepository.GetAllAsync(q => q.Where(a => ids.Contains(a.Id)));
         }
     }
 }
 
 namespace Nop.Services.Directory
 {
-    public class CountryService : ICountryService
+    public class CountryService(IRepository<Country> countryRepository) : ICountryService
     {
-        private readonly IRepository<Country> _countryRepository;
+        public Task<Country> GetCountryByIdAsync(int countryId) => countryRepository.GetByIdAsync(countryId);
 
-        public CountryService(IRepository<Country> countryRepository)
-        {
-            _countryRepository = countryRepository;
-        }
-
-        public Task<Country> GetCountryByIdAsync(int countryId) => _countryRepository.GetByIdAsync(countryId);
-
-        public Task<Country> GetCountryByAddressAsync(Address address) => _countryRepository.GetByIdAsync(address?.CountryId);
+        public Task<Country> GetCountryByAddressAsync(Address address) => countryRepository.GetByIdAsync(address?.CountryId);
     }
 
-    public class StateProvinceService : IStateProvinceService
+    public class StateProvinceService(IRepository<StateProvince> stateProvinceRepository) : IStateProvinceService
     {
-        private readonly IRepository<StateProvince> _stateProvinceRepository;
+        public Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId) => stateProvinceRepository.GetByIdAsync(stateProvinceId);
 
-        public StateProvinceService(IRepository<StateProvince> stateProvinceRepository)
-        {
-            _stateProvinceRepository = stateProvinceRepository;
-        }
-
-        public Task<StateProvince> GetStateProvinceByIdAsync(int stateProvinceId) => _stateProvinceRepository.GetByIdAsync(stateProvinceId);
-
-        public Task<StateProvince> GetStateProvinceByAddressAsync(Address address) => _stateProvinceRepository.GetByIdAsync(address?.StateProvinceId);
+        public Task<StateProvince> GetStateProvinceByAddressAsync(Address address) => stateProvinceRepository.GetByIdAsync(address?.StateProvinceId);
     }
 
-    public class CurrencyService : ICurrencyService
+    public class CurrencyService(IRepository<Currency> currencyRepository, ISettingService settingService) : ICurrencyService
     {
-        private readonly IRepository<Currency> _currencyRepository;
-        private readonly ISettingService _settingService;
-
-        public CurrencyService(IRepository<Currency> currencyRepository, ISettingService settingService)
-        {
-            _currencyRepository = currencyRepository;
-            _settingService = settingService;
-        }
-
-        public Task<Currency> GetCurrencyByIdAsync(int currencyId) => _currencyRepository.GetByIdAsync(currencyId);
+        public Task<Currency> GetCurrencyByIdAsync(int currencyId) => currencyRepository.GetByIdAsync(currencyId);
 
         public async Task<Currency> GetCurrencyByCodeAsync(string currencyCode)
-            => (await _currencyRepository.GetAllAsync(q => q.Where(c => c.CurrencyCode == currencyCode))).FirstOrDefault();
+            => (await currencyRepository.GetAllAsync(q => q.Where(c => c.CurrencyCode == currencyCode))).FirstOrDefault();
 
         public async Task<decimal> ConvertFromPrimaryStoreCurrencyAsync(decimal amount, Currency targetCurrency)
         {
-            var primary = await GetCurrencyByIdAsync((await _settingService.LoadSettingAsync<CurrencySettings>()).PrimaryStoreCurrencyId);
+            var primary = await GetCurrencyByIdAsync((await settingService.LoadSettingAsync<CurrencySettings>()).PrimaryStoreCurrencyId);
             return amount * targetCurrency.Rate / (primary?.Rate > 0 ? primary.Rate : 1m);
         }
     }
@@ -311,26 +244,17 @@ namespace Nop.Services.Directory
 
 namespace Nop.Services.Helpers
 {
-    public class WebHelper : IWebHelper
+    public class WebHelper(IHttpContextAccessor httpContextAccessor, IStoreContext storeContext) : IWebHelper
     {
-        private readonly IHttpContextAccessor _httpContextAccessor;
-        private readonly IStoreContext _storeContext;
+        public string GetCurrentRequestProtocol() => httpContextAccessor.HttpContext?.Request.IsHttps == true ? "https" : "http";
 
-        public WebHelper(IHttpContextAccessor httpContextAccessor, IStoreContext storeContext)
-        {
-            _httpContextAccessor = httpContextAccessor;
-            _storeContext = storeContext;
-        }
-
-        public string GetCurrentRequestProtocol() => _httpContextAccessor.HttpContext?.Request.IsHttps == true ? "https" : "http";
-
-        public string GetCurrentIpAddress() => _httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString() ?? string.Empty;
+        public string GetCurrentIpAddress() => httpContextAccessor.HttpContext?.Connection.RemoteIpAddress?.ToString() ?? string.Empty;
 
         public string GetStoreLocation()
         {
-            var request = _httpContextAccessor.HttpContext?.Request;
+            var request = httpContextAccessor.HttpContext?.Request;
             if (request == null || !request.Host.HasValue)
-                return _storeContext.GetCurrentStoreAsync().GetAwaiter().GetResult()?.Url;
+                return storeContext.GetCurrentStoreAsync().GetAwaiter().GetResult()?.Url;
             return $"{request.Scheme}://{request.Host}{request.PathBase}/";
         }
     }
@@ -338,28 +262,14 @@ namespace Nop.Services.Helpers
 
 namespace Nop.Services.Localization
 {
-    public class LocalizationService : ILocalizationService
+    public class LocalizationService(IRepository<LocaleStringResource> resourceRepository, IRepository<LocalizedProperty> localizedPropertyRepository, ILanguageService languageService, IWorkContext workContext) : ILocalizationService
     {
-        private readonly IRepository<LocaleStringResource> _resourceRepository;
-        private readonly IRepository<LocalizedProperty> _localizedPropertyRepository;
-        private readonly ILanguageService _languageService;
-        private readonly IWorkContext _workContext;
-
-        public LocalizationService(IRepository<LocaleStringResource> resourceRepository, IRepository<LocalizedProperty> localizedPropertyRepository,
-            ILanguageService languageService, IWorkContext workContext)
-        {
-            _resourceRepository = resourceRepository;
-            _localizedPropertyRepository = localizedPropertyRepository;
-            _languageService = languageService;
-            _workContext = workContext;
-        }
-
         /// <summary>The resource in the working language; the key itself when there is none.</summary>
         public async Task<string> GetResourceAsync(string resourceKey)
         {
             var name = resourceKey.Trim().ToLowerInvariant();
-            var languageId = (await _workContext.GetWorkingLanguageAsync())?.Id ?? 0;
-            var resource = (await _resourceRepository.GetAllAsync(q => q.Where(r => r.ResourceName == name && r.LanguageId == languageId))).FirstOrDefault();
+            var languageId = (await workContext.GetWorkingLanguageAsync())?.Id ?? 0;
+            var resource = (await resourceRepository.GetAllAsync(q => q.Where(r => r.ResourceName == name && r.LanguageId == languageId))).FirstOrDefault();
             return resource?.ResourceValue ?? resourceKey;
         }
 
@@ -371,7 +281,7 @@ namespace Nop.Services.Localization
         }
 
         private async Task<string> GetLocalizedValueAsync(int entityId, string keyGroup, string key, int languageId)
-            => (await _localizedPropertyRepository.GetAllAsync(q => q.Where(p => p.EntityId == entityId && p.LocaleKeyGroup == keyGroup && p.LocaleKey == key && p.LanguageId == languageId)))
+            => (await localizedPropertyRepository.GetAllAsync(q => q.Where(p => p.EntityId == entityId && p.LocaleKeyGroup == keyGroup && p.LocaleKey == key && p.LanguageId == languageId)))
                 .FirstOrDefault()?.LocaleValue;
 
         public async Task<string> GetLocalizedSettingAsync<TSettings>(TSettings settings, Expression<Func<TSettings, string>> keySelector, int languageId, int storeId,
@@ -388,13 +298,13 @@ namespace Nop.Services.Localization
         {
             var key = ((MemberExpression)keySelector.Body).Member.Name;
             var group = typeof(TSettings).Name;
-            var property = (await _localizedPropertyRepository.GetAllAsync(q => q.Where(p => p.EntityId == 0 && p.LocaleKeyGroup == group && p.LocaleKey == key && p.LanguageId == languageId))).FirstOrDefault();
+            var property = (await localizedPropertyRepository.GetAllAsync(q => q.Where(p => p.EntityId == 0 && p.LocaleKeyGroup == group && p.LocaleKey == key && p.LanguageId == languageId))).FirstOrDefault();
             if (property == null)
-                await _localizedPropertyRepository.InsertAsync(new LocalizedProperty { EntityId = 0, LocaleKeyGroup = group, LocaleKey = key, LanguageId = languageId, LocaleValue = value });
+                await localizedPropertyRepository.InsertAsync(new LocalizedProperty { EntityId = 0, LocaleKeyGroup = group, LocaleKey = key, LanguageId = languageId, LocaleValue = value });
             else
             {
                 property.LocaleValue = value;
-                await _localizedPropertyRepository.UpdateAsync(property);
+                await localizedPropertyRepository.UpdateAsync(property);
             }
         }
 
@@ -409,22 +319,22 @@ namespace Nop.Services.Localization
         }
 
         private async Task<IList<int>> GetLanguageIdsAsync(int? languageId)
-            => languageId.HasValue ? [languageId.Value] : (await _languageService.GetAllLanguagesAsync(true)).Select(l => l.Id).ToList();
+            => languageId.HasValue ? [languageId.Value] : (await languageService.GetAllLanguagesAsync(true)).Select(l => l.Id).ToList();
 
         public async Task AddOrUpdateLocaleResourceAsync(IDictionary<string, string> resources, int? languageId = null)
         {
             foreach (var id in await GetLanguageIdsAsync(languageId))
             {
-                var existing = (await _resourceRepository.GetAllAsync(q => q.Where(r => r.LanguageId == id))).ToDictionary(r => r.ResourceName);
+                var existing = (await resourceRepository.GetAllAsync(q => q.Where(r => r.LanguageId == id))).ToDictionary(r => r.ResourceName);
                 foreach (var (key, value) in resources)
                 {
                     if (existing.TryGetValue(key.ToLowerInvariant(), out var resource))
                     {
                         resource.ResourceValue = value;
-                        await _resourceRepository.UpdateAsync(resource);
+                        await resourceRepository.UpdateAsync(resource);
                     }
                     else
-                        await _resourceRepository.InsertAsync(new LocaleStringResource { LanguageId = id, ResourceName = key.ToLowerInvariant(), ResourceValue = value });
+                        await resourceRepository.InsertAsync(new LocaleStringResource { LanguageId = id, ResourceName = key.ToLowerInvariant(), ResourceValue = value });
                 }
             }
         }
@@ -432,24 +342,17 @@ namespace Nop.Services.Localization
         public async Task DeleteLocaleResourcesAsync(string resourceNamePrefix, int? languageId = null)
         {
             var prefix = resourceNamePrefix.ToLowerInvariant();
-            foreach (var resource in await _resourceRepository.GetAllAsync(q => q.Where(r => r.ResourceName.StartsWith(prefix) && (languageId == null || r.LanguageId == languageId))))
-                await _resourceRepository.DeleteAsync(resource);
+            foreach (var resource in await resourceRepository.GetAllAsync(q => q.Where(r => r.ResourceName.StartsWith(prefix) && (languageId == null || r.LanguageId == languageId))))
+                await resourceRepository.DeleteAsync(resource);
         }
     }
 
-    public class LanguageService : ILanguageService
+    public class LanguageService(IRepository<Language> languageRepository) : ILanguageService
     {
-        private readonly IRepository<Language> _languageRepository;
-
-        public LanguageService(IRepository<Language> languageRepository)
-        {
-            _languageRepository = languageRepository;
-        }
-
-        public Task<Language> GetLanguageByIdAsync(int languageId) => _languageRepository.GetByIdAsync(languageId);
+        public Task<Language> GetLanguageByIdAsync(int languageId) => languageRepository.GetByIdAsync(languageId);
 
         public Task<IList<Language>> GetAllLanguagesAsync(bool showHidden = false)
-            => _languageRepository.GetAllAsync(q => q.Where(l => showHidden || l.Published).OrderBy(l => l.Id));
+            => languageRepository.GetAllAsync(q => q.Where(l => showHidden || l.Published).OrderBy(l => l.Id));
     }
 }
 
@@ -531,16 +434,9 @@ namespace Nop.Services.Messages
 
 namespace Nop.Services.Stores
 {
-    public class StoreService : IStoreService
+    public class StoreService(IRepository<Store> storeRepository) : IStoreService
     {
-        private readonly IRepository<Store> _storeRepository;
-
-        public StoreService(IRepository<Store> storeRepository)
-        {
-            _storeRepository = storeRepository;
-        }
-
-        public Task<Store> GetStoreByIdAsync(int storeId) => _storeRepository.GetByIdAsync(storeId);
+        public Task<Store> GetStoreByIdAsync(int storeId) => storeRepository.GetByIdAsync(storeId);
     }
 }
 
@@ -567,39 +463,25 @@ namespace Nop.Services.Themes
 
 namespace Nop.Services.ScheduleTasks
 {
-    public class ScheduleTaskService : IScheduleTaskService
+    public class ScheduleTaskService(IRepository<ScheduleTask> taskRepository) : IScheduleTaskService
     {
-        private readonly IRepository<ScheduleTask> _taskRepository;
-
-        public ScheduleTaskService(IRepository<ScheduleTask> taskRepository)
-        {
-            _taskRepository = taskRepository;
-        }
-
         public async Task<ScheduleTask> GetTaskByTypeAsync(string type)
-            => (await _taskRepository.GetAllAsync(q => q.Where(t => t.Type == type))).FirstOrDefault();
+            => (await taskRepository.GetAllAsync(q => q.Where(t => t.Type == type))).FirstOrDefault();
 
-        public Task InsertTaskAsync(ScheduleTask task) => _taskRepository.InsertAsync(task);
+        public Task InsertTaskAsync(ScheduleTask task) => taskRepository.InsertAsync(task);
 
-        public Task DeleteTaskAsync(ScheduleTask task) => _taskRepository.DeleteAsync(task);
+        public Task DeleteTaskAsync(ScheduleTask task) => taskRepository.DeleteAsync(task);
     }
 
     /// <summary>Finds the task's type by name among the loaded types and runs it in the current scope.</summary>
-    public class ScheduleTaskRunner : IScheduleTaskRunner
+    public class ScheduleTaskRunner(IServiceProvider serviceProvider) : IScheduleTaskRunner
     {
-        private readonly IServiceProvider _serviceProvider;
-
-        public ScheduleTaskRunner(IServiceProvider serviceProvider)
-        {
-            _serviceProvider = serviceProvider;
-        }
-
         public async Task ExecuteAsync(ScheduleTask task)
         {
             var typeName = task.Type.Split(',')[0].Trim();
             var type = Type.GetType(task.Type) ?? Nop.Data.Mapping.NameCompatibilityManager.LoadedTypes().FirstOrDefault(t => t.FullName == typeName)
                 ?? throw new NopException($"Scheduled task type {task.Type} not found");
-            var instance = (IScheduleTask)(_serviceProvider.GetService(type) ?? ActivatorUtilities.CreateInstance(_serviceProvider, type));
+            var instance = (IScheduleTask)(serviceProvider.GetService(type) ?? ActivatorUtilities.CreateInstance(serviceProvider, type));
             await instance.ExecuteAsync();
         }
     }

@@ -19,37 +19,26 @@ using Nop.Services.Plugins;
 
 namespace Nop.Services.Orders
 {
-    public class OrderService : IOrderService
+    public class OrderService(IRepository<Order> orderRepository, IRepository<OrderItem> orderItemRepository, IRepository<OrderNote> orderNoteRepository) : IOrderService
     {
-        private readonly IRepository<Order> _orderRepository;
-        private readonly IRepository<OrderItem> _orderItemRepository;
-        private readonly IRepository<OrderNote> _orderNoteRepository;
-
-        public OrderService(IRepository<Order> orderRepository, IRepository<OrderItem> orderItemRepository, IRepository<OrderNote> orderNoteRepository)
-        {
-            _orderRepository = orderRepository;
-            _orderItemRepository = orderItemRepository;
-            _orderNoteRepository = orderNoteRepository;
-        }
-
-        public Task<Order> GetOrderByIdAsync(int orderId) => _orderRepository.GetByIdAsync(orderId);
+        public Task<Order> GetOrderByIdAsync(int orderId) => orderRepository.GetByIdAsync(orderId);
 
         public async Task<Order> GetOrderByGuidAsync(Guid orderGuid)
-            => (await _orderRepository.GetAllAsync(q => q.Where(o => o.OrderGuid == orderGuid))).FirstOrDefault();
+            => (await orderRepository.GetAllAsync(q => q.Where(o => o.OrderGuid == orderGuid))).FirstOrDefault();
 
-        public Task InsertOrderAsync(Order order) => _orderRepository.InsertAsync(order);
+        public Task InsertOrderAsync(Order order) => orderRepository.InsertAsync(order);
 
-        public Task UpdateOrderAsync(Order order) => _orderRepository.UpdateAsync(order);
+        public Task UpdateOrderAsync(Order order) => orderRepository.UpdateAsync(order);
 
-        public Task InsertOrderItemAsync(OrderItem orderItem) => _orderItemRepository.InsertAsync(orderItem);
+        public Task InsertOrderItemAsync(OrderItem orderItem) => orderItemRepository.InsertAsync(orderItem);
 
-        public Task InsertOrderNoteAsync(OrderNote orderNote) => _orderNoteRepository.InsertAsync(orderNote);
+        public Task InsertOrderNoteAsync(OrderNote orderNote) => orderNoteRepository.InsertAsync(orderNote);
 
-        public Task<IList<OrderItem>> GetOrderItemsAsync(int orderId) => _orderItemRepository.GetAllAsync(q => q.Where(i => i.OrderId == orderId).OrderBy(i => i.Id));
+        public Task<IList<OrderItem>> GetOrderItemsAsync(int orderId) => orderItemRepository.GetAllAsync(q => q.Where(i => i.OrderId == orderId).OrderBy(i => i.Id));
 
-        public Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId) => _orderNoteRepository.GetAllAsync(q => q.Where(n => n.OrderId == orderId).OrderBy(n => n.Id));
+        public Task<IList<OrderNote>> GetOrderNotesByOrderIdAsync(int orderId) => orderNoteRepository.GetAllAsync(q => q.Where(n => n.OrderId == orderId).OrderBy(n => n.Id));
 
-        public Task<IList<Order>> SearchOrdersAsync() => _orderRepository.GetAllAsync(q => q.Where(o => !o.Deleted).OrderByDescending(o => o.Id));
+        public Task<IList<Order>> SearchOrdersAsync() => orderRepository.GetAllAsync(q => q.Where(o => !o.Deleted).OrderByDescending(o => o.Id));
     }
 
     public class OrderProcessingService : IOrderProcessingService
@@ -288,22 +277,8 @@ namespace Nop.Services.Orders
     }
 
     /// <summary>Totals from the cart lines; tax, shipping, discounts, gift cards and reward points are zero.</summary>
-    public class OrderTotalCalculationService : IOrderTotalCalculationService
+    public class OrderTotalCalculationService(IShoppingCartService shoppingCartService, IPaymentService paymentService, ICustomerService customerService, IGenericAttributeService genericAttributeService) : IOrderTotalCalculationService
     {
-        private readonly IShoppingCartService _shoppingCartService;
-        private readonly IPaymentService _paymentService;
-        private readonly ICustomerService _customerService;
-        private readonly IGenericAttributeService _genericAttributeService;
-
-        public OrderTotalCalculationService(IShoppingCartService shoppingCartService, IPaymentService paymentService, ICustomerService customerService,
-            IGenericAttributeService genericAttributeService)
-        {
-            _shoppingCartService = shoppingCartService;
-            _paymentService = paymentService;
-            _customerService = customerService;
-            _genericAttributeService = genericAttributeService;
-        }
-
         public async Task<(decimal? shoppingCartTotal, decimal discountAmount, List<AppliedGiftCard> appliedGiftCards, int redeemedRewardPoints, decimal redeemedRewardPointsAmount, decimal paymentMethodAdditionalFee)>
             GetShoppingCartTotalAsync(IList<ShoppingCartItem> cart, bool? useRewardPoints = null, bool usePaymentMethodAdditionalFee = true)
         {
@@ -313,10 +288,10 @@ namespace Nop.Services.Orders
             var fee = 0m;
             if (usePaymentMethodAdditionalFee && cart.Any())
             {
-                var customer = await _customerService.GetCustomerByIdAsync(cart[0].CustomerId);
-                var systemName = await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, cart[0].StoreId);
+                var customer = await customerService.GetCustomerByIdAsync(cart[0].CustomerId);
+                var systemName = await genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.SelectedPaymentMethodAttribute, cart[0].StoreId);
                 if (!string.IsNullOrEmpty(systemName))
-                    fee = await _paymentService.GetAdditionalHandlingFeeAsync(cart, systemName);
+                    fee = await paymentService.GetAdditionalHandlingFeeAsync(cart, systemName);
             }
             var total = Math.Round(subTotal + (shipping ?? 0m) + tax + fee, 2);
             return (total, 0m, new List<AppliedGiftCard>(), 0, 0m, fee);
@@ -327,34 +302,25 @@ namespace Nop.Services.Orders
         {
             var subTotal = 0m;
             foreach (var item in cart)
-                subTotal += (await _shoppingCartService.GetSubTotalAsync(item, true)).subTotal;
+                subTotal += (await shoppingCartService.GetSubTotalAsync(item, true)).subTotal;
             return (0m, 0m, subTotal, subTotal, subTotal, subTotal, 0m, new SortedDictionary<decimal, decimal>());
         }
 
         public async Task<(decimal? shippingTotalInclTax, decimal? shippingTotalExclTax, decimal taxRate, decimal discountAmount)>
             GetShoppingCartShippingTotalsAsync(IList<ShoppingCartItem> cart)
-            => await _shoppingCartService.ShoppingCartRequiresShippingAsync(cart) ? (null, null, 0m, 0m) : (0m, 0m, 0m, 0m);
+            => await shoppingCartService.ShoppingCartRequiresShippingAsync(cart) ? (null, null, 0m, 0m) : (0m, 0m, 0m, 0m);
 
         public Task<(decimal taxTotal, SortedDictionary<decimal, decimal> taxRates)> GetTaxTotalAsync(IList<ShoppingCartItem> cart, bool usePaymentMethodAdditionalFee)
             => Task.FromResult((0m, new SortedDictionary<decimal, decimal>()));
     }
 
-    public class ShoppingCartService : IShoppingCartService
+    public class ShoppingCartService(IRepository<ShoppingCartItem> cartRepository, IProductService productService) : IShoppingCartService
     {
-        private readonly IRepository<ShoppingCartItem> _cartRepository;
-        private readonly IProductService _productService;
-
-        public ShoppingCartService(IRepository<ShoppingCartItem> cartRepository, IProductService productService)
-        {
-            _cartRepository = cartRepository;
-            _productService = productService;
-        }
-
         public Task<IList<ShoppingCartItem>> GetShoppingCartAsync(Customer customer, ShoppingCartType shoppingCartType, int storeId)
-            => _cartRepository.GetAllAsync(q => q.Where(i => i.CustomerId == customer.Id && i.ShoppingCartTypeId == (int)shoppingCartType && i.StoreId == storeId).OrderBy(i => i.Id));
+            => cartRepository.GetAllAsync(q => q.Where(i => i.CustomerId == customer.Id && i.ShoppingCartTypeId == (int)shoppingCartType && i.StoreId == storeId).OrderBy(i => i.Id));
 
         public async Task<(decimal unitPrice, decimal discountAmount)> GetUnitPriceAsync(ShoppingCartItem shoppingCartItem, bool includeDiscounts)
-            => ((await _productService.GetProductByIdAsync(shoppingCartItem.ProductId))?.Price ?? 0m, 0m);
+            => ((await productService.GetProductByIdAsync(shoppingCartItem.ProductId))?.Price ?? 0m, 0m);
 
         public async Task<(decimal subTotal, decimal discountAmount)> GetSubTotalAsync(ShoppingCartItem shoppingCartItem, bool includeDiscounts)
             => ((await GetUnitPriceAsync(shoppingCartItem, includeDiscounts)).unitPrice * shoppingCartItem.Quantity, 0m);
@@ -363,7 +329,7 @@ namespace Nop.Services.Orders
         {
             var warnings = new List<string>();
             foreach (var item in cart)
-                warnings.AddRange(await GetShoppingCartItemWarningsAsync(null, item.ShoppingCartType, await _productService.GetProductByIdAsync(item.ProductId), item.StoreId,
+                warnings.AddRange(await GetShoppingCartItemWarningsAsync(null, item.ShoppingCartType, await productService.GetProductByIdAsync(item.ProductId), item.StoreId,
                     item.AttributesXml, item.CustomerEnteredPrice, item.RentalStartDateUtc, item.RentalEndDateUtc, item.Quantity, false, item.Id, true, true, true, true, true));
             return warnings;
         }
@@ -390,82 +356,52 @@ namespace Nop.Services.Orders
             if (warnings.Any())
                 return warnings;
             if (item == null)
-                await _cartRepository.InsertAsync(new ShoppingCartItem { CustomerId = customer.Id, StoreId = storeId, ProductId = product.Id, Quantity = quantity, ShoppingCartType = shoppingCartType });
+                await cartRepository.InsertAsync(new ShoppingCartItem { CustomerId = customer.Id, StoreId = storeId, ProductId = product.Id, Quantity = quantity, ShoppingCartType = shoppingCartType });
             else
             {
                 item.Quantity += quantity;
-                await _cartRepository.UpdateAsync(item);
+                await cartRepository.UpdateAsync(item);
             }
             return warnings;
         }
     }
 
-    public class GiftCardService : IGiftCardService
+    public class GiftCardService(IRepository<GiftCardUsageHistory> historyRepository) : IGiftCardService
     {
-        private readonly IRepository<GiftCardUsageHistory> _historyRepository;
-
-        public GiftCardService(IRepository<GiftCardUsageHistory> historyRepository)
-        {
-            _historyRepository = historyRepository;
-        }
-
         public Task<IList<GiftCardUsageHistory>> GetGiftCardUsageHistoryAsync(Order order)
-            => _historyRepository.GetAllAsync(q => q.Where(h => h.UsedWithOrderId == order.Id));
+            => historyRepository.GetAllAsync(q => q.Where(h => h.UsedWithOrderId == order.Id));
     }
 
-    public class RewardPointService : IRewardPointService
+    public class RewardPointService(IRepository<RewardPointsHistory> historyRepository) : IRewardPointService
     {
-        private readonly IRepository<RewardPointsHistory> _historyRepository;
-
-        public RewardPointService(IRepository<RewardPointsHistory> historyRepository)
-        {
-            _historyRepository = historyRepository;
-        }
-
-        public Task<RewardPointsHistory> GetRewardPointsHistoryEntryByIdAsync(int rewardPointsHistoryEntryId) => _historyRepository.GetByIdAsync(rewardPointsHistoryEntryId);
+        public Task<RewardPointsHistory> GetRewardPointsHistoryEntryByIdAsync(int rewardPointsHistoryEntryId) => historyRepository.GetByIdAsync(rewardPointsHistoryEntryId);
     }
 }
 
 namespace Nop.Services.Payments
 {
-    public class PaymentService : IPaymentService
+    public class PaymentService(IPaymentPluginManager paymentPluginManager) : IPaymentService
     {
-        private readonly IPaymentPluginManager _paymentPluginManager;
-
-        public PaymentService(IPaymentPluginManager paymentPluginManager)
-        {
-            _paymentPluginManager = paymentPluginManager;
-        }
-
         public async Task<decimal> GetAdditionalHandlingFeeAsync(IList<ShoppingCartItem> cart, string paymentMethodSystemName)
         {
-            var processor = await _paymentPluginManager.LoadPluginBySystemNameAsync(paymentMethodSystemName);
+            var processor = await paymentPluginManager.LoadPluginBySystemNameAsync(paymentMethodSystemName);
             var fee = processor == null ? 0m : await processor.GetAdditionalHandlingFeeAsync(cart);
             return fee < 0m ? 0m : Math.Round(fee, 2);
         }
     }
 
     /// <summary>Finds the processor by system name among the registered payment methods; installed ones are active.</summary>
-    public class PaymentPluginManager : IPaymentPluginManager
+    public class PaymentPluginManager(IServiceProvider serviceProvider, PluginRegistry pluginRegistry) : IPaymentPluginManager
     {
-        private readonly IServiceProvider _serviceProvider;
-        private readonly PluginRegistry _pluginRegistry;
-
-        public PaymentPluginManager(IServiceProvider serviceProvider, PluginRegistry pluginRegistry)
-        {
-            _serviceProvider = serviceProvider;
-            _pluginRegistry = pluginRegistry;
-        }
-
         public Task<IPaymentMethod> LoadPluginBySystemNameAsync(string systemName)
         {
-            var type = _pluginRegistry.PluginTypes.FirstOrDefault(t => typeof(IPaymentMethod).IsAssignableFrom(t)
-                && string.Equals(_pluginRegistry.GetSystemName(t), systemName, StringComparison.OrdinalIgnoreCase));
-            return Task.FromResult(type == null ? null : (IPaymentMethod)_serviceProvider.GetRequiredService(type));
+            var type = pluginRegistry.PluginTypes.FirstOrDefault(t => typeof(IPaymentMethod).IsAssignableFrom(t)
+                && string.Equals(pluginRegistry.GetSystemName(t), systemName, StringComparison.OrdinalIgnoreCase));
+            return Task.FromResult(type == null ? null : (IPaymentMethod)serviceProvider.GetRequiredService(type));
         }
 
         public bool IsPluginActive(IPaymentMethod paymentMethod)
-            => paymentMethod != null && _pluginRegistry.Installed.Contains(_pluginRegistry.GetSystemName(paymentMethod.GetType()));
+            => paymentMethod != null && pluginRegistry.Installed.Contains(pluginRegistry.GetSystemName(paymentMethod.GetType()));
     }
 }
 

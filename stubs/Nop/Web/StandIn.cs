@@ -184,25 +184,16 @@ namespace Nop.Web.Framework
 namespace Nop.Web.Framework.Mvc.Routing
 {
     /// <summary>Topic links go to the host's "TopicPopup" route.</summary>
-    public class NopUrlHelper : INopUrlHelper
+    public class NopUrlHelper(LinkGenerator linkGenerator, IHttpContextAccessor httpContextAccessor) : INopUrlHelper
     {
-        private readonly LinkGenerator _linkGenerator;
-        private readonly IHttpContextAccessor _httpContextAccessor;
-
-        public NopUrlHelper(LinkGenerator linkGenerator, IHttpContextAccessor httpContextAccessor)
-        {
-            _linkGenerator = linkGenerator;
-            _httpContextAccessor = httpContextAccessor;
-        }
-
         public Task<string> RouteTopicUrlAsync(string systemName, string protocol = null, string host = null, string fragment = null)
         {
-            var httpContext = _httpContextAccessor.HttpContext;
+            var httpContext = httpContextAccessor.HttpContext;
             var values = new RouteValueDictionary { ["SystemName"] = systemName };
             var fragmentString = fragment == null ? default : new FragmentString("#" + fragment);
-            var url = httpContext == null ? _linkGenerator.GetPathByRouteValues("TopicPopup", values, fragment: fragmentString)
-                : protocol == null ? _linkGenerator.GetPathByRouteValues(httpContext, "TopicPopup", values, fragment: fragmentString)
-                : _linkGenerator.GetUriByRouteValues(httpContext, "TopicPopup", values, protocol, host == null ? null : new HostString(host), fragment: fragmentString);
+            var url = httpContext == null ? linkGenerator.GetPathByRouteValues("TopicPopup", values, fragment: fragmentString)
+                : protocol == null ? linkGenerator.GetPathByRouteValues(httpContext, "TopicPopup", values, fragment: fragmentString)
+                : linkGenerator.GetUriByRouteValues(httpContext, "TopicPopup", values, protocol, host == null ? null : new HostString(host), fragment: fragmentString);
             return Task.FromResult(url);
         }
     }
