@@ -33,9 +33,9 @@ public class PayNLApiClient : IPayNLApiClient
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly bool _showDebugInfo;
-    private readonly FNSLogger _fnsLogger;
+    private readonly ZENDATRALogger _fnsLogger;
 
-    public PayNLApiClient(IHttpClientFactory httpClientFactory, PayNLPaymentSettings payNLPaymentSettings, FNSLogger fnsLogger)
+    public PayNLApiClient(IHttpClientFactory httpClientFactory, PayNLPaymentSettings payNLPaymentSettings, ZENDATRALogger fnsLogger)
     {
         _httpClientFactory = httpClientFactory;
         _showDebugInfo = payNLPaymentSettings.showDebugInfo;
@@ -65,7 +65,7 @@ public class PayNLApiClient : IPayNLApiClient
         return Uri.EscapeDataString(value.Trim());
     }
 
-    private static string ApiBase(string url) => PayNLTextHelper.ApiBaseOf(url) ?? PayNLDefaults.TguUrl;
+    private static string ApiBase(string url) => PayNLTextHelper.ApiBaseOf(url)?.TrimEnd('/') ?? PayNLDefaults.TguUrl;
 
     /// <summary>
     /// Достать информативное сообщение из тела ответа PayNL (title, detail, violations, code).
