@@ -94,9 +94,8 @@ public static class InstallLocaleResources
         ["Plugins.Payments.PayNL.Order.EmptyCart"] = "The order total must be more than zero.",
         ["Plugins.Payments.PayNL.Order.CartEmpty"] = "Your cart is empty.",
         ["Plugins.Payments.PayNL.Order.NotConfigured"] = "This payment method is not configured.",
-        ["Plugins.Payments.PayNL.OrderDetails.Cart"] = "Cart with {0} item(s):",
-        ["Plugins.Payments.PayNL.OrderDetails.Line"] = "{0} x{1}: {2}",
-        ["Plugins.Payments.PayNL.OrderDetails.Total"] = "Total: {0}",
+        ["value_missing"] = "The amount to pay is missing.",
+        ["value_is_too_big"] = "The amount to pay is too big for PAY.",
 
         ["MelveVo.Plugins.TrialPeriodExtended"] = "The trial period has been extended.",
         ["MelveVo.PayNLPayment.Configuration"] = "The PAY. payment method is not configured.",

@@ -14,7 +14,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 {
     private sealed partial class PlaceOrderContext
     {
-        private const string LocalePrefix = "Plugins.Payments.PayNLPayment.Checkout";
+        private const string LocalePrefix = InstallLocaleResources.LocalePrefix;
 
         private readonly PayNLPaymentManager manager;
         private readonly Customer customer;
