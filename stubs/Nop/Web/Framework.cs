@@ -38,6 +38,7 @@ namespace Nop.Web.Framework.Controllers
 
 namespace Nop.Web.Areas.Admin.Controllers
 {
+    [Area("Admin")]
     public abstract class BaseAdminController : Controller
     {
         protected virtual async Task AddLocalesAsync<TLocale>(ILanguageService languageService, IList<TLocale> locales, Func<TLocale, int, Task> configure)
@@ -103,6 +104,10 @@ namespace Nop.Web.Framework.Mvc.ModelBinding
         }
 
         public string ResourceKey { get; }
+
+        /// <summary>The label in the working language, read through the localization service.</summary>
+        public override string DisplayName
+            => Nop.Core.Infrastructure.EngineContext.Current.Resolve<ILocalizationService>().GetResourceAsync(ResourceKey).GetAwaiter().GetResult();
     }
 }
 
