@@ -325,7 +325,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
         public virtual string GetExchangeUrl()
         {
-            return GetStoreLocation() + PayNLDefaults.ExchangeUrl;
+            return GetStoreLocation() + PayNLDefaults.ExchangeUrl.TrimStart('/');
         }
 
         public virtual bool IsPublicUrl(string url)
