@@ -4,9 +4,11 @@ using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
 using Nop.Services.Catalog;
+using Nop.Services.Configuration;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
+using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
 
 namespace Host.Controllers;
@@ -139,5 +141,24 @@ public class ShopController : Controller
         await taskRunner.ExecuteAsync(await taskService.GetTaskByTypeAsync(PayNLDefaults.TaskType));
         _notificationService.SuccessNotification("Task " + PayNLDefaults.TaskType + " ran");
         return RedirectToRoute("Orders");
+    }
+
+    [HttpPost("admin/plugin/{operation}", Name = "PluginAction")]
+    public async Task<IActionResult> PluginAction(string operation, [FromServices] PluginRegistry registry, [FromServices] ISettingService settingService)
+    {
+        var plugin = await _paymentPluginManager.LoadPluginBySystemNameAsync(SystemName);
+        if (operation == "uninstall")
+        {
+            await plugin.UninstallAsync();
+            registry.Installed.Remove(SystemName);
+        }
+        else
+        {
+            await plugin.InstallAsync();
+            registry.Installed.Add(SystemName);
+        }
+        await ((SettingService)settingService).SetSettingAsync("standin.installedplugins", string.Join(",", registry.Installed));
+        _notificationService.SuccessNotification($"Plug-in {SystemName}: {operation} done");
+        return RedirectToRoute("HomePage");
     }
 }
