@@ -45,19 +45,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         try
         {
-            string? exchangeUrl = GetExchangeUrl();
-            PayNLRefundResponse response = await _apiClient.RefundAsync(
-                GetCredentials(settings),
-                transaction.PayOrderId,
-                new PayNLRefundRequest
-                {
-                    Amount = new PayNLAmount { Value = refund.Amount, Currency = refund.CurrencyCode },
-                    Description = PayNLTextHelper.Truncate($"refund {transaction.Reference}", PayNLDefaults.DescriptionMaxLength),
-                    ExchangeUrl = IsPublicUrl(exchangeUrl) ? exchangeUrl : null
-                });
-
-            refund.Status = PayNLRefundStatus.Requested;
-            refund.RefundCode = response.RefundedTransactions?.LastOrDefault(r => !string.IsNullOrWhiteSpace(r?.Refund?.Id))?.Refund?.Id;
+            await SendRefundAsync(settings, transaction, refund);
             refund.Message = reason + "\n send refund";
             await _transactionService.UpdateRefundAsync(refund);
 
@@ -161,20 +149,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         try
         {
-            string? exchangeUrl = GetExchangeUrl();
-            PayNLRefundResponse response = await _apiClient.RefundAsync(
-                GetCredentials(settings),
-                transaction.PayOrderId,
-                new PayNLRefundRequest
-                {
-                    Amount = new PayNLAmount { Value = refund.Amount, Currency = refund.CurrencyCode },
-                    Description = PayNLTextHelper.Truncate($"refund {transaction.Reference}", PayNLDefaults.DescriptionMaxLength),
-                    ExchangeUrl = IsPublicUrl(exchangeUrl) ? exchangeUrl : null
-                });
-
             //the shop books this refund itself from the result
-            refund.Status = PayNLRefundStatus.Requested;
-            refund.RefundCode = response.RefundedTransactions?.LastOrDefault(r => !string.IsNullOrWhiteSpace(r?.Refund?.Id))?.Refund?.Id;
+            await SendRefundAsync(settings, transaction, refund);
             refund.Booked = true;
             await _transactionService.UpdateRefundAsync(refund);
 
@@ -198,6 +174,26 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         }
 
         return result;
+    }
+
+    /// <summary>
+    /// Sends a refund to PAY. and marks it requested with the refund code PAY. gives it.
+    /// </summary>
+    private async Task SendRefundAsync(PayNLPaymentSettings settings, PayNLTransaction transaction, PayNLRefund refund)
+    {
+        string? exchangeUrl = GetExchangeUrl();
+        PayNLRefundResponse response = await _apiClient.RefundAsync(
+            GetCredentials(settings),
+            transaction.PayOrderId,
+            new PayNLRefundRequest
+            {
+                Amount = new PayNLAmount { Value = refund.Amount, Currency = refund.CurrencyCode },
+                Description = PayNLTextHelper.Truncate($"refund {transaction.Reference}", PayNLDefaults.DescriptionMaxLength),
+                ExchangeUrl = IsPublicUrl(exchangeUrl) ? exchangeUrl : null
+            });
+
+        refund.Status = PayNLRefundStatus.Requested;
+        refund.RefundCode = response.RefundedTransactions?.LastOrDefault(r => !string.IsNullOrWhiteSpace(r?.Refund?.Id))?.Refund?.Id;
     }
 
     #endregion
