@@ -11,7 +11,7 @@ public static class StringExtensions
             return new HtmlString(string.Empty);
         }
 
-        text = text.Replace(@"\r\n", "<br>");
+        text = text.Replace("\r\n", "<br>");
 
         return new HtmlString(text);
     }

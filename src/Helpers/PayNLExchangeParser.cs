@@ -92,9 +92,9 @@ public static class PayNLExchangeParser
             try { body = Encoding.UTF8.GetString(exchange.RawBody).Trim().TrimStart('\uFEFF'); }
             catch { body = ""; }
 
-            // TGU JSON form {"event":"…","type":"exchange","object":{…}}:
+            // JSON: TGU form {"event":"…","type":"exchange","object":{…}}:
             // event/type = envelope, fields = the object.
-            if (body.StartsWith("{\"event\":", StringComparison.Ordinal))
+            if (body.StartsWith("{", StringComparison.Ordinal))
             {
                 JObject? root = null;
                 try { root = JObject.Parse(body); }

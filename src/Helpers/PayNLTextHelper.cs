@@ -187,7 +187,7 @@ public static class PayNLTextHelper
 
         image = image.Trim().Replace('\\', '/');
 
-        if (image.StartsWith("http://", StringComparison.OrdinalIgnoreCase))
+        if (image.StartsWith("http://", StringComparison.OrdinalIgnoreCase) || image.StartsWith("https://", StringComparison.OrdinalIgnoreCase))
         {
             return Uri.TryCreate(image, UriKind.Absolute, out _) ? image : null;
         }

@@ -43,6 +43,9 @@ public class PayNLExchangeTests
         Assert.True(tgu.IsChargeback);
         Assert.Equal((true, "hmac-sha512-v1", "AT-1", "ab12"), (tgu.Signed, tgu.SignatureAlgorithm, tgu.SignatureKeyId, tgu.Signature));
         Assert.Same(body, tgu.RawBody);
+
+        var legacy = PayNLExchangeParser.Parse([], null, Encoding.UTF8.GetBytes("{\"orderId\":\"" + guid + "\",\"action\":\"new_ppt\"}"), _ => null);
+        Assert.Equal((PayNLExchangeFormat.LegacyJson, "new_ppt", guid), (legacy.Format, legacy.Action, legacy.TguOrderId));
     }
 
     [Fact]

@@ -64,5 +64,7 @@ public class PayNLMethodFilterTests
 
         Assert.Equal(new[] { b + "/bank.png", b + "/1.png", b + "/2.png", b + "/3.png", b + "/4.png" }, PayNLMethodFilter.ImageUrls(bank));
         Assert.Equal(new[] { b + "/10.png" }, PayNLMethodFilter.ImageUrls(single));
+        single.Image = "https://static.pay.nl/10.png";
+        Assert.Equal(new[] { single.Image }, PayNLMethodFilter.ImageUrls(single));
     }
 }
