@@ -33,7 +33,7 @@ public class PayNLConfirmResult
         => new() { State = PayNLConfirmState.Pending, Order = order };
 
     public static PayNLConfirmResult Busy(Order order)
-        => new() { State = order != null ? PayNLConfirmState.Busy : PayNLConfirmState.Final, Order = order, IsBusy = true };
+        => new() { State = order != null ? PayNLConfirmState.InProgress : PayNLConfirmState.Final, Order = order, IsBusy = true };
 
     public static PayNLConfirmResult NotPaid(Order order)
         => new() { State = PayNLConfirmState.NotPaid, Order = order };

@@ -13,6 +13,5 @@ public enum PayNLConfirmState
     Failed = 3,
     Final = 4,
     InProgress = 5,
-    NotPaid = 6,
-    Busy = 7
+    NotPaid = 6
 }

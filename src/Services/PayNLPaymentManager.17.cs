@@ -1,7 +1,7 @@
 /*
  * Keeps stored payment transactions current. Each public handler reloads a transaction by its id,
  * sets its status, copies in any payment data and saves it back through the transaction service.
- * Private helpers pick an exchange rate for an order's currency.
+ * Private helpers pick an exchange rate for an order's currency and write log messages.
  */
 using System;
 using System.Threading.Tasks;
@@ -41,6 +41,17 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         }
 
         return transactionRate > 0 ? transactionRate : 1;
+    }
+
+    /// <summary>
+    /// Writes only when logging is on and a logger is set; otherwise the message is dropped.
+    /// </summary>
+    private async Task LogAsync(string message)
+    {
+        if (_showDebugInfo && _zendatraLogger is not null)
+        {
+            await _zendatraLogger.LogMessageAsync(message);
+        }
     }
 
     #endregion

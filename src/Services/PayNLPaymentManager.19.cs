@@ -197,4 +197,22 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     }
 
     #endregion
+
+    #region [ Methods #6 - Status update logic ]
+
+    /// <summary>
+    /// Applies the payment data to the transaction: a paid payment first, otherwise an authorized one.
+    /// </summary>
+    private async Task<bool> AutoRefundCorrectlyPaymentAsync(PayNLTransaction transaction, PayNLPaymentData data, string? reason)
+    {
+        if (data.IsPaid)
+            return await BookedAsync(transaction, reason);
+
+        if (data.IsAuthorized)
+            return await VoidPaymentAsync(transaction, reason);
+
+        return false;
+    }
+
+    #endregion
 }

@@ -233,7 +233,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 				bool doErrorLog = false;
 
 				if (settings.AutoRefundUnusedPayments) {
-					doErrorLog = await BookedAsync(transaction, "Заказ не был создан");
+					doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, "Заказ не был создан");
 				}
 
 				nopNote.AppendLine(doErrorLog ? "Заказ не был создан, ожидаем повтор..." : "Не удалось вернуть переплату. Возврат будет произведён позднее. Ожидаем повтор создания заказа...");
@@ -293,7 +293,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 			bool doErrorLog = false;
 
 			if (settings.AutoRefundUnusedPayments) {
-				doErrorLog = await BookedAsync(transaction, duplicateMessage);
+				doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, duplicateMessage);
 			}
 			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {GetStatusLog(data)}" +
 				$". Получен дубликат транзакции. {(doErrorLog ? String.Empty : "[ВОЗВРАТ НЕ ПРОИЗВЕДЁН]")}", true, false);

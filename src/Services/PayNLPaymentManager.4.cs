@@ -219,14 +219,6 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
         #region Service-task helpers
 
-        private async Task LogAsync(string message)
-        {
-            if (!_showDebugInfo)
-                return;
-
-            await _logger.InformationAsync("PayNL: " + message);
-        }
-
         private async Task<string> GetResourceAsync(string resource)
         {
             return await _localizationService.GetResourceAsync(resource);

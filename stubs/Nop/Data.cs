@@ -186,17 +186,24 @@ namespace Nop.Data.Migrations
     {
         /// <summary>Runs the FluentMigrator migrations of the assembly that are not applied yet.</summary>
         void ApplyUpMigrations(Assembly assembly);
+
+        /// <summary>Rolls back the applied FluentMigrator migrations of the assembly.</summary>
+        void ApplyDownMigrations(Assembly assembly);
     }
 
     public class MigrationManager(NopDataSettings dataSettings) : IMigrationManager
     {
-        public void ApplyUpMigrations(Assembly assembly)
+        public void ApplyUpMigrations(Assembly assembly) => Migrate(assembly, runner => runner.MigrateUp());
+
+        public void ApplyDownMigrations(Assembly assembly) => Migrate(assembly, runner => runner.MigrateDown(0));
+
+        private void Migrate(Assembly assembly, Action<IMigrationRunner> migrate)
         {
             using var provider = new ServiceCollection()
                 .AddFluentMigratorCore()
                 .ConfigureRunner(runner => runner.AddSQLite().WithGlobalConnectionString(dataSettings.ConnectionString).ScanIn(assembly).For.Migrations())
                 .BuildServiceProvider(false);
-            provider.GetRequiredService<IMigrationRunner>().MigrateUp();
+            migrate(provider.GetRequiredService<IMigrationRunner>());
         }
     }
 

@@ -28,18 +28,23 @@ public class JobTests
     {
         using var host = new ShopHost();
         await host.Page("/");
-        await using (var connection = new SqliteConnection("Data Source=" + host.Db))
+        async Task<object> Tables()
         {
+            await using var connection = new SqliteConnection("Data Source=" + host.Db);
             await connection.OpenAsync();
             var command = connection.CreateCommand();
             command.CommandText = "SELECT count(*) FROM sqlite_master WHERE type = 'table' AND name IN ('NfsPayNLTransaction', 'NfsPayNLRefund')";
-            Assert.Equal(2L, await command.ExecuteScalarAsync());
+            return await command.ExecuteScalarAsync();
         }
+        Assert.Equal(2L, await Tables());
         Assert.Equal((true, true, true), await Installed(host));
 
         await host.Follow(await host.Post("/admin/plugin/uninstall", await host.Page("/")));
 
         Assert.Equal((false, false, false), await Installed(host));
+        Assert.Equal(0L, await Tables());
+        await host.Follow(await host.Post("/admin/plugin/install", await host.Page("/")));
+        Assert.Equal(2L, await Tables());
     }
 
     [Fact]
@@ -70,6 +75,7 @@ public class JobTests
             ("SelectedMethodTags", "000010"), ("SelectedMethodTags", "000138")))).Html;
 
         Assert.Contains("Warning: The token code should look like AT-####-####.", page);
+        Assert.Contains("Success: Settings saved.", page);
         var settings = await host.Scoped(p => p.GetRequiredService<ISettingService>().LoadSettingAsync<PayNLPaymentSettings>());
         Assert.Equal(("AT-12", "000010,000138", CreateOrderMode.AfterPayment, "AP-1234-5678-9ABC"),
             (settings.TokenCode, settings.EnabledMethods, settings.CreateOrderMode, settings.ApiToken));
@@ -100,7 +106,7 @@ public class JobTests
         await host.Pay(await host.StartBeforePayment(), "paid");
         var log = await host.Client.GetAsync("/Admin/PayNLPaymentSettings/GetLogFile");
         Assert.Equal("text/plain", log.Content.Headers.ContentType!.MediaType);
-        Assert.Contains("PayNL", await log.Content.ReadAsStringAsync());
+        Assert.Contains("Order amount: order #1", await log.Content.ReadAsStringAsync());
 
         await host.Client.GetAsync("/Admin/PayNLPaymentSettings/ClearLogFile");
         Assert.Equal("", await (await host.Client.GetAsync("/Admin/PayNLPaymentSettings/GetLogFile")).Content.ReadAsStringAsync());

@@ -41,20 +41,39 @@ public class ManagerRuleTests
     }
 
     [Fact]
-    public async Task ConfirmPayment_SecondPaymentOfAPaidOrderIsADuplicate_AndRefunded() // duplicate, then refunded by AutoRefundUnusedPayments
+    public async Task ConfirmPayment_LaterPaymentsOfAPaidOrderAreDuplicates_RefundedOrVoided() // by AutoRefundUnusedPayments
     {
         using var host = new ShopHost();
         await host.Settings(CreateOrderMode.BeforePayment, s => s.AutoRefundUnusedPayments = true);
         var first = await host.StartBeforePayment();
         var (second, _) = await host.Follow(await host.Client.GetAsync($"{PayNLDefaults.RedirectHandlerUrl}?orderId=1"));
+        var (third, _) = await host.Follow(await host.Client.GetAsync($"{PayNLDefaults.RedirectHandlerUrl}?orderId=1"));
         Assert.NotEqual(first, second);
 
         await host.Pay(first, "paid");
         await host.Pay(second, "paid");
+        await host.Pay(third, "authorized");
 
         Assert.Equal(PaymentStatus.Paid, (await host.Order(1)).PaymentStatus);
-        Assert.Equal([PayNLTransactionStatus.Paid, PayNLTransactionStatus.Refunded], (await host.Transactions()).Select(t => t.Status));
-        Assert.Equal((0L, 1250L), (host.AtPayNL(first).Refunded, host.AtPayNL(second).Refunded));
+        Assert.Equal([PayNLTransactionStatus.Paid, PayNLTransactionStatus.Refunded, PayNLTransactionStatus.Refunded], (await host.Transactions()).Select(t => t.Status));
+        Assert.Equal((0L, 1250L, 0L, -61), (host.AtPayNL(first).Refunded, host.AtPayNL(second).Refunded, host.AtPayNL(third).Refunded, host.AtPayNL(third).Code));
+    }
+
+    [Fact]
+    public async Task Return_WhileTheOrderIsBeingConfirmed_ShowsThePendingPage()
+    {
+        using var host = new ShopHost();
+        await host.Settings(CreateOrderMode.BeforePayment);
+        var (returnUrl, _) = await host.Pay(await host.StartBeforePayment(), "paid", follow: false);
+        var held = new TaskCompletionSource();
+        var locker = host.Services.GetRequiredService<Nop.Core.Caching.ILocker>();
+        var holding = locker.PerformActionWithLockAsync($"{PayNLDefaults.CreateOrderLockKey}-{(await host.Order(1)).OrderGuid}", TimeSpan.FromMinutes(1), () => held.Task);
+
+        var (_, html) = await host.Follow(await host.Client.GetAsync(returnUrl));
+        held.SetResult();
+        await holding;
+
+        Assert.Contains("Your payment is being processed.", html);
     }
 
     [Fact]

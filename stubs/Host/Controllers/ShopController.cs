@@ -3,6 +3,7 @@ using MelveVo.Plugin.Payments.PayNLPayment;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
+using Nop.Data.Migrations;
 using Nop.Services.Catalog;
 using Nop.Services.Configuration;
 using Nop.Services.Messages;
@@ -144,16 +145,19 @@ public class ShopController : Controller
     }
 
     [HttpPost("admin/plugin/{operation}", Name = "PluginAction")]
-    public async Task<IActionResult> PluginAction(string operation, [FromServices] PluginRegistry registry, [FromServices] ISettingService settingService)
+    public async Task<IActionResult> PluginAction(string operation, [FromServices] PluginRegistry registry, [FromServices] ISettingService settingService,
+        [FromServices] IMigrationManager migrationManager)
     {
         var plugin = await _paymentPluginManager.LoadPluginBySystemNameAsync(SystemName);
         if (operation == "uninstall")
         {
             await plugin.UninstallAsync();
+            migrationManager.ApplyDownMigrations(plugin.GetType().Assembly);
             registry.Installed.Remove(SystemName);
         }
         else
         {
+            migrationManager.ApplyUpMigrations(plugin.GetType().Assembly);
             await plugin.InstallAsync();
             registry.Installed.Add(SystemName);
         }

@@ -155,6 +155,8 @@ namespace Nop.Web.Framework
             await provider.GetRequiredService<IRepository<Store>>().InsertAsync(new Store { Name = "Stand-in store", Url = configuration["Store:Url"] ?? "http://127.0.0.1:5080/" });
             var language = new Language { Name = "English", LanguageCulture = "en-US", Published = true };
             await provider.GetRequiredService<IRepository<Language>>().InsertAsync(language);
+            await provider.GetRequiredService<ILocalizationService>().AddOrUpdateLocaleResourceAsync(
+                new Dictionary<string, string> { ["Admin.Plugins.Saved"] = "Settings saved." }, language.Id);
             var countries = provider.GetRequiredService<IRepository<Country>>();
             var netherlands = new Country { Name = "Netherlands", TwoLetterIsoCode = "NL" };
             await countries.InsertAsync(netherlands);
