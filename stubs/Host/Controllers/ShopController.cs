@@ -3,14 +3,12 @@ using MelveVo.Plugin.Payments.PayNLPayment;
 using Microsoft.AspNetCore.Mvc;
 using Nop.Core;
 using Nop.Core.Domain.Orders;
-using Nop.Data.Migrations;
 using Nop.Services.Catalog;
-using Nop.Services.Configuration;
 using Nop.Services.Messages;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
-using Nop.Services.Plugins;
 using Nop.Services.ScheduleTasks;
+using Nop.Web.Framework;
 
 namespace Host.Controllers;
 
@@ -145,23 +143,10 @@ public class ShopController : Controller
     }
 
     [HttpPost("admin/plugin/{operation}", Name = "PluginAction")]
-    public async Task<IActionResult> PluginAction(string operation, [FromServices] PluginRegistry registry, [FromServices] ISettingService settingService,
-        [FromServices] IMigrationManager migrationManager)
+    public async Task<IActionResult> PluginAction(string operation)
     {
         var plugin = await _paymentPluginManager.LoadPluginBySystemNameAsync(SystemName);
-        if (operation == "uninstall")
-        {
-            await plugin.UninstallAsync();
-            migrationManager.ApplyDownMigrations(plugin.GetType().Assembly);
-            registry.Installed.Remove(SystemName);
-        }
-        else
-        {
-            migrationManager.ApplyUpMigrations(plugin.GetType().Assembly);
-            await plugin.InstallAsync();
-            registry.Installed.Add(SystemName);
-        }
-        await ((SettingService)settingService).SetSettingAsync("standin.installedplugins", string.Join(",", registry.Installed));
+        await HttpContext.RequestServices.SetPluginInstalledAsync(plugin, SystemName, operation != "uninstall");
         _notificationService.SuccessNotification($"Plug-in {SystemName}: {operation} done");
         return RedirectToRoute("HomePage");
     }

@@ -141,12 +141,28 @@ namespace Nop.Web.Framework
                 var systemName = registry.GetSystemName(type);
                 if (systemName == null || registry.Installed.Contains(systemName))
                     continue;
-                migrationManager.ApplyUpMigrations(type.Assembly);
-                var plugin = (IPlugin)(provider.GetService(type) ?? ActivatorUtilities.CreateInstance(provider, type));
+                await provider.SetPluginInstalledAsync((IPlugin)(provider.GetService(type) ?? ActivatorUtilities.CreateInstance(provider, type)), systemName, true);
+            }
+        }
+
+        /// <summary>Installs a plug-in as the shop does (its migrations up, then InstallAsync) or uninstalls it (UninstallAsync, then its migrations down), and keeps the list of installed plug-ins.</summary>
+        public static async Task SetPluginInstalledAsync(this IServiceProvider provider, IPlugin plugin, string systemName, bool install)
+        {
+            var migrationManager = provider.GetRequiredService<IMigrationManager>();
+            var registry = provider.GetRequiredService<PluginRegistry>();
+            if (install)
+            {
+                migrationManager.ApplyUpMigrations(plugin.GetType().Assembly);
                 await plugin.InstallAsync();
                 registry.Installed.Add(systemName);
-                await settingService.SetSettingAsync(InstalledPluginsKey, string.Join(",", registry.Installed));
             }
+            else
+            {
+                await plugin.UninstallAsync();
+                migrationManager.ApplyDownMigrations(plugin.GetType().Assembly);
+                registry.Installed.Remove(systemName);
+            }
+            await ((SettingService)provider.GetRequiredService<ISettingService>()).SetSettingAsync(InstalledPluginsKey, string.Join(",", registry.Installed));
         }
 
         /// <summary>One store, customer 1 (also the admin) with a Dutch billing address, NL and BE, EUR (primary) and USD, English, two products.</summary>
