@@ -46,7 +46,7 @@ public static class InstallLocaleResources
         ["Plugins.PayNL.Config.ApiMode.Test"] = "Test",
         ["Plugins.PayNL.Config.ApiMode.Live"] = "Live",
         ["Plugins.PayNL.Config.TestModeEnabled"] = "Test mode is on: no real payments are made.",
-        ["Plugins.PayNL.Config.TestModeTokenMismatch"] = "Service {0} is in test mode at PAY.",
+        ["Plugins.PayNL.Config.TestModeTokenMismatch"] = "Service {0} is in test mode at PAY., but the plug-in's test mode is off.",
         ["Plugins.PayNL.Config.ExchangeUrlNotPublic"] = "The exchange URL is not public: PAY. cannot report payment results.",
         ["Plugins.PayNL.Config.ExchangeUrlNotHttps"] = "The exchange URL does not use https.",
         ["Plugins.PayNL.Config.SkipPaymentInfoStepIgnored"] = "The shop skips the payment info step for redirection methods, so the payment methods are not shown.",

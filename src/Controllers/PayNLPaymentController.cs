@@ -382,7 +382,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
         public async Task<IActionResult> StartPayment(string method, bool termsAccepted)
         {
             if (!await Active())
-                return ErrorJson("Plugins.MelveVo.PayNLPayment.MethodDisabled");
+                return ErrorJson(await _localizationService.GetResourceAsync("Plugins.MelveVo.PayNLPayment.MethodDisabled"));
 
             var customer = await _workContext.GetCurrentCustomerAsync();
             var store = await _storeContext.GetCurrentStoreAsync();

@@ -308,7 +308,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
             if (settings.TestMode)
                 WarningNotification(await LocaleStringAsync("Plugins.PayNL.Config.TestModeEnabled"));
 
-            if (config?.TestMode == true)
+            if (config?.TestMode == true && !settings.TestMode)
                 WarningNotification(string.Format(await LocaleStringAsync("Plugins.PayNL.Config.TestModeTokenMismatch"), config.Code));
 
             var exchangeUrl = model.ExchangeUrl ?? "";

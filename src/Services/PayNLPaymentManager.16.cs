@@ -87,7 +87,6 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (!string.IsNullOrWhiteSpace(paymentData.Extra1) && !matchesStamp)
         {
             await this._logger.WarningAsync($"Ignoring PayNL status stamp mismatch for order {apiReference}: Actual={paymentData.Extra1}, Expected={transaction.Stamp}.");
-            return null;
         }
 
         return paymentData;

@@ -20,7 +20,7 @@ public class ManagerRuleTests
     }
 
     [Fact]
-    public async Task ConfirmPayment_AmountMismatchIsAnError_VerifyIsPending_CancelAfterAuthorizeVoids()
+    public async Task ConfirmPayment_AmountMismatchIsAnError_VerifyIsPending_CancelAfterAuthorizeVoids_StampMismatchIsIgnored()
     {
         using var host = new ShopHost();
         await host.Settings(CreateOrderMode.BeforePayment);
@@ -38,6 +38,11 @@ public class ManagerRuleTests
         await host.Pay(authorized, "authorized");
         host.AtPayNL(authorized).SetStatus(PayNLStatus.Cancel, "CANCEL");
         Assert.Equal((PayNLTransactionStatus.Voided, PaymentStatus.Voided), await Back(host, authorized, 3));
+
+        var restamped = await host.StartBeforePayment();
+        await host.Pay(restamped, "paid", follow: false);
+        host.AtPayNL(restamped).Stats!["extra1"] = "other";
+        Assert.Equal((PayNLTransactionStatus.Paid, PaymentStatus.Paid), await Back(host, restamped, 4));
     }
 
     [Fact]
