@@ -155,12 +155,12 @@ public class PayNLPaymentData
         if (order.Links != null && order.Links.TryGetValue("status", out var statusUrl))
             result.StatusUrl = statusUrl;
 
-        foreach (var payment2 in payments)
+        foreach (var entry in payments)
         {
-            if (payment2.Amount != null)
-                result.PaymentAmounts.Add(payment2.Amount);
-            if (payment2.CurrencyAmount != null)
-                result.PaymentAmounts.Add(payment2.CurrencyAmount);
+            if (entry.Amount != null)
+                result.PaymentAmounts.Add(entry.Amount);
+            if (entry.CurrencyAmount != null)
+                result.PaymentAmounts.Add(entry.CurrencyAmount);
         }
 
         return result;

@@ -53,21 +53,21 @@ public static class PayNLAddressHelper
         var line1 = (address1 ?? "").Trim();
         if (line1.Length > 0)
         {
-            var m1 = StreetNumberAtEnd.Match(line1);
-            if (m1.Success)
-                return BuildStreetParts(m1.Groups["Street"].Value, m1.Groups["Number"].Value, m1.Groups["Ext"].Value);
+            var endMatch = StreetNumberAtEnd.Match(line1);
+            if (endMatch.Success)
+                return BuildStreetParts(endMatch.Groups["Street"].Value, endMatch.Groups["Number"].Value, endMatch.Groups["Ext"].Value);
 
-            var m2 = NumberFirst.Match(line1);
-            if (m2.Success)
-                return BuildStreetParts(m2.Groups["Street"].Value, m2.Groups["Number"].Value, m2.Groups["Ext"].Value);
+            var numberFirstMatch = NumberFirst.Match(line1);
+            if (numberFirstMatch.Success)
+                return BuildStreetParts(numberFirstMatch.Groups["Street"].Value, numberFirstMatch.Groups["Number"].Value, numberFirstMatch.Groups["Ext"].Value);
         }
 
         var line2 = (address2 ?? "").Trim();
         if (line1.Length > 0 && line2.Length > 0 && char.IsAsciiDigit(line2[0]))
         {
-            var m4 = NumberAndExtension.Match(line2);
-            if (m4.Success)
-                return BuildStreetParts(line1, m4.Groups["Number"].Value, m4.Groups["Ext"].Value);
+            var line2Match = NumberAndExtension.Match(line2);
+            if (line2Match.Success)
+                return BuildStreetParts(line1, line2Match.Groups["Number"].Value, line2Match.Groups["Ext"].Value);
         }
 
         return null;

@@ -67,9 +67,9 @@ public static class PayNLExchangeParser
             }
         }
 
-        string? F(string n)
+        string? Field(string name)
         {
-            return fields.TryGetValue(n, out var value) && !string.IsNullOrWhiteSpace(value)
+            return fields.TryGetValue(name, out var value) && !string.IsNullOrWhiteSpace(value)
                 ? value.Trim()
                 : null;
         }
@@ -102,18 +102,18 @@ public static class PayNLExchangeParser
                 {
                 }
 
-                if (Prop(root, "object") is JObject obj)
+                if (Prop(root, "object") is JObject payload)
                 {
                     exchange.Format = PayNLExchangeFormat.TguJson;
                     exchange.Event = Str(root!["event"]);
                     exchange.Type = Str(root["type"]);
-                    exchange.TguOrderId = Str(obj["orderId"]) ?? Str(root["orderId"]);
-                    exchange.PayOrderId = Str(obj["id"]);
-                    exchange.Reference = Str(obj["reference"]);
-                    exchange.Extra1 = Str(Prop(obj["custom"], "extra1"));
-                    exchange.StatusCode = (int?)LongVal(Prop(obj["status"], "code"));
-                    exchange.Action = Str(Prop(obj["status"], "action"));
-                    exchange.AmountMinor = LongVal(Prop(obj["amount"], "value"));
+                    exchange.TguOrderId = Str(payload["orderId"]) ?? Str(root["orderId"]);
+                    exchange.PayOrderId = Str(payload["id"]);
+                    exchange.Reference = Str(payload["reference"]);
+                    exchange.Extra1 = Str(Prop(payload["custom"], "extra1"));
+                    exchange.StatusCode = (int?)LongVal(Prop(payload["status"], "code"));
+                    exchange.Action = Str(Prop(payload["status"], "action"));
+                    exchange.AmountMinor = LongVal(Prop(payload["amount"], "value"));
                 }
                 else if (root != null)
                 {
@@ -131,14 +131,14 @@ public static class PayNLExchangeParser
             }
 
             // Fall back to the raw fields for whatever was not set from JSON.
-            exchange.Action ??= F("action");
-            exchange.PayOrderId ??= F("id");
-            exchange.Extra1 ??= F("extra1");
-            exchange.EvCode = F("ev_code");
-            if (exchange.TguOrderId is null && Guid.TryParse(F("orderId"), out _))
-                exchange.TguOrderId = F("orderId");
-            if (exchange.AmountMinor is null && decimal.TryParse(F("amount"), NumberStyles.Number, CultureInfo.InvariantCulture, out var m))
-                exchange.AmountMinor = PayNLMoney.ToMinor(m);
+            exchange.Action ??= Field("action");
+            exchange.PayOrderId ??= Field("id");
+            exchange.Extra1 ??= Field("extra1");
+            exchange.EvCode = Field("ev_code");
+            if (exchange.TguOrderId is null && Guid.TryParse(Field("orderId"), out _))
+                exchange.TguOrderId = Field("orderId");
+            if (exchange.AmountMinor is null && decimal.TryParse(Field("amount"), NumberStyles.Number, CultureInfo.InvariantCulture, out var amount))
+                exchange.AmountMinor = PayNLMoney.ToMinor(amount);
         }
         catch
         {
@@ -150,7 +150,7 @@ public static class PayNLExchangeParser
         exchange.IsChargeback = actionLower.StartsWith("chargeback", StringComparison.Ordinal);
 
         exchange.Signed = string.Equals(Header("X-PayNL-Signature-Present"), "1", StringComparison.OrdinalIgnoreCase);
-        exchange.SignatureAlgorithm = Header("X-PayNL-Signature-Alg") ?? "hmac-sha256-v1";
+        exchange.SignatureAlgorithm = Header("X-PayNL-Signature-Alg") ?? PayNLDefaults.SignatureAlgorithmSha256;
         exchange.SignatureKeyId = Header("X-PayNL-Signature-KeyId");
         exchange.Signature = Header("X-PayNL-Signature");
 

@@ -11,11 +11,11 @@ public static class PayNLLocaleHelper
     /// <summary><c>en-US</c> → <c>en_US</c>; a single part → the language only; empty → null.</summary>
     public static string? ToLocale(string? languageCulture)
     {
-        var lang = (languageCulture ?? "").Trim();
-        if (lang.Length == 0)
+        var culture = (languageCulture ?? "").Trim();
+        if (culture.Length == 0)
             return null;
 
-        var parts = lang.Split(['-', '_'], StringSplitOptions.RemoveEmptyEntries);
+        var parts = culture.Split(['-', '_'], StringSplitOptions.RemoveEmptyEntries);
         if (parts.Length == 0)
             return null;
 
@@ -39,22 +39,22 @@ public static class PayNLLocaleHelper
         if (locale != null)
         {
             foreach (var variant in variants.Properties())
-                if (string.Equals(variant.Name, locale, StringComparison.OrdinalIgnoreCase) && PayNLStr(variant) is var text && !string.IsNullOrEmpty(text))
+                if (string.Equals(variant.Name, locale, StringComparison.OrdinalIgnoreCase) && StringValue(variant) is var text && !string.IsNullOrEmpty(text))
                     return text;
 
             var language = locale.Split('_')[0];
             foreach (var variant in variants.Properties())
-                if (variant.Name.Split('_')[0].Equals(language, StringComparison.OrdinalIgnoreCase) && PayNLStr(variant) is var text && !string.IsNullOrEmpty(text))
+                if (variant.Name.Split('_')[0].Equals(language, StringComparison.OrdinalIgnoreCase) && StringValue(variant) is var text && !string.IsNullOrEmpty(text))
                     return text;
         }
 
         foreach (var fallback in new[] { "en_GB", "en_US" })
             foreach (var variant in variants.Properties())
-                if (string.Equals(variant.Name, fallback, StringComparison.OrdinalIgnoreCase) && PayNLStr(variant) is var text && !string.IsNullOrEmpty(text))
+                if (string.Equals(variant.Name, fallback, StringComparison.OrdinalIgnoreCase) && StringValue(variant) is var text && !string.IsNullOrEmpty(text))
                     return text;
 
         return null;
     }
 
-    internal static string? PayNLStr(JProperty? p) => p?.Value?.Type == JTokenType.String ? ((string?)p.Value)?.Trim() : null;
+    internal static string? StringValue(JProperty? property) => property?.Value?.Type == JTokenType.String ? ((string?)property.Value)?.Trim() : null;
 }

@@ -19,8 +19,8 @@ public static class PayNLMethodFilter
         return parts.Any(p => string.Equals(p.Trim(), tag.Trim(), StringComparison.OrdinalIgnoreCase));
     }
 
-    private static bool Eq(string a, string b) =>
-        string.Equals((a ?? "").Trim(), (b ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
+    private static bool SameCode(string left, string right) =>
+        string.Equals((left ?? "").Trim(), (right ?? "").Trim(), StringComparison.OrdinalIgnoreCase);
 
     private static bool IsBankGroup(PayNLCheckoutOption option) =>
         (option?.Tag ?? "").Trim().StartsWith("bank:", StringComparison.OrdinalIgnoreCase);
@@ -39,8 +39,8 @@ public static class PayNLMethodFilter
     {
         if (methodId == PayNLDefaults.SandboxMethodId) return false;
         if (afterPayment && methodId == PayNLDefaults.BankTransferMethodId) return false;
-        if (PayNLDefaults.EurOnlyMethodIds.Contains(methodId) && !Eq(currencyCode, "EUR")) return false;
-        if (PayNLDefaults.PlnOnlyMethodIds.Contains(methodId) && !Eq(currencyCode, "PLN")) return false;
+        if (PayNLDefaults.EurOnlyMethodIds.Contains(methodId) && !SameCode(currencyCode, "EUR")) return false;
+        if (PayNLDefaults.PlnOnlyMethodIds.Contains(methodId) && !SameCode(currencyCode, "PLN")) return false;
         return true;
     }
 
@@ -55,7 +55,7 @@ public static class PayNLMethodFilter
             return false;
         }
 
-        if (Eq(currencyCode, "EUR") && amountMinor > 0)
+        if (SameCode(currencyCode, "EUR") && amountMinor > 0)
         {
             if (method.MinAmount > 0 && amountMinor < method.MinAmount) return false;
             if (method.MaxAmount > 0 && amountMinor > method.MaxAmount) return false;
@@ -80,9 +80,9 @@ public static class PayNLMethodFilter
             if (country == null) return result;
             foreach (var bucketName in new[] { "external", "pay" })
             {
-                if (country[bucketName] is JArray arr)
+                if (country[bucketName] is JArray tags)
                 {
-                    result.AddRange(arr.Where(t => t.Type == JTokenType.String)
+                    result.AddRange(tags.Where(t => t.Type == JTokenType.String)
                         .Select(t => (string)t)?.Select(t => t?.Trim()).Where(t => !string.IsNullOrEmpty(t)));
                 }
             }

@@ -67,8 +67,8 @@ public static class PayNLMoney
             if (decimal.TryParse(head, NumberStyles.Number, CultureInfo.InvariantCulture, out var percent)
                 && percent >= 0m && percent < 100m)
             {
-                var bp = (long)Math.Round(percent * 100m);
-                if (!result.Contains(bp)) result.Add(bp);
+                var basisPoints = (long)Math.Round(percent * 100m);
+                if (!result.Contains(basisPoints)) result.Add(basisPoints);
             }
         }
         return result;

@@ -71,7 +71,7 @@ public static class PayNLProductBuilder
         long Vat(decimal incl, decimal excl) => PayNLMoney.VatPercentMinor(incl, excl, taxRates);
 
         // VAT for lines that have no real tax rate (adjustments, gift cards, rounding).
-        const long wholeDocumentVat = 0L;
+        const long noRateVat = 0L;
 
         var itemsInclTotal = 0m;
         var itemsExclTotal = 0m;
@@ -140,7 +140,7 @@ public static class PayNLProductBuilder
         if (snapshot.OrderDiscount > 0)
         {
             products.Add(Line("order-discount", AdjustmentDescription, TypeDiscount,
-                -Minor(snapshot.OrderDiscount), currency, 1m, wholeDocumentVat));
+                -Minor(snapshot.OrderDiscount), currency, 1m, noRateVat));
         }
 
         foreach (var giftCard in snapshot.GiftCards ?? new List<decimal>())
@@ -148,14 +148,14 @@ public static class PayNLProductBuilder
             if (giftCard > 0)
             {
                 products.Add(Line("gift-card", "Gift card", TypeGiftCard,
-                    -Minor(giftCard), currency, 1m, wholeDocumentVat));
+                    -Minor(giftCard), currency, 1m, noRateVat));
             }
         }
 
         if (snapshot.RewardPointsAmount > 0)
         {
             products.Add(Line("reward-points", "Reward points", TypeDiscount,
-                -Minor(snapshot.RewardPointsAmount), currency, 1m, wholeDocumentVat));
+                -Minor(snapshot.RewardPointsAmount), currency, 1m, noRateVat));
         }
 
         // Reconcile to the exact charge so the order is capturable and fully paid.
@@ -167,7 +167,7 @@ public static class PayNLProductBuilder
             var roundingDescription = Math.Abs(roundingMinor) <= Math.Max(pieces, 1m) ? RoundingDescription : AdjustmentDescription;
 
             products.Add(Line("rounding", roundingDescription, TypeRounding,
-                roundingMinor, currency, 1m, wholeDocumentVat));
+                roundingMinor, currency, 1m, noRateVat));
         }
 
         return products;

@@ -84,14 +84,14 @@ public static class PayNLTextHelper
 
         foreach (var c in (value ?? "").Trim())
         {
-            var allowed = char.IsAsciiLetterOrDigit(c) ? c : '-';
+            var safeChar = char.IsAsciiLetterOrDigit(c) ? c : '-';
 
-            if (allowed == '-' && builder.Length > 0 && builder[^1] == '-')
+            if (safeChar == '-' && builder.Length > 0 && builder[^1] == '-')
             {
                 continue;
             }
 
-            builder.Append(allowed);
+            builder.Append(safeChar);
         }
 
         var reference = builder.ToString().Trim('-');
@@ -119,7 +119,7 @@ public static class PayNLTextHelper
 
     public static int MethodIdFromTag(string tag)
         => IsMethodTag(tag) && tag.StartsWith(PayNLDefaults.PaymentMethodTagPrefix, StringComparison.Ordinal)
-            && int.TryParse(tag[3..], NumberStyles.None, CultureInfo.InvariantCulture, out var id) ? id : 0;
+            && int.TryParse(tag[PayNLDefaults.PaymentMethodTagPrefix.Length..], NumberStyles.None, CultureInfo.InvariantCulture, out var id) ? id : 0;
 
     public static bool IsPayOrderId(string value) => !string.IsNullOrWhiteSpace(value) && PayOrderIdRegex.IsMatch(value.Trim());
 

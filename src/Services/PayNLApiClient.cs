@@ -33,19 +33,19 @@ public class PayNLApiClient : IPayNLApiClient
 
     private readonly IHttpClientFactory _httpClientFactory;
     private readonly bool _showDebugInfo;
-    private readonly ZENDATRALogger _fnsLogger;
+    private readonly ZENDATRALogger _zendatraLogger;
 
-    public PayNLApiClient(IHttpClientFactory httpClientFactory, PayNLPaymentSettings payNLPaymentSettings, ZENDATRALogger fnsLogger)
+    public PayNLApiClient(IHttpClientFactory httpClientFactory, PayNLPaymentSettings payNLPaymentSettings, ZENDATRALogger zendatraLogger)
     {
         _httpClientFactory = httpClientFactory;
         _showDebugInfo = payNLPaymentSettings.showDebugInfo;
-        _fnsLogger = fnsLogger;
+        _zendatraLogger = zendatraLogger;
     }
 
     private async Task LogDebugAsync(string message)
     {
-        if (_showDebugInfo && _fnsLogger != null)
-            await _fnsLogger.LogMessageAsync(message);
+        if (_showDebugInfo && _zendatraLogger != null)
+            await _zendatraLogger.LogMessageAsync(message);
     }
 
     private static void EnsureCredentials(PayNLCredentials credentials)
@@ -72,28 +72,28 @@ public class PayNLApiClient : IPayNLApiClient
     /// </summary>
     public static PayNLException ParseError(int status, string? reason, string? responseBody)
     {
-        PayNLError? err = null;
+        PayNLError? error = null;
         var body = (responseBody ?? "").Trim();
         if (body.StartsWith("{", StringComparison.Ordinal))
         {
-            try { err = JsonConvert.DeserializeObject<PayNLError>(body, JsonSettings); }
-            catch { err = null; }
+            try { error = JsonConvert.DeserializeObject<PayNLError>(body, JsonSettings); }
+            catch { error = null; }
         }
 
-        var violations = (err?.Violations ?? new List<PayNLViolation>()).Where(v => v != null).ToList();
-        var title = err?.Title?.Trim();
-        var detail = err?.Detail?.Trim();
+        var violations = (error?.Violations ?? new List<PayNLViolation>()).Where(v => v != null).ToList();
+        var title = error?.Title?.Trim();
+        var detail = error?.Detail?.Trim();
         if (!string.IsNullOrWhiteSpace(detail) && !string.Equals(detail, title, StringComparison.OrdinalIgnoreCase))
             title = string.IsNullOrWhiteSpace(title) ? detail : title + ": " + detail;
 
-        var vped = string.Join("; ", violations
+        var violationText = string.Join("; ", violations
             .Select(v => string.IsNullOrWhiteSpace(v.PropertyPath)
                 ? (v.Message ?? "").Trim()
                 : $"{v.PropertyPath.Trim()}: {(v.Message ?? "").Trim()}")
             .Where(t => t.Length > 0)
             .Distinct());
-        if (!string.IsNullOrWhiteSpace(vped) && !string.Equals(vped, detail, StringComparison.OrdinalIgnoreCase))
-            title = string.IsNullOrWhiteSpace(title) ? vped : $"{title} [{vped}]";
+        if (!string.IsNullOrWhiteSpace(violationText) && !string.Equals(violationText, detail, StringComparison.OrdinalIgnoreCase))
+            title = string.IsNullOrWhiteSpace(title) ? violationText : $"{title} [{violationText}]";
 
         if (string.IsNullOrWhiteSpace(title))
         {
@@ -104,7 +104,7 @@ public class PayNLApiClient : IPayNLApiClient
         }
         if (title.Length > 500) title = title[..500];
 
-        var code = !string.IsNullOrWhiteSpace(err?.Code) ? err.Code.Trim() : violations.Select(v => v.Code).FirstOrDefault(c => !string.IsNullOrWhiteSpace(c))?.Trim();
+        var code = !string.IsNullOrWhiteSpace(error?.Code) ? error.Code.Trim() : violations.Select(v => v.Code).FirstOrDefault(c => !string.IsNullOrWhiteSpace(c))?.Trim();
         return new PayNLException(status, title, code, violations, responseBody, detail);
     }
 
@@ -114,12 +114,12 @@ public class PayNLApiClient : IPayNLApiClient
         EnsureCredentials(credentials);
 
         var url = $"{PayNLDefaults.RestUrl}/{Uri.EscapeDataString(credentials.ServiceId.Trim())}";
-        var ans = await SendAsync(HttpMethod.Get, url, null, credentials, retryIdempotent: true, timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
-        var cfg = Deserialize<PayNLServiceConfig>(ans) ?? throw new PayNLException(ans.Status, "Пустой ответ конфигурации сервиса.", null, null, null, null);
-        cfg.CheckoutOptions = (cfg.CheckoutOptions ?? new List<PayNLCheckoutOption>()).Where(o => o != null).ToList();
-        foreach (var o in cfg.CheckoutOptions)
+        var response = await SendAsync(HttpMethod.Get, url, null, credentials, retryIdempotent: true, timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
+        var config = Deserialize<PayNLServiceConfig>(response) ?? throw new PayNLException(response.Status, "Пустой ответ конфигурации сервиса.", null, null, null, null);
+        config.CheckoutOptions = (config.CheckoutOptions ?? new List<PayNLCheckoutOption>()).Where(o => o != null).ToList();
+        foreach (var o in config.CheckoutOptions)
             o.PaymentMethods = (o.PaymentMethods ?? new List<PayNLMethodConfig>()).Where(m => m != null).ToList();
-        return cfg;
+        return config;
     }
 
     /// <summary>POST {TguUrl}/order — создание платежа; при connect-ошибке повтор на backup TGU URL.</summary>
@@ -128,25 +128,25 @@ public class PayNLApiClient : IPayNLApiClient
         ArgumentNullException.ThrowIfNull(request);
         var url = PayNLDefaults.TguUrl + "/order";
         // Без транспортного авто-ретрая: транспортная ошибка create = исход неизвестен.
-        PayNLHttpResponse ans;
+        PayNLHttpResponse response;
         try
         {
-            ans = await SendAsync(HttpMethod.Post, url, request, credentials, retryIdempotent: false,
+            response = await SendAsync(HttpMethod.Post, url, request, credentials, retryIdempotent: false,
                 timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
         }
         catch (PayNLException exc) when (exc.IsConnectError)
         {
             await LogDebugAsync($"[PayNLApiClient CreateOrderAsync] connect-error on {PayNLDefaults.TguUrl}: {exc.Message}; retry backup {PayNLDefaults.TguBackupUrl}");
             // Упала только главная — единственный повтор на бэкапе.
-            ans = await SendAsync(HttpMethod.Post, PayNLDefaults.TguBackupUrl + "/order", request, credentials, retryIdempotent: false,
+            response = await SendAsync(HttpMethod.Post, PayNLDefaults.TguBackupUrl + "/order", request, credentials, retryIdempotent: false,
                 timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
         }
-        var order = Deserialize<PayNLOrder>(ans);
+        var order = Deserialize<PayNLOrder>(response);
         // Успех без id или ссылки оплаты считается провалом.
-        var payHref = order?.Links != null && order.Links.TryGetValue("payment", out var ph) ? ph : null;
+        var payHref = order?.Links != null && order.Links.TryGetValue("payment", out var paymentUrl) ? paymentUrl : null;
         if (string.IsNullOrWhiteSpace(order?.Id) || string.IsNullOrWhiteSpace(payHref))
         {
-            throw new PayNLException(ans.Status, "PayNL: ответ создания заказа без id/ссылки оплаты.", null, null, ans.Body, null);
+            throw new PayNLException(response.Status, "PayNL: ответ создания заказа без id/ссылки оплаты.", null, null, response.Body, null);
         }
         return order;
     }
@@ -160,9 +160,9 @@ public class PayNLApiClient : IPayNLApiClient
 
         try
         {
-            var ans = await SendAsync(HttpMethod.Get, url, null, credentials, retryIdempotent: true,
+            var response = await SendAsync(HttpMethod.Get, url, null, credentials, retryIdempotent: true,
                 timeoutSeconds: PayNLDefaults.StatusTimeoutSeconds);
-            return Deserialize<PayNLOrder>(ans);
+            return Deserialize<PayNLOrder>(response);
         }
         catch (PayNLException exc) when (exc.IsNotFound)
         {
@@ -174,18 +174,18 @@ public class PayNLApiClient : IPayNLApiClient
     public virtual async Task<PayNLOrder?> CaptureOrderAsync(PayNLCredentials credentials, string? baseUrl, string tguOrderId)
     {
         var url = $"{ApiBase(baseUrl)}/order/{PathSegment(tguOrderId, "id заказа ТГУ")}/capture/";
-        var ans = await SendAsync(HttpMethod.Patch, url, null, credentials, retryIdempotent: false,
+        var response = await SendAsync(HttpMethod.Patch, url, null, credentials, retryIdempotent: false,
             timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
-        return Deserialize<PayNLOrder>(ans);
+        return Deserialize<PayNLOrder>(response);
     }
 
     /// <summary>PATCH {apiBase}/order/{tguOrderId}/void/ — отмена холда.</summary>
     public virtual async Task<PayNLOrder?> VoidOrderAsync(PayNLCredentials credentials, string? baseUrl, string tguOrderId)
     {
         var url = $"{ApiBase(baseUrl)}/order/{PathSegment(tguOrderId, "id заказа ТГУ")}/void/";
-        var ans = await SendAsync(HttpMethod.Patch, url, null, credentials, retryIdempotent: false,
+        var response = await SendAsync(HttpMethod.Patch, url, null, credentials, retryIdempotent: false,
             timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
-        return Deserialize<PayNLOrder>(ans);
+        return Deserialize<PayNLOrder>(response);
     }
 
     /// <summary>PATCH {RestUrl}/order/{payOrderId}/refund — возврат средств.</summary>
@@ -193,9 +193,9 @@ public class PayNLApiClient : IPayNLApiClient
     {
         ArgumentNullException.ThrowIfNull(request);
         var url = $"{PayNLDefaults.RestUrl}/order/{PathSegment(payOrderId, "id платежа PayNL")}/refund";
-        var ans = await SendAsync(HttpMethod.Patch, url, request, credentials, retryIdempotent: false,
+        var response = await SendAsync(HttpMethod.Patch, url, request, credentials, retryIdempotent: false,
             timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
-        return Deserialize<PayNLRefundResponse>(ans) ?? new PayNLRefundResponse();
+        return Deserialize<PayNLRefundResponse>(response) ?? new PayNLRefundResponse();
     }
 
     /// <summary>GET {RestUrl}/transaction/{id} — статус транзакции.</summary>
@@ -204,9 +204,9 @@ public class PayNLApiClient : IPayNLApiClient
         var url = $"{PayNLDefaults.RestUrl}/transaction/{PathSegment(payOrderId, "id платежа PayNL")}";
         try
         {
-            var ans = await SendAsync(HttpMethod.Get, url, null, credentials, retryIdempotent: true,
+            var response = await SendAsync(HttpMethod.Get, url, null, credentials, retryIdempotent: true,
                 timeoutSeconds: PayNLDefaults.RequestTimeoutSeconds);
-            return Deserialize<PayNLTransactionInfo>(ans);
+            return Deserialize<PayNLTransactionInfo>(response);
         }
         catch (PayNLException exc) when (exc.IsNotFound)
         {
@@ -261,9 +261,9 @@ public class PayNLApiClient : IPayNLApiClient
             reason = resp.ReasonPhrase;
             // Retry-After: пауза до повтора (секунды или дата).
             retryAfter = resp.Headers.RetryAfter?.Delta;
-            if (retryAfter == null && resp.Headers.RetryAfter?.Date is { } ra) retryAfter = ra - DateTimeOffset.UtcNow;
+            if (retryAfter == null && resp.Headers.RetryAfter?.Date is { } retryDate) retryAfter = retryDate - DateTimeOffset.UtcNow;
             responseBody = resp.Content != null ? await resp.Content.ReadAsStringAsync(cts.Token) : "";
-            await LogDebugAsync($"[PayNLApiClient response] {method} {absoluteUrl} -> {status}{Environment.NewLine}{ParseResponseMessage(responseBody)}");
+            await LogDebugAsync($"[PayNLApiClient response] {method} {absoluteUrl} -> {status}{Environment.NewLine}{RedactTokens(responseBody)}");
         }
         catch (PayNLException) { throw; }
         catch (Exception exc) { transportError = exc; }
@@ -323,7 +323,7 @@ public class PayNLApiClient : IPayNLApiClient
     }
 
     /// <summary>Убирает токены из тела ответа для debug-лога.</summary>
-    private static string? ParseResponseMessage(string? body)
+    private static string? RedactTokens(string? body)
     {
         if (string.IsNullOrWhiteSpace(body) ||
             (!body.Contains("token", StringComparison.OrdinalIgnoreCase) &&

@@ -66,39 +66,39 @@ public static class PayNLStatus
     public const string ActionNewPpt = "new_ppt";
 
     // whether a payment occurred
-    public static bool IsPaid(int c) { return c == Paid; }
+    public static bool IsPaid(int code) { return code == Paid; }
 
     // this payment is authorized
-    public static bool IsAuthorized(int c) { return c == Authorize || c == PartlyCaptured; }
+    public static bool IsAuthorized(int code) { return code == Authorize || code == PartlyCaptured; }
 
     // this payment has to be checked manually
-    public static bool IsVerify(int c) { return c == Verify; }
+    public static bool IsVerify(int code) { return code == Verify; }
 
-    public static bool IsPendingConfirmed(int c) { return c == PendingConfirmed; }
+    public static bool IsPendingConfirmed(int code) { return code == PendingConfirmed; }
 
-    public static bool IsStarted(int c) { return IsPaid(c) || IsAuthorized(c) || IsVerify(c) || IsPendingConfirmed(c); }
+    public static bool IsStarted(int code) { return IsPaid(code) || IsAuthorized(code) || IsVerify(code) || IsPendingConfirmed(code); }
 
     // refund
-    public static bool IsAfterPaid(int c) { return c == PartialRefund || c == Refund || (c >= Refunding && c <= ChargebackOther); }
+    public static bool IsAfterPaid(int code) { return code == PartialRefund || code == Refund || (code >= Refunding && code <= ChargebackOther); }
 
-    public static bool IsCheckAmount(int c) { return c == PaidCheckAmount; }
+    public static bool IsCheckAmount(int code) { return code == PaidCheckAmount; }
 
     // this payment was cancelled by the user or because of an error, but paid before this
-    public static bool IsCancelled(int c) { return c < 0 && !IsAfterPaid(c) && !IsCheckAmount(c); }
+    public static bool IsCancelled(int code) { return code < 0 && !IsAfterPaid(code) && !IsCheckAmount(code); }
 
     // has the process for creating this transaction even started
-    public static bool IsOpen(int c) { return c >= 0 && !IsStarted(c); }
+    public static bool IsOpen(int code) { return code >= 0 && !IsStarted(code); }
 
-    private static bool Is(string? a, string b) => !string.IsNullOrWhiteSpace(a) && a!.Trim().StartsWith(b, StringComparison.OrdinalIgnoreCase);
+    private static bool StartsWithAction(string? action, string prefix) => !string.IsNullOrWhiteSpace(action) && action!.Trim().StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
 
     // whether a refund was received
-    public static bool IsRefundReceived(string? action) { return Is(action, ActionRefundReceived); }
+    public static bool IsRefundReceived(string? action) { return StartsWithAction(action, ActionRefundReceived); }
 
     // a pending refund still resolving (request in flight or accepted-but-not-confirmed)
-    public static bool IsRefundInProgress(string? action) { return Is(action, ActionRefundSend) || Is(action, ActionRefundAdd); }
+    public static bool IsRefundInProgress(string? action) { return StartsWithAction(action, ActionRefundSend) || StartsWithAction(action, ActionRefundAdd); }
 
     // a refund that failed / was withdrawn
-    public static bool IsRefundFailed(string? action) { return Is(action, ActionRefundDeclined) || Is(action, ActionRefundReversed) || Is(action, ActionRefundStorno); }
+    public static bool IsRefundFailed(string? action) { return StartsWithAction(action, ActionRefundDeclined) || StartsWithAction(action, ActionRefundReversed) || StartsWithAction(action, ActionRefundStorno); }
 
-    public static bool IsChargebackAction(string? action) { return Is(action, "charge"); }
+    public static bool IsChargebackAction(string? action) { return StartsWithAction(action, "charge"); }
 }
