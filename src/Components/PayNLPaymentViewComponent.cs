@@ -48,7 +48,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
         private readonly OrderSettings _orderSettings;
         private readonly TestDataPlugin _vsn;
         private readonly bool _debug;
-        private readonly ZENDATRALogger _fnsLogger;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         public PayNLPaymentViewComponent(IPayNLPaymentManager payNLPaymentManager,
             ICountryService countryService,
@@ -65,7 +65,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
             OrderSettings orderSettings,
             PayNLPaymentSettings payNLPaymentSettings,
             TestDataPlugin vsn,
-            ZENDATRALogger fnsLogger
+            ZENDATRALogger zendatraLogger
             )
         {
             _manager = payNLPaymentManager;
@@ -83,7 +83,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
             _orderSettings = orderSettings;
             _vsn = vsn;
             _debug = payNLPaymentSettings.showDebugInfo;
-            _fnsLogger = fnsLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         /// <summary>
@@ -143,8 +143,8 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
 
             if (!showMethodPicker)
             {
-                var minServiceConfig = await _manager.GetCachedServiceConfigAsync(settings);
-                model.TestMode = model.TestMode || (minServiceConfig?.TestMode == true);
+                var serviceConfig = await _manager.GetCachedServiceConfigAsync(settings);
+                model.TestMode = model.TestMode || (serviceConfig?.TestMode == true);
                 return await ViewAsync(viewPath, model);
             }
 
@@ -181,10 +181,10 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
                 billingCountry = country?.TwoLetterIsoCode?.Trim().ToUpperInvariant();
             }
 
-            if (settings.ShowPaymentMethods && orderTotal is { } order && order > 0)
+            if (settings.ShowPaymentMethods && orderTotal is { } total && total > 0)
             {
 
-                    await AddMethodsToModelAsync(model, settings, order, billingCountry, afterPayment);
+                    await AddMethodsToModelAsync(model, settings, total, billingCountry, afterPayment);
                 
             }
             else
@@ -253,11 +253,11 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
 
         private async Task logAsync(string message)
         {
-            if (!_debug || _fnsLogger == null)
+            if (!_debug || _zendatraLogger == null)
             {
                 return;
             }
-            await _fnsLogger.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task AddMethodsToModelAsync(PaymentInfoModel model,
@@ -268,7 +268,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
         {
             try
             {
-                var (currencyId, currency, paymentCharge) = await _manager.GetCartChargeAsync(orderTotal, settings);
+                var (amountMinor, currency, _) = await _manager.GetCartChargeAsync(orderTotal, settings);
                 var config = await _manager.GetServiceConfigAsync(settings);
 
                 if (config != null)
@@ -280,7 +280,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Components
 
                     var language = await _workContext.GetWorkingLanguageAsync();
 
-                    foreach (var option in _manager.GetCheckoutOptions(config, settings, currencyId,
+                    foreach (var option in _manager.GetCheckoutOptions(config, settings, amountMinor,
                                  currency?.CurrencyCode, billingCountry, afterPayment))
                     {
                         model.Methods.Add(new PayNLMethodModel

@@ -43,7 +43,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
         private readonly ILogger _logger;
         private readonly OrderSettings _orderSettings;
         private readonly bool _showDebugInfo;
-        private readonly ZENDATRALogger _logsWriter;
+        private readonly ZENDATRALogger _zendatraLogger;
 
         #endregion
 
@@ -75,7 +75,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
             _logger = logger;
             _orderSettings = orderSettings;
             _showDebugInfo = payNLPaymentSettings.showDebugInfo;
-            _logsWriter = zendatraLogger;
+            _zendatraLogger = zendatraLogger;
         }
 
         #endregion
@@ -84,10 +84,10 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
 
         private async Task Log(string message)
         {
-            if (!_showDebugInfo || _logsWriter == null)
+            if (!_showDebugInfo || _zendatraLogger == null)
                 return;
 
-            await _logsWriter.LogMessageAsync(message);
+            await _zendatraLogger.LogMessageAsync(message);
         }
 
         private async Task<bool> Active()
@@ -110,8 +110,8 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                 ReturnUrl = returnUrl, 
                 ReturnText = returnText
             };
-            foreach (var w in (warnings ?? new List<string>()).Where(w => !string.IsNullOrWhiteSpace(w)))
-                model.Warnings.Add(w);
+            foreach (var warning in (warnings ?? new List<string>()).Where(w => !string.IsNullOrWhiteSpace(w)))
+                model.Warnings.Add(warning);
 
             return View(await ResolveViewPathHelper.GetViewPathAsync("Message"), model);
         }
@@ -150,9 +150,9 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
             var text = await _localizationService.GetResourceAsync(refunded
                 ? "Plugins.MelveVo.PayNLPayment.Return.Abandoned"
                 : "Plugins.MelveVo.PayNLPayment.Return.Failed");
-            var joined = string.Join(" / ", (warnings ?? Enumerable.Empty<string>()).Where(w => !string.IsNullOrWhiteSpace(w)));
+            var details = string.Join(" / ", (warnings ?? Enumerable.Empty<string>()).Where(w => !string.IsNullOrWhiteSpace(w)));
 
-            return string.Format(text, joined).Replace("{DETAILS}", " / ");
+            return string.Format(text, details).Replace("{DETAILS}", " / ");
         }
 
         private async Task<IActionResult> RenderPending(Guid orderGuid, int attempt, Order order,
@@ -198,7 +198,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
             return RedirectToRoute("CheckoutCompleted", new {orderId = order.Id});
         }
 
-        private async Task<string> CurrencyErrorText(PayNLException exc, string currencyCode)
+        private async Task<string> PayNLErrorText(PayNLException exc, string currencyCode)
         {
             if (exc.IsCode(new[] {PayNLDefaults.ErrorUnsupportedCurrencyExceptionCode}))
             {
@@ -337,12 +337,12 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                     // no data or exception => try next one or create new
                 }
 
-                var (created, different) = await _paymentManager.CreateOrderForOrderAsync(order, customer,
+                var (created, reused) = await _paymentManager.CreateOrderForOrderAsync(order, customer,
                     ReturnUrlFor(order.OrderGuid));
 
                 if (_showDebugInfo)
                     await Log(
-                        $"Order {order.Id}: created new PayNL transaction {created.Stamp} (different customer logged in: {different}), redirecting to {created.RedirectUrl}");
+                        $"Order {order.Id}: created new PayNL transaction {created.Stamp} (different customer logged in: {reused}), redirecting to {created.RedirectUrl}");
 
                 return Redirect(created.RedirectUrl);
             }
@@ -354,9 +354,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                 await _paymentManager.SaveOrderNoteAsync(order, "Creating PayNL transaction failed: " + exc.Message,
                     false, false);
 
-                var message = await CurrencyErrorText(exc, order.CustomerCurrencyCode);
-
-                return await ErrorView(message, BackOrderUrl(order.Id), backText);
+                return await ErrorView(await PayNLErrorText(exc, order.CustomerCurrencyCode), BackOrderUrl(order.Id), backText);
             }
             catch (NopException exc)
             {
@@ -398,10 +396,10 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
 
             if (_orderSettings.TermsOfServiceOnOrderConfirmPage && !termsAccepted)
             {
-                var confirmedPlease = await _localizationService.GetResourceAsync(
+                var termsWarning = await _localizationService.GetResourceAsync(
                     "Plugins.MelveVo.PayNLPayment.ErrorTermsOfService");
 
-                return ErrorJson(confirmedPlease);
+                return ErrorJson(termsWarning);
             }
 
             var warnings = await _paymentManager.GetCartWarningsAsync(cart, customer, store, settings);
@@ -439,9 +437,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                 await _logger.ErrorAsync(
                     $"Customer {customer.Id}: cart quote failed - {exc.Message} (Code: {exc.Code})", exc);
 
-                var message = await CurrencyErrorText(exc, quote?.CurrencyCode);
-
-                return ErrorJson(message);
+                return ErrorJson(await PayNLErrorText(exc, quote?.CurrencyCode));
             }
             catch (NopException exc)
             {
@@ -506,7 +502,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
             var backUrl = differentCustomer ? null : 
                 (order != null ? BackOrderUrl(order.Id) : Url.RouteUrl("CheckoutPaymentInfo"));
 
-            var backTextHome = await _localizationService.GetResourceAsync(
+            var backLinkText = await _localizationService.GetResourceAsync(
                 order != null
                     ? "Plugins.MelveVo.PayNLPayment.Return.BackOrder"
                     : "Plugins.MelveVo.PayNLPayment.Return.Back");
@@ -521,9 +517,9 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
 
             if (transaction.Status == PayNLTransactionStatus.Refunded && order == null)
             {
-                var notPaid = await ErrorText(true, null);
+                var abandoned = await ErrorText(true, null);
 
-                return await ErrorView(notPaid, backUrl, backTextHome);
+                return await ErrorView(abandoned, backUrl, backLinkText);
             }
 
             if (transaction.Status == PayNLTransactionStatus.OrderFailed &&
@@ -534,7 +530,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                 // "pending" page forever.
                 var failedWarning = await ErrorText(false, [transaction.Note]);
 
-                return await ErrorView(failedWarning, backUrl, backTextHome);
+                return await ErrorView(failedWarning, backUrl, backLinkText);
             }
 
             PayNLPaymentData data;
@@ -574,7 +570,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
 
                     case PayNLConfirmState.Failed:
                         var failed = await ErrorText(result.Refunded, result.Warnings);
-                        return await ErrorView(failed, backUrl, backTextHome);
+                        return await ErrorView(failed, backUrl, backLinkText);
 
                     case PayNLConfirmState.NotPaid:
                         var notPaidText = await ResourceAsync("Plugins.MelveVo.PayNLPayment.Return.NotPaid");
@@ -597,7 +593,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                         {
                             var abandoned = await ErrorText(true, null);
 
-                            return await ErrorView(abandoned, backUrl, backTextHome);
+                            return await ErrorView(abandoned, backUrl, backLinkText);
                         }
 
                         var details = result.Warnings.Any()
@@ -607,7 +603,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                                 await _localizationService.GetResourceAsync("Plugins.MelveVo.PayNLPayment.Return.NotPaidDetails")
                             };
 
-                        return await ErrorView(details, backUrl, backTextHome);
+                        return await ErrorView(details, backUrl, backLinkText);
                 }
             }
             catch (NoFoundOrderException exc)
@@ -624,7 +620,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
                 var message = await _localizationService.GetResourceAsync(
                     "Plugins.MelveVo.PayNLPayment.Error");
 
-                return await ErrorView(string.Format(message, exc.Message), backUrl, backTextHome);
+                return await ErrorView(string.Format(message, exc.Message), backUrl, backLinkText);
             }
         }
 

@@ -102,9 +102,9 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Controllers
             await _zendatraLogger.LogMessageAsync(message);
         }
 
-        private string GetViewPath(string aFile)
+        private string GetViewPath(string viewName)
         {
-            return PluginLog.Folder + "/Views/" + aFile + ".cshtml";
+            return PluginLog.Folder + "/Views/" + viewName + ".cshtml";
         }
 
         private async Task HandleVersionAsync()
