@@ -10,7 +10,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
     {
         #region Utils
 
-        private static void CompletePostProcess(PayNLPaymentData data, CapturePaymentResult result, Order order, PayNLTransaction transaction)
+        private static void ApplyCaptureResult(PayNLPaymentData data, CapturePaymentResult result, Order order, PayNLTransaction transaction)
         {
             result.CaptureTransactionId = data?.PayOrderId ?? transaction?.PayOrderId ?? order.AuthorizationTransactionCode;
             result.CaptureTransactionResult = PayNLTextHelper.Truncate(data?.StatusAction, 200) ?? PayNLDefaults.ReturnCompletedAction;

@@ -67,9 +67,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         var (amountMinor, currency, rate) = await GetCartChargeAsync(orderTotal.Value, settings);
 
         //a message here means the amount cannot be charged
-        var capReached = await ToCurrencyCodeAsync(amountMinor);
-        if (capReached != null)
-            throw new NopException(capReached);
+        var amountError = await GetAmountErrorAsync(amountMinor);
+        if (amountError != null)
+            throw new NopException(amountError);
         var currencyCode = (currency.CurrencyCode ?? "").Trim().ToUpperInvariant();
 
         var quote = new PayNLCartQuote
@@ -240,10 +240,10 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     private async Task<PayNLOrder> CreatePayNLOrderAsync(PayNLPaymentSettings settings, PayNLTransaction transaction,
         PayNLOrderCreateRequest request)
     {
-        PayNLOrder order;
+        PayNLOrder remoteOrder;
         try
         {
-            order = await _apiClient.CreateOrderAsync(GetCredentials(settings), request);
+            remoteOrder = await _apiClient.CreateOrderAsync(GetCredentials(settings), request);
         }
         catch (Exception exception)
         {
@@ -254,16 +254,16 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             throw;
         }
 
-        var data = PayNLPaymentData.FromOrder(order, "create");
+        var data = PayNLPaymentData.FromOrder(remoteOrder, "create");
         transaction.TguOrderId = data.TguOrderId;
         transaction.PayOrderId = data.PayOrderId;
         ApplyStatus(transaction, data);
-        transaction.RedirectUrl = order.Links["payment"];
+        transaction.RedirectUrl = remoteOrder.Links["payment"];
         if (DateTimeOffset.TryParse(data.ExpiresAt, CultureInfo.InvariantCulture, DateTimeStyles.None, out var expiresAt))
             transaction.ExpiresOnUtc = expiresAt.UtcDateTime;
         await _transactionService.UpdateTransactionAsync(transaction);
 
-        return order;
+        return remoteOrder;
     }
 
     /// <summary>The order total in the primary store currency and the rate the transaction converts it at.</summary>

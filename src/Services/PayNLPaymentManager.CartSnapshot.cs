@@ -60,8 +60,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 
                 var unitPriceInclTax = unitPrice.unitPrice;
                 var itemSubTotal = subTotal.subTotal;
-                var resultCart = result.Items;
-                resultCart.Add(new PayNLSnapshotItem
+                result.Items.Add(new PayNLSnapshotItem
                 {
                     Reference = item.Id,
                     ProductId = product.Id,
@@ -103,8 +102,8 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             paymentMethodAdditionalFee = await _taxService.GetPaymentMethodAdditionalFeeAsync(additionalHandlingFee, false, customer);
             result.PaymentFeeExclTax = paymentMethodAdditionalFee.price;
 
-            var btwParams = await _orderTotalCalculationService.GetTaxTotalAsync(cart, true);
-            result.TaxRatesMinor = (btwParams.taxRates?.Keys ?? Enumerable.Empty<decimal>()).Where(r => r >= 0 && r < 100).Select(r => (long)Math.Round(r * 100)).Distinct().ToList();
+            var taxTotal = await _orderTotalCalculationService.GetTaxTotalAsync(cart, true);
+            result.TaxRatesMinor = (taxTotal.taxRates?.Keys ?? Enumerable.Empty<decimal>()).Where(r => r >= 0 && r < 100).Select(r => (long)Math.Round(r * 100)).Distinct().ToList();
 
             var shoppingCartTotal = await _orderTotalCalculationService.GetShoppingCartTotalAsync(cart);
             if (shoppingCartTotal.shoppingCartTotal == null)

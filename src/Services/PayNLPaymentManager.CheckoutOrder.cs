@@ -50,9 +50,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             items,
             await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.CheckoutAttributes, storeId),
             await _genericAttributeService.GetAttributeAsync<ShippingOption>(customer, NopCustomerDefaults.SelectedShippingOptionAttribute, storeId)
-                is ShippingOption so ? $"{so.Name}|{so.ShippingRateComputationMethodSystemName}" : string.Empty,
+                is ShippingOption shippingOption ? $"{shippingOption.Name}|{shippingOption.ShippingRateComputationMethodSystemName}" : string.Empty,
             await _genericAttributeService.GetAttributeAsync<PickupPoint>(customer, NopCustomerDefaults.SelectedPickupPointAttribute, storeId)
-                is PickupPoint pp ? $"{pp.Id}|{pp.ProviderSystemName}" : string.Empty,
+                is PickupPoint pickupPoint ? $"{pickupPoint.Id}|{pickupPoint.ProviderSystemName}" : string.Empty,
             customer.BillingAddressId,
             customer.ShippingAddressId,
             await _genericAttributeService.GetAttributeAsync<string>(customer, NopCustomerDefaults.DiscountCouponCodeAttribute) + "|"
@@ -87,7 +87,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
         var context = new PlaceOrderContext(this, customer, store, transaction, warnings);
 
-        var placedOrder = await BuildWorkContextAsync(customer, transaction.LanguageId, transaction.CurrencyId, context.PlaceOrder);
+        var placedOrder = await RunAsCustomerAsync(customer, transaction.LanguageId, transaction.CurrencyId, context.PlaceOrder);
 
         return (placedOrder, warnings, context.cartChanged);
     }

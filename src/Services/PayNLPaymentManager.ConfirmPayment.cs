@@ -45,7 +45,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 				Order? paidOrder = await GetOrderForTransactionAsync(transaction);
 
 				if (data.IsAfterPaid && transaction.PayStatusCode != data.StatusCode) {
-					if (data.StatusCode is -71 or -70) {
+					if (data.StatusCode is PayNLStatus.Chargeback or PayNLStatus.ChargebackOther) {
 						string retryNote = $"Ретрасил PayNL {GetOrderIdentity(transaction)}, полученная сумма {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}. {GetStatusLog(data)}";
 						if (paidOrder != null) {
 							await SaveOrderNoteAsync(paidOrder, retryNote, true, false);
@@ -63,8 +63,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 
 			case PayNLTransactionStatus.Duplicate:
 			case PayNLTransactionStatus.Refunded:
-				string duplicateNote = transaction.Note;
-				return PayNLConfirmResult.Final(duplicateNote, await GetOrderForTransactionAsync(transaction));
+				return PayNLConfirmResult.Final(transaction.Note, await GetOrderForTransactionAsync(transaction));
 
 			case PayNLTransactionStatus.Voided:
 				return PayNLConfirmResult.NotPaid(await GetOrderForTransactionAsync(transaction));
@@ -85,8 +84,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 			string note = $"PayNL TguOrderId={data.TguOrderId} не совпал с транзакцией {transaction.Stamp} (TguOrderId={transaction.TguOrderId}). Проверьте метод оплаты.";
 
 			await _logger.WarningAsync($"[PayNL] {note}");
-			string errorNote = note;
-			return PayNLConfirmResult.Final(errorNote, await GetOrderForTransactionAsync(transaction));
+			return PayNLConfirmResult.Final(note, await GetOrderForTransactionAsync(transaction));
 		}
 
 		bool doUpdate = false;
@@ -230,15 +228,15 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 					nopNote.AppendLine($"[PayNL.ЭквайрингPayNL] {orderError}");
 				}
 
-				bool doErrorLog = false;
+				bool refunded = false;
 
 				if (settings.AutoRefundUnusedPayments) {
-					doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, "Заказ не был создан");
+					refunded = await AutoRefundPaymentAsync(transaction, data, "Заказ не был создан");
 				}
 
-				nopNote.AppendLine(doErrorLog ? "Заказ не был создан, ожидаем повтор..." : "Не удалось вернуть переплату. Возврат будет произведён позднее. Ожидаем повтор создания заказа...");
+				nopNote.AppendLine(refunded ? "Заказ не был создан, ожидаем повтор..." : "Не удалось вернуть переплату. Возврат будет произведён позднее. Ожидаем повтор создания заказа...");
 
-				if (transaction.OrderAttempts <= 1 || doErrorLog) {
+				if (transaction.OrderAttempts <= 1 || refunded) {
 					await _logger.ErrorAsync($"[PayNL.ЭквайрингPayNL] {nopNote}");
 				} else {
 					await _logger.WarningAsync(nopNote.ToString());
@@ -246,7 +244,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 
 				await LogAsync(nopNote.ToString());
 
-				return PayNLConfirmResult.Failed(orderErrors, doErrorLog);
+				return PayNLConfirmResult.Failed(orderErrors, refunded);
 			}
 
 			nopOrder = createdOrder;
@@ -290,13 +288,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 			transaction.Note = duplicateMessage;
 			await _transactionService.UpdateTransactionAsync(transaction);
 
-			bool doErrorLog = false;
+			bool refunded = false;
 
 			if (settings.AutoRefundUnusedPayments) {
-				doErrorLog = await AutoRefundCorrectlyPaymentAsync(transaction, data, duplicateMessage);
+				refunded = await AutoRefundPaymentAsync(transaction, data, duplicateMessage);
 			}
 			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} Сумма: {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)}, {GetStatusLog(data)}" +
-				$". Получен дубликат транзакции. {(doErrorLog ? String.Empty : "[ВОЗВРАТ НЕ ПРОИЗВЕДЁН]")}", true, false);
+				$". Получен дубликат транзакции. {(refunded ? String.Empty : "[ВОЗВРАТ НЕ ПРОИЗВЕДЁН]")}", true, false);
 
 			return isPaid || existsTransaction ? PayNLConfirmResult.Paid(nopOrder) : PayNLConfirmResult.Final(duplicateMessage, nopOrder);
 		}
@@ -350,28 +348,28 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 			nopOrder = await _orderService.GetOrderByIdAsync(nopOrder.Id);
 
 			if (doUpdate) {
-				long projectedRefundedMinor = await GetShopOrderAmountInMinorAsync(nopOrder, transaction);
+				long shopOrderAmountMinor = await GetShopOrderAmountInMinorAsync(nopOrder, transaction);
 
-				if (Math.Abs(projectedRefundedMinor - transaction.Amount) <= 1) {
+				if (Math.Abs(shopOrderAmountMinor - transaction.Amount) <= 1) {
 					if (_orderProcessingService.CanMarkOrderAsAuthorized(nopOrder)) {
 						await _orderProcessingService.MarkAsAuthorizedAsync(nopOrder);
 					}
 
 					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} ожидает подтверждения получения, {orderPaymentMethod ?? $"ID:{transaction.PaidMethodId}"}. {GetTestLabel(transaction, data)}", false, false);
 				} else {
-					string messageType = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
-					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} удержана в PayNL {PayNLMoney.Format(projectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
+					string refundImpossibleMark = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
+					await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} удержана в PayNL {PayNLMoney.Format(shopOrderAmountMinor, transaction.CurrencyCode)}{refundImpossibleMark}.", true, false);
 				}
 			}
 
-			if (data.StatusCode == 97 && (doUpdate || doNotify)) {
+			if (data.StatusCode == PayNLStatus.PartlyCaptured && (doUpdate || doNotify)) {
 				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)} Сумма (заказанная) {PayNLMoney.Format(data.CapturedMinor, data.Currency)} Сумма удержанная {PayNLMoney.Format(data.AmountMinor, data.Currency)}.", false, false);
 			}
 
 			return PayNLConfirmResult.Authorized(nopOrder);
 		}
 
-		bool isVoidedPayment = transaction.Status == PayNLTransactionStatus.Authorized;
+		bool wasAuthorized = transaction.Status == PayNLTransactionStatus.Authorized;
 
 		transaction.Status = PayNLTransactionStatus.Paid;
 		ApplyStatus(transaction, data);
@@ -383,7 +381,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 		try {
 			await AssignTransactionToOrderAsync(nopOrder, transaction, data, true, orderPaymentMethod);
 
-			if (isVoidedPayment) {
+			if (wasAuthorized) {
 				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Транзакция {GetOrderIdentity(transaction)}, сумма холда списана {PayNLMoney.Format(data.CapturedMinor > 0 ? data.CapturedMinor : data.AmountMinor, data.Currency)}.", false, false);
 			} else {
 				await NotifyOrderPaymentAsync(nopOrder, transaction, data, orderPaymentMethod, source);
@@ -394,24 +392,24 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager {
 		}
 
 		nopOrder = await _orderService.GetOrderByIdAsync(nopOrder.Id);
-		long paidProjectedRefundedMinor = await GetShopOrderAmountInMinorAsync(nopOrder, transaction);
-		long difference = Math.Abs(paidProjectedRefundedMinor - transaction.Amount);
+		long paidShopOrderAmountMinor = await GetShopOrderAmountInMinorAsync(nopOrder, transaction);
+		long difference = Math.Abs(paidShopOrderAmountMinor - transaction.Amount);
 
 		if (difference <= 1) {
 			if (difference == 1) {
-				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} отличается от суммы PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)} на округление.", false, false);
+				await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} отличается от суммы PayNL {PayNLMoney.Format(paidShopOrderAmountMinor, transaction.CurrencyCode)} на округление.", false, false);
 			}
 
 			if (_orderProcessingService.CanMarkOrderAsPaid(nopOrder)) {
 				await _orderProcessingService.MarkOrderAsPaidAsync(nopOrder);
 			}
 		} else {
-			string messageType = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
-			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} СПИСАНА PayNL {PayNLMoney.Format(paidProjectedRefundedMinor, transaction.CurrencyCode)}{messageType}.", true, false);
+			string refundImpossibleMark = transaction.Mode != CreateOrderMode.AfterPayment ? "" : " [ВОЗВРАТ НЕВОЗМОЖЕН] ";
+			await SaveOrderNoteAsync(nopOrder, $"[PayNL.ЭквайрингPayNL] Сумма {GetOrderIdentity(transaction)} {PayNLMoney.Format(transaction.Amount, transaction.CurrencyCode)} СПИСАНА PayNL {PayNLMoney.Format(paidShopOrderAmountMinor, transaction.CurrencyCode)}{refundImpossibleMark}.", true, false);
 		}
 
 		if (_showDebugInfo) {
-			object?[] vars = [transaction.Stamp, nopOrder.Id, paidProjectedRefundedMinor, transaction.Amount, (await _orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus];
+			object?[] vars = [transaction.Stamp, nopOrder.Id, paidShopOrderAmountMinor, transaction.Amount, (await _orderService.GetOrderByIdAsync(nopOrder.Id))?.PaymentStatus];
 			await LogAsync(string.Format("[PayNL.ЭквайрингPayNL] Проведение заказа. Транзакция {0}, Заказ {1}, AmountRefund {2}, Amount {3}, PaymentStatus {4}", vars));
 		}
 

@@ -45,9 +45,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             customer ??= await this._customerService.GetCustomerByIdAsync(order.CustomerId);
             var billingCountry = await this.GetRequestCountryCodeAsync(billing);
             var email = PayNLTextHelper.PickEmail(billing?.Email, customer?.Email);
-            var selection = await this.ResolveInputAsync(this.GetSelectionFromOrder(order), settings, amountMinor, currencyCode, billingCountry, false, email);
-            var method = selection.Item1;
-            var methodTag = selection.Item2;
+            var (method, methodTag) = await this.ResolveInputAsync(this.GetSelectionFromOrder(order), settings, amountMinor, currencyCode, billingCountry, false, email);
 
             var existing = (await this._transactionService.GetTransactionsByOrderGuidAsync(order.OrderGuid)).FirstOrDefault(i => i.Mode == CreateOrderMode.BeforePayment && i.Amount == amountMinor && i.CurrencyCode == currencyCode && i.MethodTag == (methodTag ?? ""));
             if (existing != null)

@@ -41,14 +41,14 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         return (null, null, null);
     }
 
-    private async Task<PayNLPaymentData?> GetRemoteOrderAsync(PayNLTransaction transaction, string? orderId)
+    private async Task<PayNLPaymentData?> GetRemoteOrderAsync(PayNLTransaction transaction, string? tguOrderId)
     {
         ArgumentNullException.ThrowIfNull(transaction);
 
         var hasLocalOrderReference = !string.IsNullOrWhiteSpace(transaction.TguOrderId) ||
             !string.IsNullOrWhiteSpace(transaction.PayOrderId);
-        var apiReference = !string.IsNullOrWhiteSpace(orderId)
-            ? orderId.Trim()
+        var apiReference = !string.IsNullOrWhiteSpace(tguOrderId)
+            ? tguOrderId.Trim()
             : !string.IsNullOrWhiteSpace(transaction.TguOrderId)
                 ? transaction.TguOrderId
                 : transaction.PayOrderId;
@@ -60,12 +60,12 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (!this.HasCredentials(settings))
             return null;
 
-        var order = await this._apiClient.GetOrderStatusAsync(
+        var remoteOrder = await this._apiClient.GetOrderStatusAsync(
             this.GetCredentials(settings),
-            string.IsNullOrWhiteSpace(orderId) ? transaction.StatusUrl : null,
+            string.IsNullOrWhiteSpace(tguOrderId) ? transaction.StatusUrl : null,
             apiReference);
 
-        var paymentData = PayNLPaymentData.FromOrder(order, "PayNLStatus");
+        var paymentData = PayNLPaymentData.FromOrder(remoteOrder, "PayNLStatus");
         if (paymentData == null)
             return null;
 

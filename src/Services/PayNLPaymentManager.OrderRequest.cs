@@ -89,14 +89,12 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             };
         }
 
-        var order = new PayNLOrderDetails
+        request.Order = new PayNLOrderDetails
         {
             CountryCode = countryCode,
             InvoiceAddress = await BuildAddressAsync(billingAddress),
             DeliveryAddress = await BuildAddressAsync(shippingAddress)
         };
-
-        request.Order = order;
 
         var exchangeUrl = GetExchangeUrl();
 

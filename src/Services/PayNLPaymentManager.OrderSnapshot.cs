@@ -67,7 +67,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         return snapshot;
     }
 
-    public async Task<string?> ToCurrencyCodeAsync(long amountMinor)
+    public async Task<string?> GetAmountErrorAsync(long amountMinor)
     {
         if (amountMinor <= 0) return await GetResourceAsync("value_missing");
         if (amountMinor > PayNLDefaults.MaxAmountMinor)

@@ -12,7 +12,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
 {
     public partial class PayNLPaymentManager : IPayNLPaymentManager
     {
-        private async Task<T> BuildWorkContextAsync<T>(Customer customer, int languageId, int currencyId, Func<Task<T>> action)
+        private async Task<T> RunAsCustomerAsync<T>(Customer customer, int languageId, int currencyId, Func<Task<T>> action)
         {
             var currentCustomer = await _workContext.GetCurrentCustomerAsync();
             var swapped = currentCustomer?.Id != customer.Id;

@@ -68,12 +68,12 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (address == null)
             return null;
 
-        var country = await GetRequestCountryCodeAsync(address);
+        var countryCode = await GetRequestCountryCodeAsync(address);
         var parts = PayNLAddressHelper.Split(address.Address1, address.Address2);
         var zip = PayNLTextHelper.Zip(address.ZipPostalCode);
         var city = PayNLTextHelper.Truncate(address.City, PayNLDefaults.CityMaxLength);
 
-        if (parts == null || zip == null || city == null || country == null)
+        if (parts == null || zip == null || city == null || countryCode == null)
             return null;
 
         var stateProvince = address.StateProvinceId != null
@@ -89,7 +89,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             StreetNumberExtension = string.IsNullOrWhiteSpace(parts.Extension) ? null : parts.Extension,
             ZipCode = zip,
             City = city,
-            Country = country,
+            Country = countryCode,
             Region = PayNLTextHelper.Truncate(stateProvince?.Name, PayNLDefaults.RegionMaxLength)
         };
     }

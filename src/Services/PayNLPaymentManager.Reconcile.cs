@@ -259,21 +259,21 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
         }
 
         /// <summary>
-        /// Creates a traceable PAY. order number: the transaction id followed by a random part,
+        /// Creates a traceable PAY. order number: the order GUID followed by a random part,
         /// shortened to 41 characters.
         /// </summary>
-        private static string GenerateOrderNumber(Guid transactionId)
+        private static string GenerateOrderNumber(Guid orderGuid)
         {
-            var number = $"{transactionId:N}-{Guid.NewGuid():N}";
+            var number = $"{orderGuid:N}-{Guid.NewGuid():N}";
             return number.Substring(0, 41);
         }
 
         /// <summary>
-        /// The first eight characters of the transaction id in upper case.
+        /// The first eight characters of the order GUID in upper case.
         /// </summary>
-        private static string GetShortId(Guid transactionId)
+        private static string GetShortId(Guid orderGuid)
         {
-            return transactionId.ToString("N").Substring(0, 8).ToUpperInvariant();
+            return orderGuid.ToString("N").Substring(0, 8).ToUpperInvariant();
         }
 
         private async Task<Language> GetConfirmLanguageAsync(int languageId)
@@ -335,8 +335,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
         /// </summary>
         public virtual async Task<(long AmountMinor, Currency Currency, decimal Rate)> GetCartChargeAsync(decimal orderTotalPrimary, PayNLPaymentSettings settings)
         {
-            var primaryCurrency = await GetPrimaryCurrencyAsync();
-            var primary = primaryCurrency ?? throw new NopException("Primary store currency could not be loaded");
+            var primary = await GetPrimaryCurrencyAsync() ?? throw new NopException("Primary store currency could not be loaded");
 
             var currency = primary;
             var rate = decimal.One;

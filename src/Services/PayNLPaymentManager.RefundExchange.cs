@@ -53,47 +53,47 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
             var refundTotalMinor = info?.AmountRefunded?.Value ?? 0L;
             var statusAction = (exchange.Action ?? string.Empty).Trim();
             var refunds = await _transactionService.GetRefundsByPayOrderIdAsync(payOrderId);
-            var requestedAmount = exchange.AmountMinor is null
+            var exchangeAmount = exchange.AmountMinor is null
                 ? string.Empty
                 : PayNLMoney.Format(exchange.AmountMinor.Value, transaction.CurrencyCode);
-            var latestRefund = refunds
+            var oldestOpenRefund = refunds
                 .Where(r => r.Status == PayNLRefundStatus.Requested ||
                             r.Status == PayNLRefundStatus.Unknown)
                 .OrderBy(r => r.CreatedOnUtc)
                 .ThenBy(r => r.Id)
                 .FirstOrDefault();
             if (_showDebugInfo)
-                await LogAsync($"PAY.nl transaction {payOrderId} exchange parsed: action={statusAction} amount={requestedAmount} refundTotal={refundTotalMinor} refundId={latestRefund?.Id} ({latestRefund?.Status})");
+                await LogAsync($"PAY.nl transaction {payOrderId} exchange parsed: action={statusAction} amount={exchangeAmount} refundTotal={refundTotalMinor} refundId={oldestOpenRefund?.Id} ({oldestOpenRefund?.Status})");
 
             if (PayNLStatus.IsRefundReceived(statusAction) || PayNLStatus.IsRefundInProgress(statusAction))
             {
-                if (latestRefund is not null)
+                if (oldestOpenRefund is not null)
                 {
-                    var refundTotalCovered = refundTotalMinor >= SumOtherRefunds(refunds, latestRefund) + latestRefund.Amount;
-                    if (latestRefund.Status == PayNLRefundStatus.Requested && PayNLStatus.IsRefundReceived(statusAction))
+                    var refundTotalCovered = refundTotalMinor >= SumOtherRefunds(refunds, oldestOpenRefund) + oldestOpenRefund.Amount;
+                    if (oldestOpenRefund.Status == PayNLRefundStatus.Requested && PayNLStatus.IsRefundReceived(statusAction))
                     {
                         if (!refundTotalCovered)
                             return PayNLExchangeResult.Retry("PAY.nl refunded total does not cover the refund yet");
 
-                        latestRefund.Status = PayNLRefundStatus.Completed;
-                        latestRefund.Message = "PAY.nl reported the refund as received.";
-                        await _transactionService.UpdateRefundAsync(latestRefund);
+                        oldestOpenRefund.Status = PayNLRefundStatus.Completed;
+                        oldestOpenRefund.Message = "PAY.nl reported the refund as received.";
+                        await _transactionService.UpdateRefundAsync(oldestOpenRefund);
 
-                        if (latestRefund.Automatic)
-                            await FinishRefundAsync(latestRefund, transaction, order, true);
+                        if (oldestOpenRefund.Automatic)
+                            await FinishRefundAsync(oldestOpenRefund, transaction, order, true);
                         else if (order is not null)
-                            await SaveOrderNoteAsync(order, $"PAY.nl received manual refund {latestRefund.RefundCode ?? latestRefund.Id.ToString()} ({PayNLMoney.Format(latestRefund.Amount, latestRefund.CurrencyCode)}).");
+                            await SaveOrderNoteAsync(order, $"PAY.nl received manual refund {oldestOpenRefund.RefundCode ?? oldestOpenRefund.Id.ToString()} ({PayNLMoney.Format(oldestOpenRefund.Amount, oldestOpenRefund.CurrencyCode)}).");
                     }
-                    else if (latestRefund.Status == PayNLRefundStatus.Unknown && refundTotalCovered)
+                    else if (oldestOpenRefund.Status == PayNLRefundStatus.Unknown && refundTotalCovered)
                     {
-                        await CompleteRefundAsync(latestRefund, statusAction);
+                        await CompleteRefundAsync(oldestOpenRefund, statusAction);
                     }
                     return PayNLExchangeResult.Success($"Status {statusAction}");
                 }
 
                 if (PayNLStatus.IsRefundReceived(statusAction) && !refunds.Any(r => r.Status == PayNLRefundStatus.Completed) && order is not null)
                 {
-                    await SaveOrderNoteAsync(order, $"PAY.nl reported refund received for an additional amount of {requestedAmount}, but no matching completed refund request was found in the plugin refund history.");
+                    await SaveOrderNoteAsync(order, $"PAY.nl reported refund received for an additional amount of {exchangeAmount}, but no matching completed refund request was found in the plugin refund history.");
                 }
                 return PayNLExchangeResult.Success($"Status {statusAction}");
             }
@@ -109,7 +109,7 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services
                 if (failedRefund is null)
                 {
                     if (order is not null)
-                        await SaveOrderNoteAsync(order, $"PAY.nl reported an unexpected refund failure of {requestedAmount} (status {statusAction}).");
+                        await SaveOrderNoteAsync(order, $"PAY.nl reported an unexpected refund failure of {exchangeAmount} (status {statusAction}).");
                     return PayNLExchangeResult.Success($"Status {statusAction}");
                 }
 

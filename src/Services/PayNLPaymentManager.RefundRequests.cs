@@ -9,12 +9,12 @@ namespace MelveVo.Plugin.Payments.PayNLPayment.Services;
 
 public partial class PayNLPaymentManager : IPayNLPaymentManager
 {
-    #region [ Methods #4 - Refunds ]
+    #region Refunds
 
     /// <summary>
     /// Requests a full refund of a transaction unless a non-rejected refund already exists.
     /// </summary>
-    public async Task<bool> BookedAsync(PayNLTransaction transaction, string? reason = null)
+    public async Task<bool> RequestFullRefundAsync(PayNLTransaction transaction, string? reason = null)
     {
         if (string.IsNullOrWhiteSpace(transaction.PayOrderId) || transaction.Amount <= 0)
             return false;
@@ -198,15 +198,15 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
     #endregion
 
-    #region [ Methods #6 - Status update logic ]
+    #region Automatic refund
 
     /// <summary>
-    /// Applies the payment data to the transaction: a paid payment first, otherwise an authorized one.
+    /// Refunds a paid payment, or voids an authorized one.
     /// </summary>
-    private async Task<bool> AutoRefundCorrectlyPaymentAsync(PayNLTransaction transaction, PayNLPaymentData data, string? reason)
+    private async Task<bool> AutoRefundPaymentAsync(PayNLTransaction transaction, PayNLPaymentData data, string? reason)
     {
         if (data.IsPaid)
-            return await BookedAsync(transaction, reason);
+            return await RequestFullRefundAsync(transaction, reason);
 
         if (data.IsAuthorized)
             return await VoidPaymentAsync(transaction, reason);

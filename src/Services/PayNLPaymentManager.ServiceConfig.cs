@@ -59,9 +59,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 $"currency rate {order.CurrencyRate}, multi-currency {settings?.SupportMultiCurrency}, amount {PayNLMoney.Format(minor, currencyCode)}, rate {rate}");
         }
 
-        var mismatch = await ToCurrencyCodeAsync(minor);
-        if (mismatch is not null)
-            throw new NopException(mismatch);
+        var amountError = await GetAmountErrorAsync(minor);
+        if (amountError is not null)
+            throw new NopException(amountError);
 
         return (minor, currencyCode, rate);
     }

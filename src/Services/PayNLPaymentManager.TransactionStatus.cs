@@ -63,8 +63,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         {
             // Works on the stored copy when one exists, falling back to the caller's object if the
             // lookup returns null.
-            var refreshedTransaction = await _transactionService.GetTransactionByIdAsync(transaction.Id);
-            transaction = refreshedTransaction ?? transaction;
+            transaction = await _transactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
 
             transaction.Status = PayNLTransactionStatus.Paid;
 
@@ -87,8 +86,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (transaction is not null)
         {
             // Same reload as the paid handler, but no paid time is recorded.
-            var refreshedTransaction = await _transactionService.GetTransactionByIdAsync(transaction.Id);
-            transaction = refreshedTransaction ?? transaction;
+            transaction = await _transactionService.GetTransactionByIdAsync(transaction.Id) ?? transaction;
 
             transaction.Status = PayNLTransactionStatus.Voided;
 

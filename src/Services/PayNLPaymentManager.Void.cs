@@ -1,7 +1,5 @@
 #region Usings
 
-#region
-
 using System;
 using System.Threading.Tasks;
 using MelveVo.Plugin.Payments.PayNLPayment.Domain;
@@ -22,8 +20,6 @@ using Nop.Services.Localization;
 using Nop.Services.Orders;
 using Nop.Services.Payments;
 using Nop.Services.Stores;
-
-#endregion
 
 #endregion
 
@@ -63,8 +59,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            var statusJson = await _apiClient.GetOrderStatusAsync(credentials, statusUrl, tguOrderId);
-            var current = PayNLPaymentData.FromOrder(statusJson, "void status");
+            var current = PayNLPaymentData.FromOrder(await _apiClient.GetOrderStatusAsync(credentials, statusUrl, tguOrderId), "void status");
             if (current == null)
             {
                 result.AddError("Data request status Pay. for order [" + tguOrderId + "] failed.");
@@ -79,20 +74,19 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            if (current.StatusCode == 97)
+            if (current.StatusCode == PayNLStatus.PartlyCaptured)
             {
                 result.AddError("Order cannot be canceled, it already completed.");
                 return result;
             }
 
-            if (current.StatusCode != 95)
+            if (current.StatusCode != PayNLStatus.Authorize)
             {
                 result.AddError($"Order cannot be canceled, current Pay. status {current.StatusAction} {current.StatusCode}.");
                 return result;
             }
 
-            var cancelledJson = await _apiClient.VoidOrderAsync(credentials, statusUrl, tguOrderId);
-            var cancelled = PayNLPaymentData.FromOrder(cancelledJson, "void");
+            var cancelled = PayNLPaymentData.FromOrder(await _apiClient.VoidOrderAsync(credentials, statusUrl, tguOrderId), "void");
             if (cancelled == null || cancelled.StatusCode >= 0)
             {
                 result.AddError($"Order was not cancelled (can not confirm transaction.cancel {cancelled?.StatusAction} {cancelled?.StatusCode}).");

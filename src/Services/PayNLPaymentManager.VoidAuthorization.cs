@@ -35,13 +35,11 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
         if (string.IsNullOrWhiteSpace(transaction.TguOrderId))
             return false;
 
-        var ppsettings = await LoadSettingsAsync(transaction.StoreId);
+        var settings = await LoadSettingsAsync(transaction.StoreId);
 
         try
         {
-            var credentials = GetCredentials(ppsettings);
-
-            var response = await _apiClient.VoidOrderAsync(credentials, transaction.StatusUrl, transaction.TguOrderId);            
+            var response = await _apiClient.VoidOrderAsync(GetCredentials(settings), transaction.StatusUrl, transaction.TguOrderId);            
 
             var statusCode = response?.Status?.Code ?? 0;
 

@@ -85,11 +85,11 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             return result;
         }
 
-        PayNLCredentials c = GetCredentials(settings);
+        PayNLCredentials credentials = GetCredentials(settings);
 
         try
         {
-            (PayNLTransaction trx, string tguOrderId, string statusUrl) = await ResolveTransactionAsync(order);
+            (PayNLTransaction transaction, string tguOrderId, string statusUrl) = await ResolveTransactionAsync(order);
             if (string.IsNullOrWhiteSpace(tguOrderId))
             {
                 result.AddError("error");
@@ -103,7 +103,7 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            PayNLPaymentData current = PayNLPaymentData.FromOrder(await _apiClient.GetOrderStatusAsync(c, statusUrl, tguOrderId), "error");
+            PayNLPaymentData current = PayNLPaymentData.FromOrder(await _apiClient.GetOrderStatusAsync(credentials, statusUrl, tguOrderId), "error");
             if (current == null)
             {
                 result.AddError($"PAY.NL GetStatus returned no payment details for order {tguOrderId}.");
@@ -112,13 +112,13 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 
             if (current.IsPaid)
             {
-                await TransactionPaidAsync(trx, current);
-                CompletePostProcess(current, result, order, trx);
+                await TransactionPaidAsync(transaction, current);
+                ApplyCaptureResult(current, result, order, transaction);
                 await SaveOrderNoteAsync(order, $"PAY.NL: Payment captured for order {tguOrderId} - {PayNLMoney.Format(current.CapturedMinor > 0 ? current.CapturedMinor : current.AmountMinor, current.Currency)}.", false, false);
                 return result;
             }
 
-            if (current.StatusCode != 95)
+            if (current.StatusCode != PayNLStatus.Authorize)
             {
                 result.AddError($"PAY.NL capture failed: order status is {current.StatusAction} ({current.StatusCode}).");
                 return result;
@@ -127,11 +127,11 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
             PayNLPaymentData captured;
             try
             {
-                captured = PayNLPaymentData.FromOrder(await _apiClient.CaptureOrderAsync(c, statusUrl, tguOrderId), "capture");
+                captured = PayNLPaymentData.FromOrder(await _apiClient.CaptureOrderAsync(credentials, statusUrl, tguOrderId), "capture");
             }
             catch (PayNLException exc) when (exc.IsCode("ERROR_STATUS", "ERROR_PARAMETER"))
             {
-                captured = PayNLPaymentData.FromOrder(await _apiClient.GetOrderStatusAsync(c, statusUrl, tguOrderId), "error");
+                captured = PayNLPaymentData.FromOrder(await _apiClient.GetOrderStatusAsync(credentials, statusUrl, tguOrderId), "error");
             }
 
             if (captured == null || !captured.IsPaid)
@@ -140,8 +140,8 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
                 return result;
             }
 
-            await TransactionPaidAsync(trx, captured);
-            CompletePostProcess(captured, result, order, trx);
+            await TransactionPaidAsync(transaction, captured);
+            ApplyCaptureResult(captured, result, order, transaction);
             await SaveOrderNoteAsync(order, $"PAY.NL: Payment captured for order {tguOrderId} - {PayNLMoney.Format(captured.CapturedMinor > 0 ? captured.CapturedMinor : captured.AmountMinor, captured.Currency)}.", false, false);
 
             if (_showDebugInfo)
