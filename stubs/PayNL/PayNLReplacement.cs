@@ -202,14 +202,14 @@ public static class PayNLReplacement
         if (order == null)
             return Html("PAY. replacement: unknown order", "<p>No such order.</p>", 404);
 
-        var e = (string? s) => WebUtility.HtmlEncode(s ?? "");
-        var head = $"<p>{e(order.Description)}: {order.Amount / 100m:0.00} {e(order.Currency)} (order {order.PayId}, reference {e(order.Reference)})</p>";
+        var encode = (string? s) => WebUtility.HtmlEncode(s ?? "");
+        var head = $"<p>{encode(order.Description)}: {order.Amount / 100m:0.00} {encode(order.Currency)} (order {order.PayId}, reference {encode(order.Reference)})</p>";
         if (order.Code != 20)
-            return Html("PAY. replacement: order " + e(order.Action), head + $"<p><a href=\"{e(ReturnUrl(order))}\">Back to the shop</a></p>");
+            return Html("PAY. replacement: order " + encode(order.Action), head + $"<p><a href=\"{encode(ReturnUrl(order))}\">Back to the shop</a></p>");
 
         var options = store.Service["checkoutOptions"]!.SelectMany(o => o["paymentMethods"]!).OfType<JObject>()
             .Where(m => PayNLStore.Accepts(m, order.Amount, order.Currency) && (order.MethodId == 0 || (int)m["id"]! == order.MethodId))
-            .Select(m => $"<option value=\"{m["id"]}\">{e((string?)m["name"])}</option>");
+            .Select(m => $"<option value=\"{m["id"]}\">{encode((string?)m["name"])}</option>");
         return Html("PAY. replacement: pay", head + "<form method=\"post\"><p><select name=\"method\">" + string.Concat(options) + "</select></p>" +
             "<button name=\"choice\" value=\"paid\">Pay</button> <button name=\"choice\" value=\"authorized\">Authorize</button> " +
             "<button name=\"choice\" value=\"cancelled\">Cancel</button></form>");
@@ -224,7 +224,7 @@ public static class PayNLReplacement
 
         lock (order)
         {
-            var method = store.Method(int.TryParse(form["method"], out var m) ? m : order.MethodId);
+            var method = store.Method(int.TryParse(form["method"], out var methodId) ? methodId : order.MethodId);
             var choice = form["choice"].ToString();
             if (order.Code == 20)
             {

@@ -1,5 +1,6 @@
 using MelveVo.Plugin.Payments.PayNLPayment;
 using MelveVo.Plugin.Payments.PayNLPayment.Domain;
+using MelveVo.Plugin.Payments.PayNLPayment.Services;
 using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Nop.Core.Domain.Orders;
@@ -12,7 +13,7 @@ using Xunit;
 
 namespace PayNLPayment.Tests;
 
-/// <summary>One test per job of the plan, through the example host, the stand-ins and the PAY. replacement.</summary>
+/// <summary>One test per job of the README, through the example host, the stand-ins and the PAY. replacement.</summary>
 [Collection("Host")]
 public class JobTests
 {
@@ -280,7 +281,7 @@ public class JobTests
         var (_, html) = await host.Follow(await host.Client.GetAsync(returnUrl));
 
         Assert.Contains("has been refunded", html);
-        Assert.Equal((1250L, -81), (host.AtPayNL(payUrl).Refunded, host.AtPayNL(payUrl).Code));
+        Assert.Equal((1250L, PayNLStatus.Refund), (host.AtPayNL(payUrl).Refunded, host.AtPayNL(payUrl).Code));
         Assert.Equal(PayNLTransactionStatus.Refunded, (await host.Transactions()).Single().Status);
     }
 }

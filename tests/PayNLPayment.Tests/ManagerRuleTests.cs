@@ -61,7 +61,7 @@ public class ManagerRuleTests
 
         Assert.Equal(PaymentStatus.Paid, (await host.Order(1)).PaymentStatus);
         Assert.Equal([PayNLTransactionStatus.Paid, PayNLTransactionStatus.Refunded, PayNLTransactionStatus.Refunded], (await host.Transactions()).Select(t => t.Status));
-        Assert.Equal((0L, 1250L, 0L, -61), (host.AtPayNL(first).Refunded, host.AtPayNL(second).Refunded, host.AtPayNL(third).Refunded, host.AtPayNL(third).Code));
+        Assert.Equal((0L, 1250L, 0L, PayNLStatus.Voided), (host.AtPayNL(first).Refunded, host.AtPayNL(second).Refunded, host.AtPayNL(third).Refunded, host.AtPayNL(third).Code));
     }
 
     [Fact]

@@ -60,10 +60,10 @@ public class PayNLMethodFilterTests
             PaymentMethods = new[] { "1", "2", "2", "3", "4", "5", "6" }.Select(n => new PayNLMethodConfig { Image = n + ".png" }).ToList()
         };
         var single = new PayNLCheckoutOption { Tag = "000010", Image = "/10.png", PaymentMethods = bank.PaymentMethods };
-        var b = PayNLDefaults.ImageBaseUrl;
+        var imageBase = PayNLDefaults.ImageBaseUrl;
 
-        Assert.Equal(new[] { b + "/bank.png", b + "/1.png", b + "/2.png", b + "/3.png", b + "/4.png" }, PayNLMethodFilter.ImageUrls(bank));
-        Assert.Equal(new[] { b + "/10.png" }, PayNLMethodFilter.ImageUrls(single));
+        Assert.Equal(new[] { imageBase + "/bank.png", imageBase + "/1.png", imageBase + "/2.png", imageBase + "/3.png", imageBase + "/4.png" }, PayNLMethodFilter.ImageUrls(bank));
+        Assert.Equal(new[] { imageBase + "/10.png" }, PayNLMethodFilter.ImageUrls(single));
         single.Image = "https://static.pay.nl/10.png";
         Assert.Equal(new[] { single.Image }, PayNLMethodFilter.ImageUrls(single));
     }

@@ -427,7 +427,7 @@ namespace Nop.Services.Plugins
             if (File.Exists(file) && JsonDocument.Parse(File.ReadAllText(file)).RootElement.TryGetProperty("SystemName", out var name))
                 return name.GetString();
             return pluginType.Assembly.GetTypes()
-                .Select(t => (object)t.GetField("SystemName", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) ?? t.GetProperty("SystemName", BindingFlags.Public | BindingFlags.Static)?.GetValue(null))
+                .Select(t => t.GetField("SystemName", BindingFlags.Public | BindingFlags.Static)?.GetValue(null) ?? t.GetProperty("SystemName", BindingFlags.Public | BindingFlags.Static)?.GetValue(null))
                 .OfType<string>().FirstOrDefault();
         }
     }
