@@ -15,11 +15,6 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
 {
     #region Methods - Private
 
-    private async Task<Currency?> GetCurrentCurrencyAsync()
-    {
-        return await _currencyService.GetCurrencyByIdAsync(_currencySettings.PrimaryStoreCurrencyId);
-    }
-
     /// <summary>
     /// Checks in order and returns the first match. If the code matches the primary store currency,
     /// the rate is 1. Otherwise, if the order was placed in that currency and has a positive rate,
@@ -28,9 +23,9 @@ public partial class PayNLPaymentManager : IPayNLPaymentManager
     /// </summary>
     private async Task<decimal> GetCurrencyRateAsync(Order order, string? currencyCode, decimal transactionRate)
     {
-        var currentCurrency = await GetCurrentCurrencyAsync();
+        var primaryCurrency = await GetPrimaryCurrencyAsync();
 
-        if (SameText(currencyCode, currentCurrency?.CurrencyCode))
+        if (SameText(currencyCode, primaryCurrency?.CurrencyCode))
         {
             return 1;
         }
