@@ -4,7 +4,7 @@
  */
 namespace MelveVo.Plugin.Payments.PayNLPayment.Domain;
 
-/// <summary>Eenduidige PAY.-statuscategorie (BL-SC-003).</summary>
+/// <summary>Eenduidige PAY.-statuscategorie.</summary>
 public enum PayNLConfirmState
 {
     Paid = 0,

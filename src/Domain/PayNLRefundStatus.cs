@@ -3,7 +3,7 @@
  */
 namespace MelveVo.Plugin.Payments.PayNLPayment.Domain;
 
-/// <summary>Interne minimale refund-statusmachine (BL-SC-007).</summary>
+/// <summary>Interne minimale refund-statusmachine.</summary>
 public enum PayNLRefundStatus
 {
     Requested = 0,

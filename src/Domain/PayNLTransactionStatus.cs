@@ -4,7 +4,7 @@
  */
 namespace MelveVo.Plugin.Payments.PayNLPayment.Domain;
 
-/// <summary>Interne transactiestatusmachine (PAY-002 tabel 9, BL-SC-001).</summary>
+/// <summary>Interne transactiestatusmachine.</summary>
 public enum PayNLTransactionStatus
 {
     Created = 0,

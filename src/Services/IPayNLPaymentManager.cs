@@ -26,7 +26,7 @@ public interface IPayNLPaymentManager
 
     PayNLCredentials GetCredentials(PayNLPaymentSettings settings);
 
-    /// <summary>De door ons aangeboden exchange-URL (noGenerate-aanroep, BL-U-004).</summary>
+    /// <summary>De door ons aangeboden exchange-URL (noGenerate-aanroep).</summary>
     string GetExchangeUrl();
 
     bool IsPublicUrl(string url);
@@ -89,7 +89,7 @@ public interface IPayNLPaymentManager
     /// </summary>
     Task<(PayNLTransaction, bool)> CreateOrderForOrderAsync(Order order, Customer customer, string? returnUrl);
 
-    /// <summary>Verplaatsingsmodus: maak een order aan op basis van het winkelwagenvoorstel (BL-P-001..006).</summary>
+    /// <summary>Verplaatsingsmodus: maak een order aan op basis van het winkelwagenvoorstel.</summary>
     Task<PayNLTransaction> CreateOrderForCartAsync(PayNLCartQuote quote, IList<ShoppingCartItem> cart, Customer customer,
         Store store, string? returnUrl, string? methodTag, string? ipAddress);
 

@@ -42,7 +42,7 @@ public interface IPayNLTransactionService
 
     Task<IList<PayNLTransaction>> GetStaleTransactionsAsync(DateTime createdBeforeUtc, int maxCount);
 
-    /// <summary>Zet oude transacties op <c>Expired</c> (BL-SC-011).</summary>
+    /// <summary>Zet oude transacties op <c>Expired</c>.</summary>
     Task<int> ExpireTransactionsAsync(DateTime createdBeforeUtc);
 
     Task InsertRefundAsync(PayNLRefund refund);
